@@ -1,0 +1,50 @@
+using System;
+using Xamarin.Forms;
+
+// ReSharper disable once CheckNamespace
+namespace SyreRix.Forms.Behaviors
+{
+    /// <summary>
+    /// Marks an Entry red while its text does not parse as a 32-bit integer.
+    /// </summary>
+    public class IntegerValidationBehavior : BaseBehavior<Entry>
+    {
+        protected override void OnAttachedTo(Entry bindable)
+        {
+            bindable.TextChanged += HandleChanged;
+            base.OnAttachedTo(bindable);
+        }
+
+        protected override void OnDetachingFrom(Entry bindable)
+        {
+            bindable.TextChanged -= HandleChanged;
+            base.OnDetachingFrom(bindable);
+        }
+
+        public override void HandleChanged(object sender, EventArgs e)
+        {
+            GetIsValid((Entry)sender);
+        }
+
+        public override bool GetIsValid(Entry bindable)
+        {
+            // Decimals and values outside the int range, e.g. "2147483648", count as invalid, and
+            // so does empty text.
+            var isValid = int.TryParse(bindable.Text, out _);
+
+            SetUIState(bindable, isValid);
+
+            return isValid;
+        }
+
+        public override void SetUIState(Entry bindable, bool isValid)
+        {
+            bindable.TextColor = isValid ? Color.Default : Color.Red;
+        }
+
+        public override string GetErrorText(Entry bindable)
+        {
+            return "Field must be whole number";
+        }
+    }
+}
