@@ -10,10 +10,13 @@ using Android.Views;
 using Android.Widget;
 using BranchXamarinSDK;
 using SyreRix.Droid.Services.DatabaseServices;
+using SyreRix.Droid.Services.Extensions;
+using SyreRix.Droid.Services.Location;
 using SyreRix.Forms;
 using SyreRix.Forms.Branch;
 using SyreRix.SharedKernel.Contracts;
 using SyreRix.SharedKernel.DatabaseServices;
+using SyreRix.SharedKernel.Services;
 using Plugin.CurrentActivity;
 using Plugin.Permissions;
 using Serilog;
@@ -104,6 +107,7 @@ namespace SyreRix.Droid
 
         protected override void OnCreate(Bundle bundle)
         {
+            FileLogger.CreateLogger();
             Log.Logger.Debug("MainActivity:OnCreate");
 
             ToolbarResource = Resource.Layout.toolbar;
@@ -131,6 +135,16 @@ namespace SyreRix.Droid
             Xamarin.FormsMaps.Init(this, bundle);
 
             Log.Logger.Debug("MainActivity:Startup.Init");
+            DependencyService.Register<PermissionsService>();
+            DependencyService.Register<LegacyAuthenticationService>();
+            DependencyService.Register<MessageService>();
+            DependencyService.Register<LocationService>();
+            DependencyService.Register<Tracking>();
+            DependencyService.Register<HomeEntryService>();
+            DependencyService.Register<PositionService>();
+            DependencyService.Register<ActivationService>();
+            DependencyService.Register<NotificationService>();
+            DependencyService.Register<BradeTixHttpClientFactory>();
             ILogManager logManager = DependencyService.Get<ILogManager>();
             IStorageService storageService = DependencyService.Get<IStorageService>();
             IPermissionsService permissionService = DependencyService.Get<IPermissionsService>();
@@ -158,6 +172,9 @@ namespace SyreRix.Droid
             BranchAndroid.Init(this, branchKey, handler);
 
 
+            MessagingCenter.Subscribe<Tracking>(this, "TrackingEnabled", sender => this.StartForegroundServiceCompat<PositionUpdateService>());
+            if (tracking.IsTrackingOnDevice())
+                this.StartForegroundServiceCompat<PositionUpdateService>();
             Log.Logger.Debug("MainActivity:LoadApplication");
             _app = new SyreRix.Forms.App(homService, messageService, logManager, databaseAccess, tracking, storageService);
             LoadApplication(_app);

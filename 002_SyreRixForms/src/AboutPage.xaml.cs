@@ -50,9 +50,9 @@ namespace SyreRix.Forms
                 try
                 {
                     var storage = DependencyService.Get<IStorageService>();
-                    // Throws when no override is stored or the value is not a valid URI; the catch
+                    // Throws when no address is stored or the value is not a valid URI; the catch
                     // then shows the error alert instead of the prompt.
-                    var current = new Uri(storage.Get(ApplicationProperties.ApiUrlOverride));
+                    var current = new Uri(storage.Get(ApplicationProperties.HomeUrl));
                     var currentAuthority = current.Scheme + "://" + current.Host;
 
                     var server = await DisplayPromptAsync("Configuration", "Specify the URL to Circle Mobile servers. This is an advanced option that should only be changed if requested by Circle Mobile support.", "OK", "Cancel", null, -1, null, currentAuthority);
@@ -61,7 +61,7 @@ namespace SyreRix.Forms
                     {
                         // Stored as scheme, host and a trailing slash only; a port or path typed
                         // by the user is discarded.
-                        storage.Set(ApplicationProperties.ApiUrlOverride, uri.Scheme + "://" + uri.Host + "/");
+                        storage.Set(ApplicationProperties.HomeUrl, uri.Scheme + "://" + uri.Host + "/");
                         // Lets the home reload against the new server address.
                         MessagingCenter.Send(this, "RefreshHome");
                     }
@@ -86,7 +86,7 @@ namespace SyreRix.Forms
                 _viewModel.IsLoading = true;
                 _viewModel.PropertiesChanged();
 
-                var positionLastUpdated = _storageService.Get<DateTime>(ApplicationProperties.PositionUpdateLastTime);
+                var positionLastUpdated = _storageService.Get<DateTime>(ApplicationProperties.TrackingLastUpdated);
 
                 var homeViewModel = await _homeService.FetchHome();
 
@@ -109,7 +109,7 @@ namespace SyreRix.Forms
                 _viewModel.BatteryPowerSaver = appInfo.BatteryEnergySaver;
                 _viewModel.FirebaseToken = appInfo.FirebaseToken;
                 // Falls back to 5 when no interval has been stored.
-                _viewModel.PositionUpdateInterval = _storageService.Get(ApplicationProperties.PositionUpdateInterval, 5);
+                _viewModel.PositionUpdateInterval = _storageService.Get(ApplicationProperties.TrackingInterval, 5);
                 // The stored time is converted to local only for display; if nothing was stored
                 // this is the default DateTime.
                 _viewModel.PositionLastUpdated = positionLastUpdated.ToLocalTime();
@@ -329,7 +329,7 @@ namespace SyreRix.Forms
                 {
                     // Clearing the token and the client's authorization header, then refreshing
                     // home, returns the app to the unactivated state.
-                    _storageService.Set(ApplicationProperties.ApiToken, "");
+                    _storageService.Set(ApplicationProperties.Jwt, "");
                     DependencyService.Get<BradeTixHttpClientFactory>().GetHttpClient().ClearAuthorization();
                     MessagingCenter.Send(this, "RefreshHome");
                 }

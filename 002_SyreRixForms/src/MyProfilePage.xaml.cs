@@ -4,7 +4,7 @@ using SyreRix.SharedKernel.Contracts;
 using SyreRix.SharedKernel.Extensions;
 using SyreRix.SharedKernel.Helpers;
 using SyreRix.SharedKernel.Services;
-using SharedKernel.DriverProfileService;
+using static SharedKernel.DriverProfileService;
 using SharedKernel.Extensions;
 using System;
 using System.Linq;

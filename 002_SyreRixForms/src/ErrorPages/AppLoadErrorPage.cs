@@ -25,14 +25,14 @@ namespace SyreRix.Forms.ErrorPages
                     var storage = DependencyService.Get<IStorageService>();
                     // Throws if no address is stored or it is not an absolute URI; the catch below
                     // turns that into an alert.
-                    var uri = new Uri(storage.Get(global::SharedKernel.GlobalModels.ApplicationProperties.LocationApiUrl, null));
+                    var uri = new Uri(storage.Get(global::SharedKernel.GlobalModels.ApplicationProperties.HomeUrl, null));
                     var origin = uri.Scheme + "://" + uri.Host;
                     var result = await this.DisplayPromptAsync("Configuration", "Specify the URL to Circle Mobile servers. This is an advanced option that should only be changed if requested by Circle Mobile support.", "OK", "Cancel", null, initialValue: origin);
                     // Cancel and blank input change nothing; text that is not an absolute URI is
                     // ignored without a message.
                     if (!string.IsNullOrWhiteSpace(result) && Uri.TryCreate(result, UriKind.Absolute, out var newUri))
                     {
-                        storage.Set(global::SharedKernel.GlobalModels.ApplicationProperties.LocationApiUrl, newUri.Scheme + "://" + newUri.Host + "/");
+                        storage.Set(global::SharedKernel.GlobalModels.ApplicationProperties.HomeUrl, newUri.Scheme + "://" + newUri.Host + "/");
                         MessagingCenter.Send(this, "RefreshHome");
                     }
                 }

@@ -87,7 +87,7 @@ namespace SyreRix.Forms.ErrorPages
 
                 Host = $"{uri.Scheme}://{uri.Host}";
                 // The stored server URL gets a trailing slash, while Host itself keeps none.
-                DependencyService.Get<IStorageService>().Set(global::SharedKernel.GlobalModels.ApplicationProperties.HostServerUrl, Host + "/");
+                DependencyService.Get<IStorageService>().Set(global::SharedKernel.GlobalModels.ApplicationProperties.HomeUrl, Host + "/");
             };
 
             _configureButton.GestureRecognizers.Add(titleGestureTap);

@@ -1,8 +1,8 @@
 using SharedKernel.Extensions;
 using SharedKernel.ManifestService;
-using SharedKernel.ManifestService.ManifestViewModel;
+using static SharedKernel.ManifestService.ManifestViewModel;
 using SyreRix.Core.Orders.Shared;
-using SyreRix.Core.Orders.Shared.GetOrderStop;
+using static SyreRix.Core.Orders.Shared.GetOrderStop;
 using SyreRix.SharedKernel.DataAccessServices;
 using SyreRix.SharedKernel.Services;
 using SyreRix.SharedKernel.Contracts;
@@ -20,7 +20,6 @@ using DeviceInfo = Xamarin.Essentials.DeviceInfo;
 
 namespace SyreRix.Forms.Manifests
 {
-    [XamlFilePath("Manifests/ManifestStopPage.xaml")]
     public partial class ManifestStopPage : ContentPage
     {
         /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ManifestListItemModels;
+using static SyreRix.Forms.Manifests.ManifestListItemModels;
 using SharedKernel.Extensions;
 using SyreRix.Core.Orders.Shared;
 using SyreRix.Forms.Helpers;
@@ -138,7 +138,7 @@ namespace SyreRix.Forms.Manifests
                 // The list is made visible before the query so a previous empty state is cleared
                 // even if the new month has trips.
                 ShowList();
-                var clone = _link.Clone();
+                var clone = _link.Copy();
                 // Example: March 2024 appends "?month=3&year=2024" to the cloned Href; cloning
                 // keeps the shared link's Href from growing with each call.
                 clone.Href = $"{clone.Href}?month={_currentDateTime.Month}&year={_currentDateTime.Year}";

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using SyreRix.Core.Orders.Shared;
-using ManifestListItemModels;
+using static SyreRix.Forms.Manifests.ManifestListItemModels;
 
 namespace SyreRix.Forms.Manifests
 {

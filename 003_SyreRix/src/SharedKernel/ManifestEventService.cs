@@ -114,7 +114,7 @@ namespace SharedKernel
                 // JSON null.
                 var content = new System.Net.Http.StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
 
-                await client.CommandAsync(command, content);
+                await client.CommandHttpContent(command, content);
             }
         }
         #endregion
@@ -180,7 +180,7 @@ namespace SharedKernel
 
                 var content = new System.Net.Http.StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
 
-                await client.CommandAsync(command, content);
+                await client.CommandHttpContent(command, content);
             }
         }
         #endregion
@@ -362,7 +362,7 @@ namespace SharedKernel
 
                 var content = new System.Net.Http.StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
 
-                await client.CommandAsync(command, content);
+                await client.CommandHttpContent(command, content);
             }
         }
 

@@ -2,6 +2,7 @@ using SyreRix.SharedKernel.DatabaseServices;
 using System;
 using System.IO;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SyreRix.Droid.Services.DatabaseServices.DatabaseAccess))]
 namespace SyreRix.Droid.Services.DatabaseServices
 {
     public class DatabaseAccess : IDatabaseAccess

@@ -10,6 +10,7 @@ using Serilog;
 using System.IO;
 using Xamarin.Forms;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SyreRix.Droid.Services.DependencyServices.DiagnosticsImplementation))]
 namespace SyreRix.Droid.Services.DependencyServices
 {
     public class DiagnosticsImplementation : IDiagnostics

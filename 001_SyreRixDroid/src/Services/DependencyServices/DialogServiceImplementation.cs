@@ -5,6 +5,7 @@ using Plugin.CurrentActivity;
 using System;
 using System.Threading.Tasks;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SyreRix.Droid.Services.DependencyServices.DialogServiceImplementation))]
 namespace SyreRix.Droid.Services.DependencyServices
 {
     public class DialogServiceImplementation : IDialogService

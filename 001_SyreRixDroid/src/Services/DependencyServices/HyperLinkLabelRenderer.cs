@@ -7,6 +7,7 @@ using SyreRix.Forms.UIHelpers;
 using System.ComponentModel;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(HyperLinkLabel), typeof(SyreRix.Droid.Services.DependencyServices.HyperLinkLabelRenderer))]
 namespace SyreRix.Droid.Services.DependencyServices
 {
     public class HyperLinkLabelRenderer : LabelRenderer

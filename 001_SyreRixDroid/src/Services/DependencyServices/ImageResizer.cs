@@ -2,6 +2,7 @@ using Android.Graphics;
 using SyreRix.SharedKernel.Contracts;
 using System.IO;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SyreRix.Droid.Services.DependencyServices.ImageResizer))]
 namespace SyreRix.Droid.Services.DependencyServices
 {
     public class ImageResizer : IImageResizer

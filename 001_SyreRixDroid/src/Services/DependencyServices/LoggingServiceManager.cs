@@ -2,6 +2,7 @@ using SyreRix.SharedKernel.Contracts;
 using System;
 using System.Runtime.CompilerServices;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SyreRix.Droid.Services.DependencyServices.LoggingServiceManager))]
 namespace SyreRix.Droid.Services.DependencyServices
 {
     public class LoggingServiceManager : ILogManager

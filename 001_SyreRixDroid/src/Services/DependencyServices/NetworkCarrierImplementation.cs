@@ -1,6 +1,7 @@
 using Android.Content;
 using SyreRix.SharedKernel.Contracts;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SyreRix.Droid.Services.DependencyServices.NetworkCarrierImplementation))]
 namespace SyreRix.Droid.Services.DependencyServices
 {
     public class NetworkCarrierImplementation : INetworkCarrier

@@ -5,6 +5,7 @@ using System.Text;
 using SyreRix.SharedKernel.Contracts;
 using Newtonsoft.Json;
 
+[assembly: Xamarin.Forms.Dependency(typeof(SyreRix.Droid.Services.DependencyServices.StorageServiceImplementation))]
 namespace SyreRix.Droid.Services.DependencyServices
 {
     /// <summary>

@@ -1,0 +1,8 @@
+namespace SyreRix.Core.Orders.Shared
+{
+    public enum DistanceUnit
+    {
+        Miles,
+        Kilometers,
+    }
+}

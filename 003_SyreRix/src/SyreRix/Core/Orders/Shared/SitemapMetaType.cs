@@ -1,0 +1,9 @@
+namespace SyreRix.Core.Orders.Shared
+{
+    /// <summary>
+    /// Kinds of sitemap metadata; no kind is named by the app yet.
+    /// </summary>
+    public enum SitemapMetaType
+    {
+    }
+}

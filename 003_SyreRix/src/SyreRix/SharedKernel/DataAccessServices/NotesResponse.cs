@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+
+namespace SyreRix.SharedKernel.DataAccessServices
+{
+    public class NotesResponse
+    {
+        public IList<Note> Notes { get; set; } = new List<Note>();
+
+        public class Note
+        {
+            public int ID { get; set; }
+            public string NoteText { get; set; }
+            public string NoteColor { get; set; }
+            public bool IsDeleted { get; set; }
+            public string CreatedBy { get; set; }
+            public DateTime CreatedDateTime { get; set; }
+        }
+    }
+}
