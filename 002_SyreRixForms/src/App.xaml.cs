@@ -12,6 +12,9 @@ using SyreRix.SharedKernel.Services;
 using SharedKernel.Extensions;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+[assembly: XamlCompilation(XamlCompilationOptions.Compile)]
 
 namespace SyreRix.Forms
 {
@@ -93,7 +96,8 @@ namespace SyreRix.Forms
             var run = Interlocked.Increment(ref _run);
             _logger.Debug($"InitializeApp:Start:{run}");
 
-            await Show(run, () => new LoadingPage());
+            // The loading page already showing (as at the start) is kept rather than shown again.
+            await Show(run, () => MainPage as LoadingPage ?? new LoadingPage());
             await Show(run, await StartPage());
 
             _logger.Debug($"InitializeApp:Done:{run}");

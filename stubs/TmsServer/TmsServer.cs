@@ -77,6 +77,8 @@ namespace TmsStub
             App = builder.Build();
             App.Use(Authorize);
 
+            // The unused CancellationToken keeps ASP.NET from taking a lambda of HttpContext alone for a
+            // RequestDelegate, which would drop the result it returns.
             App.MapPost("/activate/code", async (HttpContext r, System.Threading.CancellationToken _) => await Activate(r, "ActivationCode", "ActivationCodes", "An activation code is required.", "The activation code is not valid."));
             App.MapPost("/activate/link", async (HttpContext r, System.Threading.CancellationToken _) => await Activate(r, "ApiToken", "LinkTokens", "The activation link has no token.", "The activation link is not valid."));
             App.MapPost("/activate/upgrade", async (HttpContext r, System.Threading.CancellationToken _) => await Activate(r, "Tokens", "LegacyTokens", "No account tokens were sent.", "None of the account tokens is valid."));
@@ -84,7 +86,7 @@ namespace TmsStub
             Get("/", r => Home(r.Request));
             Get("/manifests", r => Trips(r.Request, r.Request.Query.ContainsKey("month")
                 ? Items(State.Manifests).Where(m => FirstPickupDate(m)?.Month == int.Parse(r.Request.Query["month"]) && FirstPickupDate(m)?.Year == int.Parse(r.Request.Query["year"]))
-                : Items(State.Manifests).Where(m => (bool)m["Active"])));
+                : Items(State.Manifests).Where(m => Flag(m["Active"]))));
             Get("/offers", r => Trips(r.Request, Items(State.Offers)));
             Get("/manifests/{id}", r => ManifestView(r.Request, Manifest(r)));
             Get("/manifests/{id}/pay-items", r => new { PayItems = Manifest(r)["PayItems"] });
@@ -481,7 +483,7 @@ namespace TmsStub
         {
             order["Notes"].AsArray().Add(new JsonObject
             {
-                ["NoteID"] = State.NextId("NoteID"), ["NoteText"] = text, ["Priority"] = priority, ["NoteColor"] = color,
+                ["ID"] = State.NextId("ID"), ["NoteText"] = text, ["Priority"] = priority, ["NoteColor"] = color,
                 ["IsDeleted"] = false, ["CreatedBy"] = DriverName(), ["CreatedDateTime"] = Date(DateTime.UtcNow),
             });
         }
@@ -593,19 +595,20 @@ namespace TmsStub
             var orderStops = Items(m["Stops"]).Where(s => Num(s["OrderNumber"]) == Num(stop["OrderNumber"])).ToList();
             Func<JsonObject, object> brief = s => new
             {
-                Name = s["Name"], StopEvent = s["EventType"], Address = s["Address"], ContactName = s["Contact"]?["Name"], Timezone = State.Root["Timezone"],
+                Name = s["Name"], StopEvent = s["EventType"], Address = s["Address"], ContactName = s["Contact"]?["Name"], ContactPhoneNumber = s["Contact"]?["Phone"], Timezone = State.Root["Timezone"],
                 BillOfLading = new { Pieces = bols.Sum(b => Num(b["Pieces"])), PieceType = bols.FirstOrDefault()?["PieceType"], Weight = bols.Sum(b => Num(b["Weight"])), WeightUnit = bols.FirstOrDefault()?["WeightUnit"] },
             };
             var address = stop["Address"];
             return new
             {
                 OrderNumber = stop["OrderNumber"],
+                MovementNumber = new { MovementNumber = order?["OrderID"] },
                 ManifestNumber = m["ManifestNumber"],
                 Pickups = orderStops.Where(IsPickup).Select(brief),
                 Deliveries = orderStops.Where(s => !IsPickup(s)).Select(brief),
                 Address = address,
                 StopEvent = stop["EventType"],
-                Location = new { Name = stop["Name"], Address = address, Lat = address["Lat"], Lng = address["Lng"] },
+                Location = new { ID = stop["ManifestStop"], Name = stop["Name"], Address = address },
                 Pieces = bols.Sum(b => Num(b["Pieces"])),
                 Weight = bols.Sum(b => Num(b["Weight"])),
                 ReferenceNumber = Items(order?["ReferenceNumbers"]).FirstOrDefault()?["ReferenceNumber"],
@@ -616,6 +619,11 @@ namespace TmsStub
                 LatestDateTime = stop["Latest"],
                 StopVerb = IsPickup(stop) ? "Pick Up" : "Delivery",
                 LastEvent = Items(m["Stops"]).Last() == stop,
+                Assets = new
+                {
+                    Vehicle = new { ID = State.Drivers[0]["Vehicle"]["ID"], Name = State.Drivers[0]["Vehicle"]["VehicleNumber"] },
+                    Trailers = Items(State.Drivers[0]["Trailers"]).Select(t => new { ID = t["ID"], Name = t["TrailerNumber"] }),
+                },
                 Links = None,
                 Commands = None,
             };
@@ -626,11 +634,11 @@ namespace TmsStub
             var path = $"/manifests/{m["ID"]}/stops/{stop["ManifestStop"]}";
             return new
             {
-                ReasonsLate = new { Flags = State.Root["ReasonsLate"] },
+                ReasonsLate = new { Flag = DateTime.UtcNow > (ParseDate(stop["Latest"]) ?? DateTime.MaxValue), Options = State.Root["ReasonsLate"] },
                 Event = new { ReasonLate = 0, DateTime = Date(DateTime.UtcNow) },
                 Summary = Summary(r, m, stop),
                 Links = new[] { Link(r, "GetStopNotes", path + "/notes") },
-                Location = new { Name = stop["Name"], Address = stop["Address"], Lat = stop["Address"]["Lat"], Lng = stop["Address"]["Lng"] },
+                Location = new { ID = stop["ManifestStop"], Name = stop["Name"], Address = stop["Address"] },
                 Commands = new[] { Command(r, "Arrive", path + "/arrive") },
             };
         }
@@ -822,9 +830,11 @@ namespace TmsStub
                 ["Reason"] = reason.DeepClone(), ["ServiceReason"] = Text(reason["Name"]), ["StatusNote"] = Text(body["Note"]),
                 ["RequestStatus"] = 0, ["IsConfirmed"] = false, ["ConfirmedAt"] = null, ["ConfirmedBy"] = null, ["CanDriverConfirmInService"] = false,
             };
+            // Without a place, the driver goes out and comes back where the last service period ended.
+            var last = Items(d["ServiceHistories"]).FirstOrDefault();
             foreach (var field in new[] { "OutServiceCity", "OutServiceState", "InServiceCity", "InServiceState" })
             {
-                record[field] = Text(body[field]);
+                record[field] = Text(body[field]) ?? Text(last?[field.EndsWith("City") ? "InServiceCity" : "InServiceState"]);
             }
 
             d["ServiceHistories"].AsArray().Insert(0, record);

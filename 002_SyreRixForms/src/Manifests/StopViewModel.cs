@@ -4,7 +4,6 @@ using SyreRix.Core.Orders.Shared;
 using SyreRix.Forms.UIHelpers;
 using Xamarin.Forms;
 using SyreRix.Core.SharedKernel.Extensions;
-using SyreRix.Forms.Helpers;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using Newtonsoft.Json;
