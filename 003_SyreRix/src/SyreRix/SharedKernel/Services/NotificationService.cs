@@ -95,7 +95,7 @@ namespace SyreRix.SharedKernel.Services
 
             // Every type is ignored while no token is stored, ReplaceJwt included. A token can
             // therefore only be replaced while one already exists.
-            var jwT = _storageService.Get<string>(ApplicationProperties.Jwt);
+            var jwT = _storageService.Get(ApplicationProperties.Jwt);
 
 
             if (string.IsNullOrEmpty(jwT))

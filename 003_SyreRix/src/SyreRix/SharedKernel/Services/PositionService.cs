@@ -129,7 +129,7 @@ namespace SyreRix.SharedKernel.Services
 
             // Check that there is at least one account 
             if (string.IsNullOrEmpty(
-                _storageService.Get<string>(ApplicationProperties.Jwt, null)))
+                _storageService.Get(ApplicationProperties.Jwt)))
             {
                 // A missing or empty stored JWT counts as no registered account.
                 _logger.Debug("UpdatePosition:NoAccounts");
@@ -265,7 +265,7 @@ namespace SyreRix.SharedKernel.Services
                 }
 
                 // Here a JWT of only whitespace also counts as not registered.
-                if (string.IsNullOrWhiteSpace(_storageService.Get<string>(ApplicationProperties.Jwt, null)))
+                if (string.IsNullOrWhiteSpace(_storageService.Get(ApplicationProperties.Jwt)))
                     return SendPositionUpdateResult.NotRegistered;
 
                 // Prepare request
