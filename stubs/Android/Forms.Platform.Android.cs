@@ -353,7 +353,7 @@ namespace Xamarin.Forms.Platform.Android
             if (shown.ToolbarItems.Count > 0)
                 lines.Add("toolbar: " + string.Join(" | ", shown.ToolbarItems.Select(t => t.Text)));
             Walk(shown, lines);
-            Console.WriteLine($"[Screen] {shown.GetType().Name} \"{shown.Title}\"" + string.Concat(lines.Select(l => Environment.NewLine + "  " + l)));
+            Console.WriteLine($"[Screen] {shown.GetType().Name} \"{shown.Title}\"" + string.Concat(lines.Select(l => Environment.NewLine + "  " + l.Replace("\n", "\n  "))));
         }
 
         static void Walk(Element element, List<string> lines)

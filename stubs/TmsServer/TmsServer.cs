@@ -754,6 +754,7 @@ namespace TmsStub
 
         static JsonObject ServiceStatus(JsonObject driver)
         {
+            if (driver["ServiceStatus"] == null) return null;
             var status = Items(driver["ServiceHistories"]).FirstOrDefault()?.DeepClone().AsObject() ?? new JsonObject();
             foreach (var field in driver["ServiceStatus"].AsObject())
             {
@@ -765,7 +766,7 @@ namespace TmsStub
 
         static bool CanConfirmInService(JsonObject driver)
         {
-            return Flag(driver["ServiceStatus"]["OutService"]) || !Flag(driver["ServiceStatus"]["IsConfirmed"]);
+            return Flag(driver["ServiceStatus"]?["OutService"]) || !Flag(driver["ServiceStatus"]?["IsConfirmed"]);
         }
 
         object DriverView(HttpRequest r, JsonObject d)

@@ -219,7 +219,7 @@ namespace Xamarin.Essentials
         /// <summary>
         /// The device's permission statuses by permission name (LocationWhenInUse, LocationAlways,
         /// Camera, StorageWrite); a name not listed is granted. A request answers the status held
-        /// here.
+        /// here once RequestAnswer is applied.
         /// </summary>
         public static Dictionary<string, PermissionStatus> Statuses { get; } = new Dictionary<string, PermissionStatus>();
 
@@ -231,10 +231,20 @@ namespace Xamarin.Essentials
             }
         }
 
+        /// <summary>What the user answers when asked for a permission; null leaves its status as it is.</summary>
+        public static PermissionStatus? RequestAnswer { get; set; }
+
         public abstract class BasePermission
         {
             public Task<PermissionStatus> CheckStatusAsync() => Task.FromResult(StatusOf(GetType().Name));
-            public Task<PermissionStatus> RequestAsync() => CheckStatusAsync();
+
+            public Task<PermissionStatus> RequestAsync()
+            {
+                if (RequestAnswer is PermissionStatus answer)
+                    lock (Statuses)
+                        Statuses[GetType().Name] = answer;
+                return CheckStatusAsync();
+            }
         }
 
         public class LocationWhenInUse : BasePermission

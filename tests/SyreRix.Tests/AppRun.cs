@@ -127,6 +127,9 @@ namespace SyreRix.Tests
 
         public T OnMain<T>(Func<T> func)
         {
+            // Already on the main thread (a WaitFor condition calling Texts or Find): run it here.
+            if (MainLooper.IsCurrentThread)
+                return func();
             T result = default;
             Exception error = null;
             using (var done = new ManualResetEventSlim())

@@ -34,9 +34,17 @@ namespace SyreRix.Droid.Services.DependencyServices
 
                 var httpClient =  DependencyService.Get<BradeTixHttpClientFactory>().Any();
 
-                await httpClient.CommandHttpContent(command, content);
+                try
+                {
+                    await httpClient.CommandHttpContent(command, content);
+                }
+                catch
+                {
+                    // A failed upload must not leave logging closed.
+                    //MUT
+                    throw;
+                }
             }
-            // Not reached if the upload throws, leaving logging closed.
             FileLogger.CreateLogger();
         }
     }

@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using SyreRix.Forms;
+using SyreRix.Forms.Manifests;
+using SyreRix.Forms.UIHelpers;
+using Xamarin.Forms;
+using Xunit;
+
+namespace SyreRix.Tests
+{
+    /// <summary>Jobs 7–9: Active Work, Workload and offers, the manifest page and its sub-pages.</summary>
+    public class JobsWorkTests
+    {
+        static JsonObject Manifest(AppRun run, int id) =>
+            run.Tms.State.Manifests.Concat(run.Tms.State.Offers).Select(m => m.AsObject()).Single(m => (int)m["ID"] == id);
+
+        static void Edit(AppRun run, Action<JsonObject> edit)
+        {
+            lock (run.Tms.State)
+                edit(run.Tms.State.Root);
+        }
+
+        static void SetActive(AppRun run, params int[] ids)
+        {
+            Edit(run, _ => { foreach (var m in run.Tms.State.Manifests) m["Active"] = ids.Contains((int)m["ID"]); });
+        }
+
+        /// <summary>The texts of each row of the list, as its cells show them.</summary>
+        static List<List<string>> Rows(AppRun run, ListView list) => run.OnMain(() =>
+        {
+            var items = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+            return Enumerable.Range(0, items.Count).Select(i => ((ViewCell)items[i]).View).ToList();
+        }).Select(v => run.Texts(v)).ToList();
+
+        /// <summary>A user's tap on a row (ItemTapped and ItemSelected, as the renderer raises them).</summary>
+        static void TapRow(AppRun run, ListView list, int index) => run.OnMain(() => list.NotifyRowTapped(index, cell: null));
+
+        /// <summary>A user's pull on the list (the renderer's refresh call).</summary>
+        static void Pull(AppRun run, ListView list) => run.OnMain(() => ((IListViewController)list).SendRefreshing());
+
+        /// <summary>Taps the blue link text (the span's tap gesture of a LinkLabelCommand).</summary>
+        static void TapLink(AppRun run, string text) => run.OnMain(() =>
+        {
+            var label = (Label)run.Find<LinkLabelCommand>().First(l => l.Text == text && l.IsVisible).Content;
+            foreach (var tap in label.FormattedText.Spans[0].GestureRecognizers.OfType<TapGestureRecognizer>())
+                tap.SendTapped(label);
+        });
+
+        static void Back(AppRun run) => run.OnMain(() => { run.Shown.Navigation.PopAsync(); });
+
+        static bool Showing(AppRun run, string title) => run.Shown is ManifestPage p && p.Title == title
+            && p.Content is ManifestProfile profile && profile.ViewModel.IsLoaded;
+
+        [Fact]
+        public void ActiveWork_SeveralNoneAndOneManifest()
+        {
+            using var run = AppRun.Start();
+            var page = (ManifestActiveList)run.Shown;
+            var list = page.FindByName<ListView>("ManifestsListView");
+            run.WaitFor(() => list.ItemsSource != null);
+
+            var rows = Rows(run, list);
+            Assert.Equal(new[] { "Manifest #5001", "Dispatched", "70001" }, rows[0].Take(3));
+            Assert.Equal(new[] { "Manifest #5002", "Dispatched", "70002, 70003" }, rows[1].Take(3));
+            TapRow(run, list, 1);
+            run.WaitFor(() => Showing(run, "Manifest #5002"));
+
+            // Back on the list, nothing is active any more: a pull shows the empty label.
+            Back(run);
+            SetActive(run);
+            Pull(run, list);
+            run.WaitFor(() => !list.IsVisible && !list.IsRefreshing);
+            Assert.Contains("No Active Manifest", run.Texts());
+
+            // Refresh loads the home again into new tabs, where the one active manifest opens directly.
+            SetActive(run, 1001);
+            var tabs = run.Tabs;
+            run.TapToolbar("Refresh");
+            run.WaitFor(() => run.CurrentPage is TabbedMainPage t && t != tabs && Showing(run, "Manifest #5001"));
+        }
+
+        [Fact]
+        public void Workload_MonthsOffersAndReject()
+        {
+            using var run = AppRun.Start();
+            var page = (ManifestsList)run.SelectTab("Workload");
+            var list = page.FindByName<ListView>("ManifestsListView");
+            var offers = page.FindByName<ListView>("OfferListView");
+            var month = page.FindByName<Label>("MonthLabel");
+            run.WaitFor(() => run.Tabs.Children.Any(c => c.Title == "Offers (1)"));
+            page = (ManifestsList)run.SelectTab("Offers (1)");
+
+            var now = DateTime.Now;
+            Assert.Equal(now.ToString("MMMM", System.Globalization.CultureInfo.InvariantCulture) + " - " + now.Year, run.OnMain(() => month.Text));
+            Assert.Equal(new[] { "Manifest #5001", "Manifest #5002" }, Rows(run, list).Select(r => r[0]));
+            Assert.Equal("Offer #5101", Rows(run, offers).Single()[0]);
+
+            var queries = new List<string>();
+            run.Tms.Log = line => { lock (queries) queries.Add(line); };
+            run.TapView(page.FindByName<View>("PreviousMonthButton"));
+            run.WaitFor(() => list.ItemsSource is IList<ManifestListItemModels.Manifest> t && t.Count == 1);
+            Assert.Equal(new[] { "Manifest #5000", "Completed", "70000" }, Rows(run, list).Single().Take(3));
+            var previous = now.AddMonths(-1);
+            Assert.Contains(queries, q => q.Contains($"/manifests?month={previous.Month}&year={previous.Year}"));
+
+            run.TapView(page.FindByName<View>("NextMonthButton"));
+            run.WaitFor(() => list.ItemsSource is IList<ManifestListItemModels.Manifest> t && t.Count == 2 && !list.IsRefreshing);
+            run.TapView(page.FindByName<View>("NextMonthButton"));
+            run.WaitFor(() => page.FindByName<Label>("ManifestsListEmptyView").IsVisible && !list.IsVisible);
+            var next = now.AddMonths(1);
+            Assert.Contains(queries, q => q.Contains($"/manifests?month={next.Month}&year={next.Year}"));
+
+            run.TapToolbar("Today");
+            run.WaitFor(() => list.IsVisible && list.ItemsSource is IList<ManifestListItemModels.Manifest> t && t.Count == 2);
+
+            // The offer opens its manifest page, whose Reject needs a reason.
+            TapRow(run, offers, 0);
+            run.WaitFor(() => Showing(run, "Manifest #5101"));
+            run.TapToolbar("Reject");
+            run.WaitFor(() => run.Shown is RejectOfferPage);
+            run.Answer("OK").Tap("Reject");
+            run.WaitForDialog("You must specify a reason.");
+            run.OnMain(() =>
+            {
+                run.Shown.FindByName<Picker>("Reason").SelectedIndex = 1;
+                run.Shown.FindByName<Editor>("Comment").Text = "Too far north";
+            });
+            run.Tap("Reject");
+            run.WaitFor(() => run.Shown is ManifestsList);
+            var rejected = run.Tms.State.RejectedOffers.Single();
+            Assert.Equal((5101, 2702, "Too far north"), ((int)rejected["Offer"]["ManifestNumber"], (int)rejected["Reason"]["ID"], (string)rejected["Note"]));
+
+            // The list keeps the offer until a pull reloads it; then the tab is "Workload" again.
+            Assert.True(run.OnMain(() => page.FindByName<Frame>("OfferFrame").IsVisible));
+            Pull(run, offers);
+            run.WaitFor(() => !page.FindByName<Frame>("OfferFrame").IsVisible);
+            Assert.Contains("Workload", run.OnMain(() => run.Tabs.Children.Select(c => c.Title).ToList()));
+        }
+    }
+}
