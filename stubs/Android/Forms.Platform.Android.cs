@@ -252,12 +252,12 @@ namespace Xamarin.Forms.Platform.Android
         {
             MessagingCenter.Unsubscribe<Page, AlertArguments>(Subscriber, "Xamarin.SendAlert");
             MessagingCenter.Unsubscribe<Page, PromptArguments>(Subscriber, "Xamarin.SendPrompt");
-            MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(Subscriber, "Xamarin.SendActionSheet");
+            MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(Subscriber, "Xamarin.ShowActionSheet");
             MessagingCenter.Subscribe<Page, AlertArguments>(Subscriber, "Xamarin.SendAlert",
                 (page, a) => Console.WriteLine($"[Alert] {a.Title}: {a.Message} [{Buttons(a.Accept, a.Cancel)}]"));
             MessagingCenter.Subscribe<Page, PromptArguments>(Subscriber, "Xamarin.SendPrompt",
                 (page, a) => Console.WriteLine($"[Prompt] {a.Title}: {a.Message} ({a.InitialValue}) [{Buttons(a.Accept, a.Cancel)}]"));
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(Subscriber, "Xamarin.SendActionSheet",
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(Subscriber, "Xamarin.ShowActionSheet",
                 (page, a) => Console.WriteLine($"[ActionSheet] {a.Title}: [{Buttons(a.Buttons.Concat(new[] { a.Destruction, a.Cancel }).ToArray())}]"));
         }
 

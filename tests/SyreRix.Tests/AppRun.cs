@@ -115,7 +115,7 @@ namespace SyreRix.Tests
                 if (_answers.TryDequeue(out var answer))
                     a.SetResult(answer);
             });
-            MessagingCenter.Subscribe<Page, ActionSheetArguments>(_subscriber, "Xamarin.SendActionSheet", (p, a) =>
+            MessagingCenter.Subscribe<Page, ActionSheetArguments>(_subscriber, "Xamarin.ShowActionSheet", (p, a) =>
             {
                 Dialogs.Add($"{a.Title}: {string.Join(" | ", a.Buttons)}");
                 if (_answers.TryDequeue(out var answer))
@@ -246,7 +246,7 @@ namespace SyreRix.Tests
             {
                 MessagingCenter.Unsubscribe<Page, AlertArguments>(_subscriber, "Xamarin.SendAlert");
                 MessagingCenter.Unsubscribe<Page, PromptArguments>(_subscriber, "Xamarin.SendPrompt");
-                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(_subscriber, "Xamarin.SendActionSheet");
+                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(_subscriber, "Xamarin.ShowActionSheet");
                 foreach (var service in Context.RunningServices.Values.ToList())
                     service.StopSelf();
             });

@@ -125,6 +125,7 @@ namespace SyreRix.Tests
         {
             using var run = AppRun.Start();
             run.SelectTab("About");
+            run.WaitFor(() => run.Texts().Contains("Lone Star Logistics"));
             run.TapToolbar("Logs");
             run.WaitFor(() => run.Shown is LogPage && run.Texts().Any(t => t.Contains("MainActivity:OnCreate")));
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using SyreRix.Core.Orders.Shared;
 using SyreRix.Forms.Behaviors;
 using SyreRix.Forms.Events;
-using SyreRix.Forms.Manifests;
 using SyreRix.SharedKernel.Contracts;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;

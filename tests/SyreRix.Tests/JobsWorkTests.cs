@@ -56,7 +56,8 @@ namespace SyreRix.Tests
         [Fact]
         public void ActiveWork_SeveralNoneAndOneManifest()
         {
-            using var run = AppRun.Start();
+            // 5002 offers an advance without a currency: its page shows no advance row.
+            using var run = AppRun.Start(before: r => Edit(r, _ => Manifest(r, 1002)["Advance"] = JsonNode.Parse("{\"Allowed\":300,\"Step\":100,\"Currency\":null}")));
             var page = (ManifestActiveList)run.Shown;
             var list = page.FindByName<ListView>("ManifestsListView");
             run.WaitFor(() => list.ItemsSource != null);
@@ -66,6 +67,7 @@ namespace SyreRix.Tests
             Assert.Equal(new[] { "Manifest #5002", "Dispatched", "70002, 70003" }, rows[1].Take(3));
             TapRow(run, list, 1);
             run.WaitFor(() => Showing(run, "Manifest #5002"));
+            Assert.DoesNotContain("Adv", run.Texts());
 
             // Back on the list, nothing is active any more: a pull shows the empty label.
             Back(run);
@@ -114,8 +116,11 @@ namespace SyreRix.Tests
 
             run.TapToolbar("Today");
             run.WaitFor(() => list.IsVisible && list.ItemsSource is IList<ManifestListItemModels.Manifest> t && t.Count == 2);
+            TapRow(run, list, 1);
+            run.WaitFor(() => Showing(run, "Manifest #5002"));
+            Back(run);
 
-            // The offer opens its manifest page, whose Reject needs a reason.
+            // An offer opens its manifest page too, whose Reject needs a reason.
             TapRow(run, offers, 0);
             run.WaitFor(() => Showing(run, "Manifest #5101"));
             run.TapToolbar("Reject");
@@ -137,6 +142,102 @@ namespace SyreRix.Tests
             Pull(run, offers);
             run.WaitFor(() => !page.FindByName<Frame>("OfferFrame").IsVisible);
             Assert.Contains("Workload", run.OnMain(() => run.Tabs.Children.Select(c => c.Title).ToList()));
+        }
+
+        /// <summary>
+        /// Manifest 5001 alone is active, with a second order (attribute without comment, no reference numbers)
+        /// and a second movement of its first order: the Active Work tab opens it directly.
+        /// </summary>
+        static AppRun OpenManifest5001() => AppRun.Start(before: r =>
+        {
+            SetActive(r, 1001);
+            Edit(r, _ =>
+            {
+                var orders = Manifest(r, 1001)["Orders"].AsArray();
+                var again = orders[0].DeepClone();
+                again["ReferenceNumbers"] = new JsonArray();
+                again["Notes"] = new JsonArray();
+                again["Attributes"] = new JsonArray();
+                orders.Add(again);
+                orders.Add(JsonNode.Parse("{\"OrderID\":309,\"OrderNumber\":70009,\"ReferenceNumbers\":[],\"Attributes\":[{\"Name\":\"Tarp Required\",\"Comment\":null}],\"Notes\":[],\"BOLs\":[]}"));
+            });
+        });
+
+        [Fact]
+        public void ManifestPage_HeaderStopsNotesAndAddNote()
+        {
+            using var run = OpenManifest5001();
+            run.WaitFor(() => Showing(run, "Manifest #5001"));
+            var texts = run.Texts();
+            foreach (var text in new[] { "Manifest #5001 Info", "70001,70009", "225 mi", "15 mi", "1,125.00 USD", "ESTIMATE", "300.00 USD ESTIMATE",
+                "DH", "Lone Star Yard", "Fort Worth, TX", "70001 - Pick Up", "Brazos Foods DC", "Dallas, TX", "70001 - Delivery",
+                "Call receiver 30 minutes before arrival.", "Temperature Controlled - Keep at 34F", "Team Driver", "Tarp Required" })
+                Assert.Contains(text, texts);
+            Assert.DoesNotContain("Old gate code 1234.", texts);
+            Assert.DoesNotContain("Empty Start", texts);
+            var status = run.Find<TintedImage>().Where(i => i.TintColor == Color.Blue || i.TintColor == Color.Transparent).ToList();
+            Assert.Equal(new[] { "in_transit.png", null }, status.Select(i => (i.Source as FileImageSource)?.File));
+
+            // Two orders: the sheet picks one; a blank note sends nothing, a note is posted to that order and shown.
+            var profile = run.Find<ManifestProfile>().Single();
+            var addNote = profile.FindByName<View>("AddNoteButton");
+            run.Answer("70009").Answer("  ").TapView(addNote);
+            run.WaitForDialog("New Note");
+            Assert.Contains("Order Number: 70001 | 70009", run.Dialogs);
+            run.Answer("70009").Answer("Bring two tarps.").TapView(addNote);
+            run.WaitFor(() => profile.ViewModel.IsLoaded && profile.ViewModel.Notes.Any(n => n.NoteText == "Bring two tarps."));
+            Assert.Contains("Bring two tarps.", run.Texts());
+            Assert.Equal("Bring two tarps.", (string)Manifest(run, 1001)["Orders"].AsArray().Single(o => (int)o["OrderID"] == 309)["Notes"].AsArray().Single()["NoteText"]);
+        }
+
+        [Fact]
+        public void ManifestPage_ReferenceNumbersAndDocuments()
+        {
+            using var run = OpenManifest5001();
+            run.WaitFor(() => Showing(run, "Manifest #5001"));
+            TapLink(run, "70001,70009");
+            run.WaitFor(() => run.Shown is ManifestOrderReferenceNumbers);
+            Assert.Equal(new[] { "Order 70001", "PO", "PO-88213", "Pickup #", "PU-4410" }, run.Texts());
+
+            Back(run);
+            TapLink(run, "Documents");
+            run.WaitFor(() => run.Shown is ManifestPaperwork);
+            var list = run.Shown.FindByName<ListView>("PaperworkListView");
+            run.WaitFor(() => list.ItemsSource != null);
+            Assert.Equal(new[] { "Bill of Lading", "BOL-70001-1.jpg" }, Rows(run, list).Single().Take(2));
+            TapRow(run, list, 0);
+            Assert.Equal(run.Tms.BaseUrl + "/manifests/1001/documents/801", run.Context.StartedActivities.Last().Data.ToString());
+
+            Back(run);
+            Edit(run, _ => Manifest(run, 1001)["Documents"] = new JsonArray());
+            TapLink(run, "Documents");
+            run.WaitFor(() => run.Shown is ManifestPaperwork p && p.FindByName<Label>("NoPaperworkLabel").IsVisible);
+            Assert.Equal(new[] { "No Documents" }, run.Texts());
+        }
+
+        [Fact]
+        public void ManifestPage_PaySummaryAndAdvance()
+        {
+            using var run = OpenManifest5001();
+            run.WaitFor(() => Showing(run, "Manifest #5001"));
+            TapLink(run, "1,125.00 USD");
+            run.WaitFor(() => run.Shown is ManifestPaySummary p && p.BindingContext != null);
+            Assert.Equal(new[] { "Pay", "Line Haul", "1,012.50 USD", "Extra stop - Waco", "112.50 USD", "Pay Total", "1,125.00 USD",
+                "Deductions", "Fuel Card", "80.00 USD", "Deduction Total", "80.00 USD", "Net Total", "1,045.00 USD" }, run.Texts());
+
+            Back(run);
+            TapLink(run, "300.00 USD ESTIMATE");
+            run.WaitFor(() => run.Shown is ManifestPayAdvance p && p.BindingContext != null && p.ToolbarItems.Count == 1);
+            var page = run.Shown;
+            Assert.Equal(new[] { "Allowed", "300.00 USD", "Taken", "0.00 USD", "Remaining", "300.00 USD" }, run.Texts());
+            var remaining = run.Find<Label>().Last();
+            foreach (var left in new[] { "200.00 USD", "100.00 USD", "0.00 USD" })
+            {
+                run.TapToolbar("Get Advance");
+                run.WaitFor(() => remaining.Text == left && page.ToolbarItems.Count == (left == "0.00 USD" ? 0 : 1));
+            }
+            Assert.Equal(new[] { "Allowed", "300.00 USD", "Taken", "300.00 USD", "Remaining", "0.00 USD" }, run.Texts());
+            Assert.Equal(3, Manifest(run, 1001)["Deductions"].AsArray().Count(d => (string)d["DeductionType"] == "Pay Advance"));
         }
     }
 }

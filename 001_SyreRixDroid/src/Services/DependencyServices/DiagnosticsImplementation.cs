@@ -41,7 +41,7 @@ namespace SyreRix.Droid.Services.DependencyServices
                 catch
                 {
                     // A failed upload must not leave logging closed.
-                    //MUT
+                    FileLogger.CreateLogger();
                     throw;
                 }
             }
