@@ -71,6 +71,7 @@ namespace SyreRix.Tests
 
             // Back on the list, nothing is active any more: a pull shows the empty label.
             Back(run);
+            run.WaitFor(() => !list.IsRefreshing);
             SetActive(run);
             Pull(run, list);
             run.WaitFor(() => !list.IsVisible && !list.IsRefreshing);
