@@ -121,7 +121,6 @@ namespace SyreRix.Forms
             public List<IDNameViewModel> Reasons { get; set; } = new List<IDNameViewModel>();
             public DateTime OutServiceDate { get; set; }
             public DateTime InServiceDate { get; set; }
-            public IList<SitemapLink> Links { get; set; } = new List<SitemapLink>();
             public IList<SitemapCommand> Commands { get; set; } = new List<SitemapCommand>();
         }
     }

@@ -126,12 +126,12 @@ namespace Android.App
         public void StopSelf() => Application.Current.StopService(this);
     }
 
-    public enum StartCommandResult { NotSticky = 2, Sticky = 1 }
+    public enum StartCommandResult { Sticky = 1 }
 
     [Flags]
-    public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
+    public enum StartCommandFlags { }
 
-    public enum NotificationImportance { Low = 2, Default = 3, High = 4 }
+    public enum NotificationImportance { Default = 3 }
 
     [Flags]
     public enum PendingIntentFlags { UpdateCurrent = 134217728 }
@@ -141,13 +141,9 @@ namespace Android.App
         public NotificationChannel(string id, string name, NotificationImportance importance)
         {
             Id = id;
-            Name = name;
-            Importance = importance;
         }
 
         public string Id { get; }
-        public string Name { get; }
-        public NotificationImportance Importance { get; }
         public string Description { get; set; }
     }
 
@@ -167,10 +163,7 @@ namespace Android.App
     {
         public string ContentTitle { get; private set; }
         public string ChannelId { get; private set; }
-        public int SmallIcon { get; private set; }
-        public PendingIntent ContentIntent { get; private set; }
         public List<Action> Actions { get; } = new List<Action>();
-        public bool Ongoing { get; private set; }
 
         public class Builder
         {
@@ -182,16 +175,15 @@ namespace Android.App
 
             public Builder SetContentTitle(string title) { _notification.ContentTitle = title; return this; }
             public Builder SetChannelId(string channelId) { _notification.ChannelId = channelId; return this; }
-            public Builder SetSmallIcon(int icon) { _notification.SmallIcon = icon; return this; }
-            public Builder SetContentIntent(PendingIntent intent) { _notification.ContentIntent = intent; return this; }
+            public Builder SetSmallIcon(int icon) => this;
+            public Builder SetContentIntent(PendingIntent intent) => this;
             public Builder AddAction(Action action) { _notification.Actions.Add(action); return this; }
-            public Builder SetOngoing(bool ongoing) { _notification.Ongoing = ongoing; return this; }
+            public Builder SetOngoing(bool ongoing) => this;
             public Notification Build() => _notification;
         }
 
         public class Action
         {
-            public int Icon;
             public string Title;
             public PendingIntent ActionIntent;
 
@@ -201,7 +193,7 @@ namespace Android.App
 
                 public Builder(int icon, string title, PendingIntent intent)
                 {
-                    _action = new Action { Icon = icon, Title = title, ActionIntent = intent };
+                    _action = new Action { Title = title, ActionIntent = intent };
                 }
 
                 public Action Build() => _action;
@@ -251,15 +243,15 @@ namespace Android.App
         /// <summary>Every dialog shown, newest last, so a run or test can press its buttons.</summary>
         public static List<AlertDialog> Shown { get; } = new List<AlertDialog>();
 
-        readonly Dictionary<string, (int which, EventHandler<DialogClickEventArgs> handler)> _buttons = new Dictionary<string, (int, EventHandler<DialogClickEventArgs>)>();
+        readonly Dictionary<string, EventHandler<DialogClickEventArgs>> _buttons = new Dictionary<string, EventHandler<DialogClickEventArgs>>();
 
         public string Title { get; private set; }
         public string Message { get; private set; }
 
         public void SetTitle(string title) => Title = title;
         public void SetMessage(string message) => Message = message;
-        public void SetButton(string text, EventHandler<DialogClickEventArgs> handler) => _buttons[text] = (-1, handler);
-        public void SetButton2(string text, EventHandler<DialogClickEventArgs> handler) => _buttons[text] = (-2, handler);
+        public void SetButton(string text, EventHandler<DialogClickEventArgs> handler) => _buttons[text] = handler;
+        public void SetButton2(string text, EventHandler<DialogClickEventArgs> handler) => _buttons[text] = handler;
 
         public override void Show()
         {
@@ -269,11 +261,7 @@ namespace Android.App
             Console.WriteLine($"[Dialog] {Title}: {Message} [{string.Join(" | ", _buttons.Keys)}]");
         }
 
-        public void PerformClick(string buttonText)
-        {
-            var (which, handler) = _buttons[buttonText];
-            handler(this, new DialogClickEventArgs(which));
-        }
+        public void PerformClick(string buttonText) => _buttons[buttonText](this, new DialogClickEventArgs());
 
         public class Builder
         {
@@ -299,9 +287,10 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class IntentFilterAttribute : Attribute
     {
-        public IntentFilterAttribute(string[] actions) => Actions = actions;
+        public IntentFilterAttribute(string[] actions)
+        {
+        }
 
-        public string[] Actions { get; }
         public string[] Categories { get; set; }
         public string DataScheme { get; set; }
         public string DataHost { get; set; }
@@ -376,7 +365,6 @@ namespace Android.Content
         public Type ComponentType { get; }
         public string Action { get; private set; }
         public Android.Net.Uri Data { get; private set; }
-        public Bundle Extras { get; private set; }
 
         public Intent SetAction(string action)
         {
@@ -384,18 +372,11 @@ namespace Android.Content
             return this;
         }
 
-        public Intent PutExtras(Bundle extras)
-        {
-            Extras = extras;
-            return this;
-        }
+        public Intent PutExtras(Bundle extras) => this;
     }
 
     public class DialogClickEventArgs : EventArgs
     {
-        public DialogClickEventArgs(int which) => Which = which;
-
-        public int Which { get; }
     }
 
     public enum FileCreationMode { Private = 0 }
@@ -497,12 +478,12 @@ namespace Android.Content.Res
 
 namespace Android.Content.PM
 {
-    public enum LaunchMode { Multiple = 0, SingleTop = 1, SingleTask = 2, SingleInstance = 3 }
+    public enum LaunchMode { SingleTask = 2 }
 
     [Flags]
     public enum ConfigChanges { Orientation = 128, ScreenSize = 1024 }
 
-    public enum Permission { Denied = -1, Granted = 0 }
+    public enum Permission { }
 
     [Flags]
     public enum ForegroundService { Location = 8 }

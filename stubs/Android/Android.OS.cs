@@ -194,7 +194,7 @@ namespace Android.OS
 
         public WakeLock NewWakeLock(WakeLockFlags levelAndFlags, string tag)
         {
-            var wakeLock = new WakeLock { Tag = tag };
+            var wakeLock = new WakeLock();
             lock (WakeLocks)
                 WakeLocks.Add(wakeLock);
             return wakeLock;
@@ -202,7 +202,6 @@ namespace Android.OS
 
         public class WakeLock
         {
-            public string Tag { get; internal set; }
             public bool IsHeld { get; private set; }
 
             public void Acquire() => IsHeld = true;

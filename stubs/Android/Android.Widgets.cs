@@ -21,9 +21,9 @@ namespace Java.Interop
     [AttributeUsage(AttributeTargets.Method)]
     public class ExportAttribute : Attribute
     {
-        public ExportAttribute(string name) => Name = name;
-
-        public string Name { get; }
+        public ExportAttribute(string name)
+        {
+        }
     }
 }
 
@@ -87,7 +87,7 @@ namespace Android.Telephony
 
 namespace Android.Util
 {
-    public enum ComplexUnitType { Px = 0, Dip = 1, Sp = 2 }
+    public enum ComplexUnitType { Dip = 1 }
 
     /// <summary>A 1080 x 1920 phone at density 3 (360 x 640 dp).</summary>
     public class DisplayMetrics
@@ -101,7 +101,7 @@ namespace Android.Util
 namespace Android.Text.Util
 {
     [Flags]
-    public enum MatchOptions { WebUrls = 1, EmailAddresses = 2, PhoneNumbers = 4, MapAddresses = 8, All = 15 }
+    public enum MatchOptions { All = 15 }
 }
 
 namespace Android.Views
@@ -122,17 +122,11 @@ namespace Android.Views
 
         public class LayoutParams
         {
-            public const int MatchParent = -1;
             public const int WrapContent = -2;
 
             public LayoutParams(int width, int height)
             {
-                Width = width;
-                Height = height;
             }
-
-            public int Width { get; }
-            public int Height { get; }
         }
     }
 }
@@ -149,15 +143,10 @@ namespace Android.Widget
         public Android.Text.Util.MatchOptions AutoLinkMask { get; set; }
         public Android.Graphics.Color CurrentTextColor { get; private set; }
         public float TextSize { get; private set; }
-        public Android.Util.ComplexUnitType TextSizeUnit { get; private set; }
 
         public void SetTextColor(Android.Graphics.Color color) => CurrentTextColor = color;
 
-        public void SetTextSize(Android.Util.ComplexUnitType unit, float size)
-        {
-            TextSizeUnit = unit;
-            TextSize = size;
-        }
+        public void SetTextSize(Android.Util.ComplexUnitType unit, float size) => TextSize = size;
     }
 }
 

@@ -38,8 +38,6 @@ namespace Xamarin.Forms
     {
         static string[] s_flags = new string[0];
 
-        public static bool IsInitialized { get; private set; }
-
         public static void SetFlags(params string[] flags) => s_flags = flags;
 
         public static void Init(Context activity, Bundle bundle)
@@ -51,7 +49,6 @@ namespace Xamarin.Forms
             DependencyService.Register<ISystemResourcesProvider, Platform.Android.SystemResourcesProvider>();
             Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
             Platform.Android.Screen.SubscribeDialogs();
-            IsInitialized = true;
         }
     }
 }
@@ -60,10 +57,10 @@ namespace Xamarin
 {
     public static class FormsMaps
     {
-        public static bool IsInitialized { get; private set; }
-
         /// <summary>The map renderers would be registered here; the maps are not drawn.</summary>
-        public static void Init(global::Android.App.Activity activity, Bundle bundle) => IsInitialized = true;
+        public static void Init(global::Android.App.Activity activity, Bundle bundle)
+        {
+        }
     }
 }
 
@@ -87,11 +84,9 @@ namespace Xamarin.Forms.Platform.Android
     {
         public ElementChangedEventArgs(TElement oldElement, TElement newElement)
         {
-            OldElement = oldElement;
             NewElement = newElement;
         }
 
-        public TElement OldElement { get; }
         public TElement NewElement { get; }
     }
 

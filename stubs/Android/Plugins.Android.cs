@@ -27,11 +27,8 @@ namespace BranchXamarinSDK
     {
         static IBranchBUOSessionInterface s_callback;
 
-        public static string BranchKey { get; private set; }
-
         public static void Init(Activity activity, string branchKey, IBranchBUOSessionInterface callback)
         {
-            BranchKey = branchKey;
             s_callback = callback;
             activity.IntentSet += OpenLink;
             OpenLink(activity.Intent);

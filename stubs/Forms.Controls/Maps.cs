@@ -30,8 +30,6 @@ namespace Xamarin.Forms.Maps
 
         public double Kilometers => Meters / MetersPerKilometer;
 
-        public double Miles => Meters / MetersPerMile;
-
         public static Distance FromMiles(double miles) => new Distance(miles * MetersPerMile);
 
         public static Distance FromKilometers(double kilometers) => new Distance(kilometers * MetersPerKilometer);

@@ -1,5 +1,5 @@
 // Stand-in for SignaturePad.Forms (its drawing surface is a native view): the pad keeps the strokes
-// drawn on it and exports them as an image, drawn and encoded with SkiaSharp.
+// drawn on it and exports them as a PNG, drawn and encoded with SkiaSharp.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -11,8 +11,7 @@ namespace SignaturePad.Forms
 {
     public enum SignatureImageFormat
     {
-        Png,
-        Jpeg
+        Png
     }
 
     public class SignaturePadView : View
@@ -31,8 +30,6 @@ namespace SignaturePad.Forms
         public IEnumerable<Point> Points => _strokes.SelectMany(x => x);
 
         public bool IsBlank => _strokes.Count == 0;
-
-        public void Clear() => _strokes.Clear();
 
         /// <summary>
         /// The strokes in black on white, cropped to where was drawn; null when nothing was drawn.
@@ -71,7 +68,7 @@ namespace SignaturePad.Forms
             }
 
             using var image = surface.Snapshot();
-            using var data = image.Encode(format == SignatureImageFormat.Jpeg ? SKEncodedImageFormat.Jpeg : SKEncodedImageFormat.Png, 100);
+            using var data = image.Encode(SKEncodedImageFormat.Png, 100);
             return Task.FromResult<Stream>(new MemoryStream(data.ToArray()));
         }
     }

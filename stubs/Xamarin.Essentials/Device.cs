@@ -30,9 +30,7 @@ namespace Xamarin.Essentials
 
     public enum DeviceIdiom
     {
-        Unknown,
         Phone,
-        Tablet,
     }
 
     public static class DeviceInfo
@@ -53,13 +51,10 @@ namespace Xamarin.Essentials
 
     public static class Platform
     {
-        /// <summary>Android's activity and bundle are taken as object; the stand-in keeps the activity.</summary>
+        /// <summary>Android's activity and bundle are taken as object; nothing here needs them.</summary>
         public static void Init(object activity, object bundle)
         {
-            CurrentActivity = activity;
         }
-
-        public static object CurrentActivity { get; private set; }
 
         public static void OnRequestPermissionsResult(int requestCode, string[] permissions, object grantResults)
         {
@@ -80,24 +75,14 @@ namespace Xamarin.Essentials
 
     public enum GeolocationAccuracy
     {
-        Default,
-        Lowest,
-        Low,
         Medium,
-        High,
-        Best,
     }
 
     public class GeolocationRequest
     {
         public GeolocationRequest(GeolocationAccuracy accuracy, TimeSpan timeout)
         {
-            DesiredAccuracy = accuracy;
-            Timeout = timeout;
         }
-
-        public GeolocationAccuracy DesiredAccuracy { get; set; }
-        public TimeSpan Timeout { get; set; }
     }
 
     public class FeatureNotSupportedException : NotSupportedException
@@ -151,10 +136,7 @@ namespace Xamarin.Essentials
 
     public enum NetworkAccess
     {
-        Unknown,
         None,
-        Local,
-        ConstrainedInternet,
         Internet,
     }
 
@@ -164,19 +146,8 @@ namespace Xamarin.Essentials
         public static IEnumerable<ConnectionProfile> ConnectionProfiles { get; set; } = new[] { ConnectionProfile.WiFi };
     }
 
-    public enum BatteryState
-    {
-        Unknown,
-        Charging,
-        Discharging,
-        Full,
-        NotCharging,
-        NotPresent,
-    }
-
     public enum EnergySaverStatus
     {
-        Unknown,
         On,
         Off,
     }
@@ -184,7 +155,6 @@ namespace Xamarin.Essentials
     public static class Battery
     {
         public static double ChargeLevel { get; set; } = 1.0;
-        public static BatteryState State { get; set; } = BatteryState.Full;
         public static EnergySaverStatus EnergySaverStatus { get; set; } = EnergySaverStatus.Off;
     }
 
@@ -207,11 +177,8 @@ namespace Xamarin.Essentials
 
     public enum PermissionStatus
     {
-        Unknown,
         Denied,
-        Disabled,
         Granted,
-        Restricted,
     }
 
     public static class Permissions

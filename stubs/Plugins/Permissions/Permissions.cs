@@ -9,7 +9,6 @@ namespace Plugin.Permissions.Abstractions
 {
     public enum Permission
     {
-        Unknown,
         Camera,
         Location,
         LocationAlways,
@@ -19,10 +18,7 @@ namespace Plugin.Permissions.Abstractions
     public enum PermissionStatus
     {
         Denied,
-        Disabled,
         Granted,
-        Restricted,
-        Unknown,
     }
 }
 

@@ -9,15 +9,10 @@ using Xamarin.Forms;
 
 namespace SharedKernel.Extensions
 {
-    public interface IErrorHandler
-    {
-        void HandleError(Exception ex);
-    }
-
     /// <summary>
     /// Logs a failed background task and tells the user about it.
     /// </summary>
-    public class ErrorHandler : IErrorHandler
+    public class ErrorHandler
     {
         public void HandleError(Exception ex)
         {
@@ -31,7 +26,7 @@ namespace SharedKernel.Extensions
         /// Runs the task without awaiting it; a failure goes to the handler, or is dropped without
         /// one.
         /// </summary>
-        public static async void FireAndForgetSafeAsync(this Task task, IErrorHandler handler = null)
+        public static async void FireAndForgetSafeAsync(this Task task, ErrorHandler handler = null)
         {
             try
             {

@@ -13,14 +13,10 @@ namespace SharedKernel.GlobalModels
         TrackingInterval,
         TrackingLastUpdated,
         PositionUpdateInterval,
-        PositionUpdateLastTime,
         XamarinAuthAccountStoreMigrated,
         CircleMobileAuthentication,
         ExceptionLessDebugging,
         ExceptionLessDebuggingStartTime,
-        HostServerUrl,
-        LocationApiUrl,
-        ApiUrlOverride,
     }
 
     public class AccountCommandModel

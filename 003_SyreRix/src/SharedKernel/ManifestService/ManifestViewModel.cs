@@ -21,7 +21,6 @@ namespace SharedKernel.ManifestService
         public ManifestRateViewModel ManifestRate { get; set; }
         public OfferViewModel PlanOffer { get; set; }
         public IList<SitemapLink> Links { get; set; } = new List<SitemapLink>();
-        public IList<SitemapCommand> Commands { get; set; } = new List<SitemapCommand>();
 
         /// <summary>
         /// Distances are sent in kilometers and shown in DistanceUnit (a DistanceUnitOfMeasure code:
@@ -51,7 +50,6 @@ namespace SharedKernel.ManifestService
             public string StopStatus { get; set; }
             public int NoteCount { get; set; }
             public IList<SitemapLink> Links { get; set; } = new List<SitemapLink>();
-            public IList<SitemapCommand> Commands { get; set; } = new List<SitemapCommand>();
         }
 
         public class StopLocationViewModel
@@ -68,7 +66,6 @@ namespace SharedKernel.ManifestService
             public int OrderNumber { get; set; }
             public IList<NotesResponse.Note> Notes { get; set; } = new List<NotesResponse.Note>();
             public IList<OrderAttributeViewModel> Attributes { get; set; } = new List<OrderAttributeViewModel>();
-            public IList<SitemapLink> Links { get; set; } = new List<SitemapLink>();
             public IList<SitemapCommand> Commands { get; set; } = new List<SitemapCommand>();
         }
 

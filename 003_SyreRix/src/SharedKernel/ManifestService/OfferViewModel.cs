@@ -11,7 +11,6 @@ namespace SharedKernel.ManifestService
     {
         public EmptyStartLocationViewModel EmptyStartAtLocation { get; set; } = new EmptyStartLocationViewModel();
         public List<IDNameViewModel> RejectReasons { get; set; } = new List<IDNameViewModel>();
-        public IList<SitemapLink> Links { get; set; } = new List<SitemapLink>();
         public IList<SitemapCommand> Commands { get; set; } = new List<SitemapCommand>();
 
         public class EmptyStartLocationViewModel

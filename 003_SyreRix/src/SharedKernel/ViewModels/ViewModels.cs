@@ -37,7 +37,6 @@ namespace SharedKernel.ViewModels
 
     public class AtLocationViewModel
     {
-        public int ID { get; set; }
         public string Name { get; set; }
         public AddressViewModel Address { get; set; } = new AddressViewModel();
 
@@ -65,8 +64,6 @@ namespace SharedKernel.ViewModels
 
     public class CustomerPhoneNumbersValue
     {
-        public string PhoneNumber { get; set; }
-        public string PhoneExt { get; set; }
     }
 
     public class CustomerContactPhoneNumbersValue
@@ -78,18 +75,13 @@ namespace SharedKernel.ViewModels
 
     public class HoursOfOperationViewModel
     {
-        public string Day { get; set; }
-        public string Hours { get; set; }
     }
 
     public class ManifestAssets
     {
-        public IDNameViewModel Vehicle { get; set; }
-        public IList<IDNameViewModel> Trailers { get; set; } = new List<IDNameViewModel>();
     }
 
     public class CurrentMovement
     {
-        public int MovementNumber { get; set; }
     }
 }

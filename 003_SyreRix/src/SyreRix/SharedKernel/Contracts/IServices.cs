@@ -28,9 +28,7 @@ namespace SyreRix.SharedKernel.Contracts
     {
         Task<HomeViewModel> FetchHome(FetchHomeOptions options = null);
         Task<AppInfoResult> AppInfo();
-        HomeViewModel GetCachedHomeViewModel();
         int ActiveManifestCount { get; set; }
-        bool HasActiveManifests();
         Task SendDeviceInfo();
         Task Heartbeat(string uri);
     }
@@ -52,10 +50,7 @@ namespace SyreRix.SharedKernel.Contracts
     {
         Task<SendPositionUpdateResult> SendPositionUpdate(SitemapCommand cmd);
         Task<SendPositionUpdateResult> SendPositionUpdate(FetchHomeOptions fetchHomeOptions = null);
-        Task<SendPositionUpdateResult> SendPositionUpdate(double lat, double lng, FetchHomeOptions fetchHomeOptions = null);
-        Task<SendPositionUpdateResult> SendPositionUpdate(SitemapCommand positionUpdateCommand, double lat, double lng);
         string GetResultMessage(SendPositionUpdateResult positionResult);
-        (bool, SendPositionUpdateResult) PositionShouldUpdate();
     }
 
     public interface IMessageService
@@ -66,7 +61,6 @@ namespace SyreRix.SharedKernel.Contracts
     public interface INotificationService
     {
         void RegisterFirebaseToken(string deviceToken);
-        bool IsPositionUpdateRequest(IDictionary<string, string> message);
         Task HandleNotification(IDictionary<string, string> message);
     }
 
@@ -74,11 +68,8 @@ namespace SyreRix.SharedKernel.Contracts
     {
         void MigrateAllAccounts(IEnumerable<Account> accountStoreAccounts);
         List<Account> GetAccounts();
-        void Save(Account account);
         void SaveCredentials(string token, Guid accountId);
-        Guid GetAnyAccountID();
         string GetAnyToken();
-        bool HasAnyAccounts();
     }
 
     public interface IActivationService
@@ -86,7 +77,6 @@ namespace SyreRix.SharedKernel.Contracts
         string DefaultHost { get; set; }
         Task<bool> SendActivationFromBranchLink(string apiToken);
         Task<bool> SendActivationFromCode(Uri host, string activationCode);
-        BearerTokenTypes AssetType(string assetType);
         Task Upgrade();
     }
 }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using SyreRix.Core.Orders.Shared;
 using SyreRix.SharedKernel.Services;
@@ -15,7 +14,6 @@ namespace SyreRix.SharedKernel.DataAccessServices
         public class ContactResponse
         {
             public CustomerContact Contact { get; set; }
-            public IList<SitemapLink> Links { get; set; } = new List<SitemapLink>();
         }
 
         public static async Task<ContactResponse> FetchContact(SitemapLink link)

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace SyreRix.SharedKernel.DataAccessServices
@@ -9,12 +8,9 @@ namespace SyreRix.SharedKernel.DataAccessServices
 
         public class Note
         {
-            public int ID { get; set; }
             public string NoteText { get; set; }
             public string NoteColor { get; set; }
             public bool IsDeleted { get; set; }
-            public string CreatedBy { get; set; }
-            public DateTime CreatedDateTime { get; set; }
         }
     }
 }

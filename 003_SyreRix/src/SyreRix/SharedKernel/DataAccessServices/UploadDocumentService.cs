@@ -20,7 +20,6 @@ namespace SyreRix.SharedKernel.DataAccessServices
                 public OrderViewModel Order { get; set; } = new OrderViewModel();
                 public DocumentViewModel Document { get; set; } = new DocumentViewModel();
                 public IList<IDNameViewModel> DocumentTypes { get; set; } = new List<IDNameViewModel>();
-                public IList<SitemapLink> Links { get; set; } = new List<SitemapLink>();
                 public IList<SitemapCommand> Commands { get; set; } = new List<SitemapCommand>();
             }
 

@@ -11,16 +11,11 @@ namespace SyreRix.SharedKernel.Services
         HttpClient BaseClient { get; }
         void ClearAuthorization();
         Task<TResult> QueryAsync<TResult>(SitemapLink link);
-        Task<TResult> QueryAsync<TResult>(SitemapLink link, object payload);
         Task<TResult> QueryAsync<TElement, TResult>(TElement el, SitemapLink link, Func<TResult, Task> cb, Func<Exception, Task> errorCb = null);
         Task<bool> CommandAsync(SitemapCommand link, Object payload = null);
         Task<TResult> CommandAsync<TResult>(SitemapCommand link, Object payload);
-        Task CommandAsync<TElement, TResult>(TElement el, SitemapCommand link, Object content, Func<TResult, Task> cb, Func<Exception, Task> errorCb = null);
         Task CommandHttpContent(SitemapCommand link, HttpContent content);
-        Task CommandHttpContent<TElement, TResult>(TElement el, SitemapCommand link, HttpContent content, Func<TResult, Task> cb, Func<Exception, Task> errorCb = null);
         Task CommandHttpContent<TElement>(TElement el, SitemapCommand link, HttpContent content, CancellationToken cancellationToken, Func<Task> cb, Func<Exception, Task> errorCb = null);
-        Task CommandHttpContent<TElement, TResult>(TElement el, SitemapCommand link, HttpContent content, CancellationToken cancellationToken, Func<TResult, Task> cb, Func<Exception, Task> errorCb = null);
         CancellationToken CreateCancellationToken(TimeSpan cancelAfter);
-        CancellationToken CreateCancellationToken();
     }
 }

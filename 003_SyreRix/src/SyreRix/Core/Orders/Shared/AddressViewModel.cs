@@ -10,7 +10,6 @@ namespace SyreRix.Core.Orders.Shared
         public string City { get; set; }
         public string State { get; set; }
         public string ZipCode { get; set; }
-        public string Country { get; set; }
         public float Lat { get; set; }
         public float Lng { get; set; }
         /// <summary>

@@ -20,7 +20,6 @@ namespace SyreRix.Core.Orders.Shared
             public StopViewModel Stop { get; set; } = new StopViewModel();
             public IList<BillOfLadingViewModel> BOL { get; set; } = new List<BillOfLadingViewModel>();
             public IList<SitemapLink> Links { get; set; } = new List<SitemapLink>();
-            public IList<SitemapCommand> Commands { get; set; } = new List<SitemapCommand>();
 
             /// <summary>
             /// Contact is null when the stop has no contact.
