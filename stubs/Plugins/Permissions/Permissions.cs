@@ -1,5 +1,6 @@
 // Stand-in for Plugin.Permissions: statuses are the device's, held by the Xamarin.Essentials
-// stand-in (Permissions.Statuses, settable by a run or a test); a request answers that status.
+// stand-in (Permissions.Statuses, settable by a run or a test); a request takes the user's answer
+// (Permissions.RequestAnswer) when one is set and answers that status.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Plugin.Permissions.Abstractions;
@@ -83,7 +84,7 @@ namespace Plugin.Permissions
 
         public Task<PermissionStatus> RequestPermissionAsync<T>() where T : BasePermission, new()
         {
-            return CheckPermissionStatusAsync<T>();
+            return Task.FromResult(StatusOf(new T().Permission, true));
         }
 
         public Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions)
@@ -91,13 +92,14 @@ namespace Plugin.Permissions
             var results = new Dictionary<Permission, PermissionStatus>();
             foreach (var permission in permissions)
             {
-                results[permission] = StatusOf(permission);
+                results[permission] = StatusOf(permission, true);
             }
 
             return Task.FromResult(results);
         }
 
-        static PermissionStatus StatusOf(Permission permission)
+        /// <summary>A request takes the user's answer (Essentials' RequestAnswer), as the device's own request does.</summary>
+        static PermissionStatus StatusOf(Permission permission, bool request = false)
         {
             string name;
             switch (permission)
@@ -116,6 +118,9 @@ namespace Plugin.Permissions
                     break;
             }
 
+            if (request && Essentials.Permissions.RequestAnswer is Essentials.PermissionStatus answer)
+                lock (Essentials.Permissions.Statuses)
+                    Essentials.Permissions.Statuses[name] = answer;
             return (PermissionStatus)System.Enum.Parse(typeof(PermissionStatus), Essentials.Permissions.StatusOf(name).ToString());
         }
     }
