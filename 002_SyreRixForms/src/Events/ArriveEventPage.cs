@@ -113,6 +113,27 @@ namespace SyreRix.Forms.Events
             });
         }
 
+        /// <summary>
+        /// The device's position for an event post; without one the error is logged under the
+        /// page's name, the page shows the position alert and null is returned.
+        /// </summary>
+        internal static async Task<Location> PositionOrAlert(Page page, ILocationService locationService, IFileLogger logger)
+        {
+            try
+            {
+                return (await locationService.GetCurrentPosition()).GetOrThrow(new PositionException());
+            }
+            catch (PositionException exception)
+            {
+                logger.Fatal(page.GetType().Name + ":Confirm:PositionError:" + exception?.Message);
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    await page.DisplayAlert("Position Error", "Circle Mobile could not get your position.", "Dismiss");
+                });
+                return null;
+            }
+        }
+
         private async Task Save()
         {
             // Nothing is posted while the arrival form is still loading.
@@ -121,18 +142,9 @@ namespace SyreRix.Forms.Events
                 return;
             }
 
-            Location location;
-            try
+            var location = await PositionOrAlert(this, _locationService, _logger);
+            if (location == null)
             {
-                location = (await _locationService.GetCurrentPosition()).GetOrThrow(new PositionException());
-            }
-            catch (PositionException exception)
-            {
-                _logger.Fatal("ArriveEventPage:Confirm:PositionError:" + exception?.Message);
-                Device.BeginInvokeOnMainThread(async () =>
-                {
-                    await DisplayAlert("Position Error", "Circle Mobile could not get your position.", "Dismiss");
-                });
                 return;
             }
 

@@ -174,18 +174,9 @@ namespace SyreRix.Forms.Events
                 return;
             }
 
-            Location location;
-            try
+            var location = await ArriveEventPage.PositionOrAlert(this, _locationService, _logger);
+            if (location == null)
             {
-                location = (await _locationService.GetCurrentPosition()).GetOrThrow(new PositionException());
-            }
-            catch (PositionException exception)
-            {
-                _logger.Fatal("LoadedEventPage:Confirm:PositionError:" + exception?.Message);
-                Device.BeginInvokeOnMainThread(async () =>
-                {
-                    await DisplayAlert("Position Error", "Circle Mobile could not get your position.", "Dismiss");
-                });
                 return;
             }
 
