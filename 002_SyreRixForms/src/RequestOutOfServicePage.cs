@@ -81,19 +81,9 @@ namespace SyreRix.Forms
             var outServiceDate = (_outServiceDate.Date + _outServiceTime.Time).ToUniversalTime();
             var inServiceDate = (_inServiceDate.Date + _inServiceTime.Time).ToUniversalTime();
 
-            string error = null;
             if (reason == null)
             {
-                error = "You must specify a reason.";
-            }
-            else if (inServiceDate <= outServiceDate)
-            {
-                error = "The in service date must be after the out of service date.";
-            }
-
-            if (error != null)
-            {
-                await Device.InvokeOnMainThreadAsync(async () => await DisplayAlert("Error", error, "OK"));
+                await Device.InvokeOnMainThreadAsync(async () => await DisplayAlert("Error", "You must specify a reason.", "OK"));
                 return;
             }
 

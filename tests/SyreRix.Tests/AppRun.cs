@@ -140,7 +140,8 @@ namespace SyreRix.Tests
                     catch (Exception e) { error = e; }
                     finally { done.Set(); }
                 });
-                done.Wait();
+                if (!done.Wait(TimeSpan.FromSeconds(30)))
+                    throw new TimeoutException("The main thread is blocked.");
             }
             if (error != null)
                 throw new InvalidOperationException("On the main thread: " + error.Message, error);

@@ -90,7 +90,7 @@ namespace SyreRix.Tests
             run.OnMain(() => MessagingCenter.Subscribe<Page, PromptArguments>(this, "Xamarin.SendPrompt", (p, a) => initial = a.InitialValue));
             // Port and path are dropped, so the next home load goes to https://127.0.0.1/, where no TMS listens.
             run.Answer("https://127.0.0.1:5443/tms");
-            run.TapView(run.Find<Image>(about).Single(i => i.Source is FileImageSource f && f.File == "logo.png"));
+            run.TapView(run.Find<Image>(about).Single(i => i.Source is FileImageSource f && f.File == "about_logo.png"));
             run.WaitFor(() => run.Shown is AppLoadErrorPage, 30);
             run.OnMain(() => MessagingCenter.Unsubscribe<Page, PromptArguments>(this, "Xamarin.SendPrompt"));
             Assert.Equal("http://127.0.0.1", initial);

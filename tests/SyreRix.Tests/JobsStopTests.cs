@@ -86,6 +86,9 @@ namespace SyreRix.Tests
             Assert.Equal("Pick Up - Brazos Foods DC", run.OnMain(() => page.Title));
             Assert.Contains("2100 Industrial Blvd, Dallas, TX 75207", texts);
             Assert.Contains("Dock 4", texts);
+            // The window is shown in the stop's time zone, as the manifest shows its stops.
+            Assert.Contains(texts, t => t.StartsWith("Earliest ") && t.EndsWith(" CST"));
+            Assert.Contains(texts, t => t.StartsWith("Latest ") && t.EndsWith(" CST"));
             Assert.Contains("(214) 555-0123", texts);
             Assert.Contains("204", texts);
             Assert.Contains("(469) 555-0188", texts);

@@ -123,10 +123,10 @@ namespace SyreRix.Tests
             run.WaitFor(() => DialogSaid(shown, "Dispatch has not allowed you to disable tracking."), what: "the dispatch dialog");
             Assert.True(run.OnMain(() => run.Context.RunningServices.ContainsKey(typeof(PositionUpdateService))));
 
-            // Dispatch allows it; the app's next home fetch sees it.
+            // Dispatch allows it; the cached home has expired, so the stop fetches it anew.
             lock (run.Tms.State)
                 run.Tms.State.Carriers[0]["AllowDisableTracking"] = true;
-            DependencyService.Get<IHomeService>().FetchHome(new FetchHomeOptions { Force = true }).GetAwaiter().GetResult();
+            HomeEntryService.LastUpdated = DateTime.MinValue;
             Press(notification, "Stop Tracking");
             run.WaitFor(() => !run.Context.RunningServices.ContainsKey(typeof(PositionUpdateService)), what: "the service to stop");
             Assert.False(wakeLock.IsHeld);
@@ -183,13 +183,19 @@ namespace SyreRix.Tests
                 run.WaitFor(() => !ServerTracking(run), what: "DisableTracking");
                 Assert.Equal("Lunch break", Tms(run, s => (string)s.Carriers[0]["TrackingDisabledReason"]));
 
-                // The banner's re-check reloads the home, which turns device tracking off again.
+                // Location works but lacks the Always permission: the banner's re-check asks for it
+                // and reloads the home, which turns device tracking off again.
+                Geolocation.Failure = null;
+                Permissions.Statuses["LocationAlways"] = PermissionStatus.Denied;
+                Permissions.RequestAnswer = PermissionStatus.Granted;
                 var tabs = run.Tabs;
                 run.Tap("re-check", about);
                 run.WaitFor(() => run.Tabs != null && run.Tabs != tabs, what: "the reloaded tabs");
+                Assert.Equal(PermissionStatus.Granted, Permissions.StatusOf("LocationAlways"));
                 Assert.False(DeviceTracking);
                 about = run.SelectTab("About");
                 run.WaitFor(() => run.Texts(about).Contains(TrackingOff) && run.Find<Switch>(about).Count == 1, what: "the tracking row");
+                Assert.DoesNotContain(run.Texts(about), t => t.Contains("could not be determined") || t.Contains("Always Location Permissions"));
                 Assert.False(SwitchOn(run, about));
 
                 Flip(run, about, true);
@@ -200,6 +206,8 @@ namespace SyreRix.Tests
             {
                 Battery.EnergySaverStatus = EnergySaverStatus.Off;
                 Geolocation.Failure = null;
+                Permissions.Statuses.Clear();
+                Permissions.RequestAnswer = null;
             }
         }
 

@@ -2,6 +2,7 @@ using SharedKernel.Extensions;
 using SharedKernel.ManifestService;
 using static SharedKernel.ManifestService.ManifestViewModel;
 using SyreRix.Core.Orders.Shared;
+using SyreRix.Core.SharedKernel.Extensions;
 using static SyreRix.Core.Orders.Shared.GetOrderStop;
 using SyreRix.SharedKernel.DataAccessServices;
 using SyreRix.SharedKernel.Services;
@@ -253,6 +254,8 @@ namespace SyreRix.Forms.Manifests
 
             StopEarliestLabel.IsVisible = _stopResponse.Stop.Earliest != null;
             StopLatestLabel.IsVisible = _stopResponse.Stop.Latest != null;
+            StopEarliestLabel.Text = $"Earliest {_stopResponse.Stop.Earliest?.FormatLocal(_stopIn.Location.Timezone)}";
+            StopLatestLabel.Text = $"Latest {_stopResponse.Stop.Latest?.FormatLocal(_stopIn.Location.Timezone)}";
             StopContactLabel.IsVisible = _stopResponse.Stop.Contact != null;
 
             // Once a bill of lading is picked up its actual pieces, weight and sizes are shown in

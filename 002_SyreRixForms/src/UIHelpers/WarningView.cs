@@ -108,8 +108,8 @@ namespace SyreRix.Forms.UIHelpers
         {
             var locationService = DependencyService.Get<ILocationService>();
 
-            // Unavailable yields no text and so no row; any status not listed below, including a
-            // granted one, falls to the default message.
+            // Unavailable, the status of a working location, yields no text and so no row; a status
+            // not listed below falls to the default message.
             switch (await locationService.GetLocationServicesStatus())
             {
                 case LocationServicesStatuses.Unavailable:

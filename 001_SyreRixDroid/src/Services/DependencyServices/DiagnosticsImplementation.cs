@@ -38,14 +38,11 @@ namespace SyreRix.Droid.Services.DependencyServices
                 {
                     await httpClient.CommandHttpContent(command, content);
                 }
-                catch
+                finally
                 {
-                    // A failed upload must not leave logging closed.
                     FileLogger.CreateLogger();
-                    throw;
                 }
             }
-            FileLogger.CreateLogger();
         }
     }
 }

@@ -130,7 +130,7 @@ namespace SyreRix.Droid.Services.Location
                 var homeService = Xamarin.Forms.DependencyService.Get<IHomeService>();
                 // Blocks the calling thread until the home data arrives; that data decides whether
                 // dispatch lets the driver stop tracking.
-                var homeViewModel = homeService.FetchHome().GetAwaiter().GetResult();
+                var homeViewModel = Task.Run(() => homeService.FetchHome()).GetAwaiter().GetResult();
                 var canDisableAllTracking = trackingService.CanDisableAllTracking(homeViewModel);
                 
                 if (canDisableAllTracking)

@@ -4,15 +4,15 @@ namespace SyreRix.SharedKernel.Contracts
     {
         Unknown,
         Active,
-        Unavailable,
         NotSupported,
         NotEnabled,
         NoPermissions,
         NoAlwaysPermissions,
-        LocationWhenInUseDenied,
-        LocationAlwaysDenied,
-        NotGrantedAlways,
-        Failed,
+        Unavailable = Active,
+        LocationWhenInUseDenied = NoPermissions,
+        LocationAlwaysDenied = NotEnabled,
+        NotGrantedAlways = NoAlwaysPermissions,
+        Failed = Unknown,
     }
 
     public enum SendPositionUpdateResult
