@@ -299,6 +299,8 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Class)]
     public class ServiceAttribute : Attribute
     {
+        public string Name { get; set; }
+        public bool Exported { get; set; }
         public ForegroundService ForegroundServiceType { get; set; }
     }
 }

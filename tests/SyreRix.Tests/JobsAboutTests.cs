@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using Firebase.Messaging;
 using SharedKernel.GlobalModels;
 using SyreRix.Forms;
 using SyreRix.Droid.Services.DependencyServices;
@@ -30,15 +31,10 @@ namespace SyreRix.Tests
                     Essentials.Battery.EnergySaverStatus = Essentials.EnergySaverStatus.On;
                     Essentials.Permissions.Statuses["Camera"] = Essentials.PermissionStatus.Denied;
                 });
-                // The position code and a push message write the last update and the interval.
-                run.OnMain(() =>
-                {
-                    var notifications = DependencyService.Get<INotificationService>();
-                    notifications.HandleNotification(new Dictionary<string, string> { ["NotificationType"] = "PositionUpdate" });
-                    notifications.HandleNotification(new Dictionary<string, string> { ["NotificationType"] = "UpdateTrackingInterval", ["TrackingInterval"] = "10" });
-                });
-                var storage = run.OnMain(() => DependencyService.Get<IStorageService>());
-                run.WaitFor(() => storage.Has(ApplicationProperties.TrackingLastUpdated) && storage.Has(ApplicationProperties.TrackingInterval));
+                // Push messages write the last update and the interval; the platform hands over the token.
+                FirebaseMessaging.Deliver(new Dictionary<string, string> { ["NotificationType"] = "PositionUpdate" });
+                FirebaseMessaging.Deliver(new Dictionary<string, string> { ["NotificationType"] = "UpdateTrackingInterval", ["TrackingInterval"] = "10" });
+                FirebaseMessaging.DeliverToken("fcm-token-7");
                 string sent;
                 lock (run.Tms.State)
                     sent = DateTimeOffset.Parse(run.Tms.State.Positions.Last()["PositionDateTime"].ToString()).LocalDateTime.ToString();
@@ -51,6 +47,7 @@ namespace SyreRix.Tests
                 Assert.Equal("True", After(texts, "Battery Power Saver"));
                 Assert.Equal("10 min", After(texts, "Position Update Interval"));
                 Assert.Equal(sent, After(texts, "Last Position Update"));
+                Assert.Equal("fcm-token-7", After(texts, "Firebase Token"));
                 Assert.Equal("Active", After(texts, "Location Services"));
                 Assert.Equal("True", After(texts, "Location Permission"));
                 Assert.Equal("False", After(texts, "Camera Permission"));
@@ -72,6 +69,7 @@ namespace SyreRix.Tests
                 Assert.False((bool)info["CameraPermissions"]);
                 Assert.True((bool)info["BatteryEnergySaver"]);
                 Assert.Equal("Cellular", (string)info["NetworkConnection"]);
+                Assert.Equal("fcm-token-7", (string)info["FirebaseToken"]);
             }
             finally
             {

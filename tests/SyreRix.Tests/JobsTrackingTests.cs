@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using Android.App;
 using Android.OS;
+using Firebase.Messaging;
 using SharedKernel.GlobalModels;
 using SyreRix.Droid.Services.Location;
 using SyreRix.Forms;
@@ -204,47 +205,48 @@ namespace SyreRix.Tests
         }
 
         [Fact]
-        public async Task PushMessages_EachTypeThroughTheRegisteredService()
+        public void PushMessages_EachTypeDeliveredToTheMessagingService()
         {
             using var run = AppRun.Start(before: r => { lock (r.Tms.State) r.Tms.State.Carriers[0]["IsTrackingEnabled"] = false; });
-            var push = DependencyService.Get<INotificationService>();
-            Task Push(string type, string key = null, string value = null)
+            void Push(string type, string key = null, string value = null)
             {
                 var message = new Dictionary<string, string> { ["NotificationType"] = type };
                 if (key != null)
                     message[key] = value;
-                return push.HandleNotification(message);
+                FirebaseMessaging.Deliver(message);
             }
 
             Assert.False(DeviceTracking);
-            await Push("EnableTracking");
+            Push("EnableTracking");
             Assert.True(DeviceTracking);
-            await Push("PositionUpdate");
+            Push("PositionUpdate");
             Assert.Equal(1, Tms(run, s => s.Positions.Count));
-            await Push("DisableTracking");
+            Push("DisableTracking");
             Assert.False(DeviceTracking);
-            await Push("Heartbeat", "Link", run.Tms.BaseUrl + "/heartbeat");
+            Push("Heartbeat", "Link", run.Tms.BaseUrl + "/heartbeat");
             Assert.Equal(1, Tms(run, s => s.Heartbeats.Count));
-            await Push("EnableDebugging");
-            Assert.True(Storage.Get<bool>(ApplicationProperties.ExceptionLessDebugging) && Storage.Has(ApplicationProperties.ExceptionLessDebuggingStartTime));
-            await Push("DisableDebugging");
-            Assert.False(Storage.Has(ApplicationProperties.ExceptionLessDebugging) || Storage.Has(ApplicationProperties.ExceptionLessDebuggingStartTime));
-            await Push("UpdateTrackingInterval", "TrackingInterval", "10");
-            push.RegisterFirebaseToken("fcm-token-7");
+            // A payload without its key throws in the notification service; the messaging service logs it.
+            Push("Heartbeat");
+            Assert.True(run.OnMain(() => run.Activity.VerifyLogEntry("KeyNotFoundException")));
+            Push("EnableDebugging");
+            Assert.True(Storage.Get<bool>(ApplicationProperties.ExceptionLessDebugging) && Storage.Get(ApplicationProperties.ExceptionLessDebuggingStartTime) != null);
+            Push("DisableDebugging");
+            Assert.True(Storage.Get(ApplicationProperties.ExceptionLessDebugging) == null && Storage.Get(ApplicationProperties.ExceptionLessDebuggingStartTime) == null);
+            Push("UpdateTrackingInterval", "TrackingInterval", "10");
             var about = run.SelectTab("About");
-            run.WaitFor(() => run.Texts(about).Contains("10 min") && run.Texts(about).Contains("fcm-token-7"), what: "the interval and token on About");
+            run.WaitFor(() => run.Texts(about).Contains("10 min"), what: "the interval on About");
 
             var jwt = Tms(run, s => s.IssueJwt(DateTime.UtcNow.AddMinutes(1)));
-            await Push("ReplaceJwt", "Jwt", jwt);
+            Push("ReplaceJwt", "Jwt", jwt);
             Assert.Equal(jwt, Storage.Get(ApplicationProperties.Jwt));
 
             // Without a JWT every type is ignored; without a type the message is only logged.
             Storage.Set(ApplicationProperties.Jwt, "");
-            await Push("ReplaceJwt", "Jwt", jwt);
-            await Push("EnableTracking");
+            Push("ReplaceJwt", "Jwt", jwt);
+            Push("EnableTracking");
             Assert.Equal("", Storage.Get(ApplicationProperties.Jwt));
             Assert.False(DeviceTracking);
-            await push.HandleNotification(new Dictionary<string, string> { ["Silent"] = "1" });
+            FirebaseMessaging.Deliver(new Dictionary<string, string> { ["Silent"] = "1" });
             Assert.True(run.OnMain(() => run.Activity.VerifyLogEntry("RECEIVE NOTIFICATION: [\"Silent\"]")));
         }
     }
