@@ -7,12 +7,10 @@ namespace SharedKernel.GlobalModels
     {
         Jwt,
         HomeUrl,
-        ApiToken,
         FirebaseToken,
         IsTrackingEnabled,
         TrackingInterval,
         TrackingLastUpdated,
-        PositionUpdateInterval,
         XamarinAuthAccountStoreMigrated,
         CircleMobileAuthentication,
         ExceptionLessDebugging,

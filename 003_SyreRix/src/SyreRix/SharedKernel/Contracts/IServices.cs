@@ -67,9 +67,7 @@ namespace SyreRix.SharedKernel.Contracts
     public interface ILegacyAuthenticationService
     {
         void MigrateAllAccounts(IEnumerable<Account> accountStoreAccounts);
-        List<Account> GetAccounts();
         void SaveCredentials(string token, Guid accountId);
-        string GetAnyToken();
     }
 
     public interface IActivationService

@@ -9,6 +9,5 @@ namespace SyreRix.SharedKernel.Contracts
         T Get<T>(ApplicationProperties key, T defaultValue = default(T));
         void Set<T>(ApplicationProperties key, T value);
         void Delete(ApplicationProperties key);
-        bool Has(ApplicationProperties key);
     }
 }

@@ -8,7 +8,6 @@ namespace SyreRix.SharedKernel.Services
 {
     public interface IBradeTixHttpClient
     {
-        HttpClient BaseClient { get; }
         void ClearAuthorization();
         Task<TResult> QueryAsync<TResult>(SitemapLink link);
         Task<TResult> QueryAsync<TElement, TResult>(TElement el, SitemapLink link, Func<TResult, Task> cb, Func<Exception, Task> errorCb = null);
