@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using SharedKernel.GlobalModels;
@@ -12,7 +13,7 @@ namespace SyreRix.Tests
 {
     public class CoreHttpTests : IDisposable
     {
-        readonly MemoryStorage _storage = new MemoryStorage();
+        readonly IStorageService _storage = Fakes.Storage();
         readonly FakeHandler _handler = new FakeHandler();
         readonly IBradeTixHttpClient _client;
 
@@ -42,8 +43,10 @@ namespace SyreRix.Tests
             var ex = await Assert.ThrowsAsync<AppException>(() => Get("http://127.0.0.1/x"));
             Assert.Equal("Circle Mobile is not activated. Contact dispatch to send you an activation link or activation code.", ex.Message);
             Assert.Equal("", _storage.Get(ApplicationProperties.Jwt));
-            Assert.Equal("", _client.BaseClient.DefaultRequestHeaders.Authorization.Parameter);
             Assert.Equal(2, refresh.Count);
+            // The next request goes without the JWT.
+            await Assert.ThrowsAsync<AppException>(() => Get("http://localhost/x"));
+            Assert.Equal(new[] { "old", "old", "" }, _handler.Sent.Select(s => s.Request.Headers.Authorization.Parameter));
         }
 
         [Theory]
@@ -71,7 +74,9 @@ namespace SyreRix.Tests
 
             await Assert.ThrowsAsync<HttpAppException>(() => Get("http://127.0.0.1/x"));
             Assert.Equal("new", _storage.Get(ApplicationProperties.Jwt));
-            Assert.Equal("Bearer new", _client.BaseClient.DefaultRequestHeaders.Authorization.ToString());
+            // The next request carries it.
+            await Assert.ThrowsAsync<HttpAppException>(() => Get("http://127.0.0.1/x"));
+            Assert.Equal("Bearer new", _handler.Sent.Last().Request.Headers.Authorization.ToString());
         }
 
         [Fact]

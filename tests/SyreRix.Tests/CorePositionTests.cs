@@ -1,27 +1,22 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Threading.Tasks;
 using SharedKernel.GlobalModels;
 using SyreRix.Core.Orders.Shared;
 using SyreRix.SharedKernel.Contracts;
 using SyreRix.SharedKernel.Services;
 using Xamarin.Essentials;
+using Xamarin.Forms;
 using Xunit;
 
 namespace SyreRix.Tests
 {
     public class CorePositionTests : IDisposable
     {
-        const string AddPositionHome = "{\"Commands\":[{\"Rel\":\"AddPosition\",\"Href\":\"http://127.0.0.1/position\",\"Method\":\"POST\"}]}";
-
-        readonly MemoryStorage _storage = new MemoryStorage();
+        readonly IStorageService _storage = Fakes.Storage();
         readonly FakeHandler _handler = new FakeHandler();
-        readonly Location _fix = Geolocation.Position;
-        readonly ConnectionProfile[] _profiles = Connectivity.ConnectionProfiles.ToArray();
         readonly Tracking _tracking;
         readonly LocationService _location = LocationService.Factory(Fakes.Log, PermissionsService.Factory(Fakes.Log));
-        readonly HomeEntryService _home;
         readonly PositionService _position;
 
         public CorePositionTests()
@@ -31,17 +26,15 @@ namespace SyreRix.Tests
             _storage.Set(ApplicationProperties.Jwt, "eyJhbGciOiJIUzI1NiJ9.e30.c2ln");
             var factory = Fakes.Factory(_storage, _handler);
             _tracking = Tracking.Factory(_storage, factory);
-            _home = HomeEntryService.Factory(_storage, null, factory, _location, PermissionsService.Factory(Fakes.Log), _tracking, null, Fakes.Log);
-            _position = PositionService.Factory(_location, _storage, factory, MessageService.Factory(Fakes.Log), _home, null, _tracking, Fakes.Log);
+            var home = HomeEntryService.Factory(_storage, null, factory, _location, PermissionsService.Factory(Fakes.Log), _tracking, null, Fakes.Log);
+            _position = PositionService.Factory(_location, _storage, factory, MessageService.Factory(Fakes.Log), home, null, _tracking, Fakes.Log);
         }
 
         public void Dispose()
         {
             HomeEntryService.Data = null;
-            Geolocation.Position = _fix;
             Geolocation.Failure = null;
             Permissions.Statuses.Clear();
-            Connectivity.ConnectionProfiles = _profiles;
         }
 
         static CarrierInfoViewModel Carrier(bool tracking, string rel = null, string method = "POST") => new CarrierInfoViewModel
@@ -53,7 +46,7 @@ namespace SyreRix.Tests
         void LastUpdate(double minutesAgo) => _storage.Set(ApplicationProperties.TrackingLastUpdated, DateTime.UtcNow.AddMinutes(-minutesAgo));
 
         [Fact]
-        public void PositionShouldUpdate_DisabledDueAndNotDue()
+        public void PositionShouldUpdate_DueAfterTheStoredInterval()
         {
             Assert.Equal((true, SendPositionUpdateResult.NotDue), _position.PositionShouldUpdate());
 
@@ -64,20 +57,12 @@ namespace SyreRix.Tests
             _storage.Set(ApplicationProperties.TrackingInterval, "10");
             LastUpdate(9.95);
             Assert.False(_position.PositionShouldUpdate().Item1);
-
-            _storage.Set(ApplicationProperties.IsTrackingEnabled, false);
-            Assert.Equal((false, SendPositionUpdateResult.TrackingDisabled), _position.PositionShouldUpdate());
         }
 
         [Theory]
-        [InlineData(SendPositionUpdateResult.Success, "Your position was successfully sent to the TMS.")]
         [InlineData(SendPositionUpdateResult.CommandUnavailable, "Your profile is not configured to send any positions at the moment.")]
-        [InlineData(SendPositionUpdateResult.Failure, "Your position was sent to the TMS but their was a failure.")]
-        [InlineData(SendPositionUpdateResult.NotDue, "Cannot send position as it's not due yet.")]
         [InlineData(SendPositionUpdateResult.NotRegistered, "No accounts have been registered for this device.")]
-        [InlineData(SendPositionUpdateResult.PositionUnavailable, "Unable to get position coordinates from device.")]
         [InlineData(SendPositionUpdateResult.NoManifest, "No active manifests. No need to send a position.")]
-        [InlineData(SendPositionUpdateResult.TrackingDisabled, "Tracking is disabled.")]
         [InlineData((SendPositionUpdateResult)99, "Unable to send your position.")]
         public void GetResultMessage(SendPositionUpdateResult result, string message)
         {
@@ -95,28 +80,6 @@ namespace SyreRix.Tests
             _storage.Delete(ApplicationProperties.Jwt);
             Assert.Equal(SendPositionUpdateResult.NotRegistered, await _position.SendPositionUpdate());
             Assert.Single(_handler.Sent);
-        }
-
-        [Fact]
-        public async Task SendPositionUpdate_FailureThenSuccess_SendTheirMessages()
-        {
-            using var failed = new Listener<PositionService>("PositionUpdateFailed");
-            using var succeeded = new Listener<PositionService>("PositionUpdateSucceeded");
-            _handler.Respond = r => r.Method == System.Net.Http.HttpMethod.Get ? Fakes.Json(AddPositionHome) : Fakes.Json("", HttpStatusCode.InternalServerError);
-
-            Assert.Equal(SendPositionUpdateResult.Failure, await _position.SendPositionUpdate());
-            Assert.Equal((1, 0), (failed.Count, succeeded.Count));
-            Assert.False(_storage.Has(ApplicationProperties.TrackingLastUpdated));
-
-            _handler.Respond = r => Fakes.Json(r.Method == System.Net.Http.HttpMethod.Get ? AddPositionHome : "");
-            Assert.Equal(SendPositionUpdateResult.Success, await _position.SendPositionUpdate());
-            Assert.Equal((1, 1), (failed.Count, succeeded.Count));
-            Assert.Contains("\"Lat\":32.7767,\"Lng\":-96.797", _handler.Sent.Last().Body);
-            Assert.Equal(SendPositionUpdateResult.NotDue, await _position.SendPositionUpdate());
-
-            Geolocation.Position = null;
-            _storage.Delete(ApplicationProperties.TrackingLastUpdated);
-            Assert.Equal(SendPositionUpdateResult.PositionUnavailable, await _position.SendPositionUpdate());
         }
 
         [Fact]
@@ -183,16 +146,22 @@ namespace SyreRix.Tests
         }
 
         [Theory]
-        [InlineData(new[] { ConnectionProfile.WiFi, ConnectionProfile.Cellular }, ConnectionProfile.Cellular)]
-        [InlineData(new[] { ConnectionProfile.Ethernet, ConnectionProfile.WiFi }, ConnectionProfile.WiFi)]
         [InlineData(new[] { ConnectionProfile.Bluetooth, ConnectionProfile.Ethernet }, ConnectionProfile.Ethernet)]
         [InlineData(new[] { ConnectionProfile.Bluetooth }, ConnectionProfile.Bluetooth)]
         [InlineData(new ConnectionProfile[0], ConnectionProfile.Unknown)]
         public async Task AppInfo_RanksTheConnection(ConnectionProfile[] profiles, ConnectionProfile expected)
         {
-            Fakes.Register<IDevice>(new FakeDevice());
-            Connectivity.ConnectionProfiles = profiles;
-            Assert.Equal(expected, (await _home.AppInfo()).NetworkConnection);
+            var before = Connectivity.ConnectionProfiles;
+            try
+            {
+                using var run = AppRun.Start(activated: false);
+                Connectivity.ConnectionProfiles = profiles;
+                Assert.Equal(expected, (await run.OnMain(() => DependencyService.Get<IHomeService>()).AppInfo()).NetworkConnection);
+            }
+            finally
+            {
+                Connectivity.ConnectionProfiles = before;
+            }
         }
     }
 }

@@ -3,46 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using Newtonsoft.Json;
-using SharedKernel.GlobalModels;
+using SyreRix.Droid.Services.DependencyServices;
 using SyreRix.SharedKernel.Contracts;
-using SyreRix.SharedKernel.DatabaseServices;
 using SyreRix.SharedKernel.Services;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 
 namespace SyreRix.Tests
 {
-    /// <summary>In-memory storage with the Android one's rules: strings as they are, typed values as JSON, unreadable JSON as the default.</summary>
-    sealed class MemoryStorage : IStorageService
-    {
-        public readonly Dictionary<ApplicationProperties, string> Values = new Dictionary<ApplicationProperties, string>();
-
-        public string Get(ApplicationProperties key, string defaultValue = null) => Values.TryGetValue(key, out var v) ? v : defaultValue;
-        public void Set(ApplicationProperties key, string value) => Values[key] = value;
-        public void Set<T>(ApplicationProperties key, T value) => Set(key, JsonConvert.SerializeObject(value));
-        public void Delete(ApplicationProperties key) => Values.Remove(key);
-        public bool Has(ApplicationProperties key) => Values.ContainsKey(key);
-
-        public T Get<T>(ApplicationProperties key, T defaultValue = default(T))
-        {
-            try { return JsonConvert.DeserializeObject<T>(Get(key, JsonConvert.SerializeObject(defaultValue))); }
-            catch { return default(T); }
-        }
-    }
-
-    sealed class NoLog : ILogManager, IFileLogger
-    {
-        public IFileLogger GetLogger(string callerFilePath = "") => this;
-        public void Debug(string message) { }
-        public void Error(string message) { }
-        public void Error(string message, Exception exception) { }
-        public void Fatal(string message) { }
-    }
-
     /// <summary>Answers each request with Respond (200 "{}" by default) and keeps what was sent.</summary>
     sealed class FakeHandler : HttpClientHandler
     {
@@ -56,16 +25,6 @@ namespace SyreRix.Tests
             response.RequestMessage = request;
             return response;
         }
-    }
-
-    sealed class FakeDevice : IDevice
-    {
-        public Task<bool> HasPushNotifications() => Task.FromResult(true);
-    }
-
-    sealed class TempDatabase : IDatabaseAccess
-    {
-        public string DatabasePath() => Path.Combine(Path.GetTempPath(), "syrerix-tests.db3");
     }
 
     /// <summary>Counts a MessagingCenter message from TSender while alive.</summary>
@@ -85,52 +44,19 @@ namespace SyreRix.Tests
 
     static class Fakes
     {
-        public static readonly NoLog Log = new NoLog();
+        public static readonly ILogManager Log = new LoggingServiceManager();
+
+        /// <summary>The program's own storage over a fresh data folder, as Android gives a newly installed app.</summary>
+        public static IStorageService Storage()
+        {
+            new Android.App.Application(Path.Combine(Path.GetTempPath(), "syrerix-tests", Guid.NewGuid().ToString("N")));
+            return new StorageServiceImplementation();
+        }
 
         public static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>
             new HttpResponseMessage(status) { Content = new StringContent(json) };
 
         public static BradeTixHttpClientFactory Factory(IStorageService storage, FakeHandler handler) =>
             BradeTixHttpClientFactory.Factory(null, Log, storage, handler);
-
-        /// <summary>
-        /// Registers the instances for DependencyService.Get. Its first Get reads the assemblies
-        /// from Device.PlatformServices, so a bare one is lent for that call when none is set.
-        /// </summary>
-        public static void Register<T>(T instance) where T : class
-        {
-            DependencyService.RegisterSingleton(instance);
-            try
-            {
-                _ = Device.PlatformServices;
-                DependencyService.Get<T>();
-            }
-            catch (InvalidOperationException)
-            {
-                Device.PlatformServices = new BarePlatform();
-                DependencyService.Get<T>();
-                Device.PlatformServices = null;
-            }
-        }
-
-        sealed class BarePlatform : IPlatformServices
-        {
-            public bool IsInvokeRequired => false;
-            public OSAppTheme RequestedTheme => OSAppTheme.Unspecified;
-            public string RuntimePlatform => "Test";
-            public Assembly[] GetAssemblies() => AppDomain.CurrentDomain.GetAssemblies();
-            public void BeginInvokeOnMainThread(Action action) => throw new NotSupportedException();
-            public Ticker CreateTicker() => throw new NotSupportedException();
-            public string GetHash(string input) => throw new NotSupportedException();
-            public string GetMD5Hash(string input) => throw new NotSupportedException();
-            public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => throw new NotSupportedException();
-            public Color GetNamedColor(string name) => throw new NotSupportedException();
-            public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
-            public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
-            public void OpenUriAction(Uri uri) => throw new NotSupportedException();
-            public void StartTimer(TimeSpan interval, Func<bool> callback) => throw new NotSupportedException();
-            public void QuitApplication() => throw new NotSupportedException();
-            public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => throw new NotSupportedException();
-        }
     }
 }

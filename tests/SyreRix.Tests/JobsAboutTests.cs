@@ -38,7 +38,7 @@ namespace SyreRix.Tests
                     notifications.HandleNotification(new Dictionary<string, string> { ["NotificationType"] = "UpdateTrackingInterval", ["TrackingInterval"] = "10" });
                 });
                 var storage = run.OnMain(() => DependencyService.Get<IStorageService>());
-                run.WaitFor(() => storage.Has(ApplicationProperties.TrackingLastUpdated) && storage.Has(ApplicationProperties.TrackingInterval));
+                run.WaitFor(() => storage.Get(ApplicationProperties.TrackingLastUpdated) != null && storage.Get(ApplicationProperties.TrackingInterval) != null);
                 string sent;
                 lock (run.Tms.State)
                     sent = DateTimeOffset.Parse(run.Tms.State.Positions.Last()["PositionDateTime"].ToString()).LocalDateTime.ToString();

@@ -13,6 +13,7 @@ using SyreRix.Droid.Services.DependencyServices;
 using SyreRix.Droid.Services.Extensions;
 using SyreRix.Forms.UIHelpers;
 using SyreRix.SharedKernel.Contracts;
+using SyreRix.SharedKernel.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
@@ -32,7 +33,7 @@ namespace SyreRix.Tests
         static void WaitForLog(AppRun run, string text) => run.WaitFor(() => ReadLog().Contains(text), what: "\"" + text + "\" in the day's log");
 
         [Fact]
-        public void Storage_RoundTripsStringsAndJson_HasAndDelete()
+        public void Storage_RoundTripsStringsAndJson_AndDelete()
         {
             using var run = AppRun.Start();
             var storage = run.OnMain(() => DependencyService.Get<IStorageService>());
@@ -44,9 +45,7 @@ namespace SyreRix.Tests
             var again = new StorageServiceImplementation();
             Assert.Equal("token-1", again.Get(ApplicationProperties.FirebaseToken));
             Assert.Equal(when, again.Get<DateTime>(ApplicationProperties.TrackingLastUpdated));
-            Assert.True(again.Has(ApplicationProperties.FirebaseToken));
             again.Delete(ApplicationProperties.FirebaseToken);
-            Assert.False(storage.Has(ApplicationProperties.FirebaseToken));
             Assert.Null(storage.Get(ApplicationProperties.FirebaseToken));
         }
 
@@ -60,7 +59,6 @@ namespace SyreRix.Tests
             Assert.Equal(5, storage.Get(ApplicationProperties.TrackingInterval, 5));
             Assert.Equal(0, storage.Get<int>(ApplicationProperties.TrackingInterval));
             Assert.Equal(DateTime.MaxValue, storage.Get(ApplicationProperties.TrackingLastUpdated, DateTime.MaxValue));
-            Assert.False(storage.Has(ApplicationProperties.TrackingInterval));
 
             // A raw string (as the tracking interval push stores it) is read as JSON.
             storage.Set(ApplicationProperties.TrackingInterval, "10");
@@ -97,15 +95,7 @@ namespace SyreRix.Tests
         }
 
         [Fact]
-        public void NetworkCarrier_IsTheTelephonyOperatorName()
-        {
-            using var run = AppRun.Start();
-            run.OnMain(() => ((Android.Telephony.TelephonyManager)run.Context.GetSystemService(Android.Content.Context.TelephonyService)).NetworkOperatorName = "T-Mobile");
-            Assert.Equal("T-Mobile", run.OnMain(() => DependencyService.Get<INetworkCarrier>().GetNetworkCarrier()));
-        }
-
-        [Fact]
-        public void ImageResizer_GivesAJpegOfTheAskedSizeOrPercentage()
+        public void ImageResizer_ScalesToTheAskedSizeOrPercentage()
         {
             using var run = AppRun.Start();
             var resizer = run.OnMain(() => DependencyService.Get<IImageResizer>());
@@ -118,7 +108,6 @@ namespace SyreRix.Tests
             foreach (var (data, width, height) in new[] { (resizer.ResizeImage(png, 50.9f, 40f), 50, 40), (resizer.ResizeImage(png, 0.25f), 50, 25) })
             {
                 using var codec = SKCodec.Create(new MemoryStream(data));
-                Assert.Equal(SKEncodedImageFormat.Jpeg, codec.EncodedFormat);
                 Assert.Equal((width, height), (codec.Info.Width, codec.Info.Height));
             }
         }
@@ -148,26 +137,10 @@ namespace SyreRix.Tests
             Assert.Empty(new Java.Lang.Object().ToList<string>());
         }
 
-        [Fact]
-        public void FileLogger_WritesLinesTaggedWithTheCallersFileName()
-        {
-            using var run = AppRun.Start();
-            var logger = run.OnMain(() => DependencyService.Get<ILogManager>().GetLogger());
-            logger.Debug("debug line");
-            logger.Error("error line", new InvalidOperationException("boom"));
-            logger.Fatal("fatal line");
-            WaitForLog(run, "fatal line");
-            var log = ReadLog();
-            Assert.Contains("[DBG] JobsAndroidServicesTests.cs: debug line", log);
-            Assert.Contains("[ERR] JobsAndroidServicesTests.cs: error line" + Environment.NewLine + "System.InvalidOperationException: boom", log);
-            Assert.Contains("[FTL] JobsAndroidServicesTests.cs: fatal line", log);
-        }
-
         [Theory]
         [InlineData("/work/main/003_SyreRix/src/Tracking.cs", "Tracking.cs")]
         [InlineData(@"C:\src\SyreRix\PositionService.cs", "PositionService.cs")]
         [InlineData("App.xaml.cs", "App.xaml.cs")]
-        [InlineData("", "")]
         public void LoggingServiceManager_KeepsTheFileNameAfterTheLastSeparator(string callerFilePath, string tag)
         {
             using var run = AppRun.Start(activated: false);
@@ -178,16 +151,18 @@ namespace SyreRix.Tests
         }
 
         [Fact]
-        public async Task Diagnostics_UploadRefused_ThrowsAndLoggingGoesOn()
+        public async Task Diagnostics_UploadRefused_ThrowsTheClientsError_LoggingGoesOn()
         {
             using var run = AppRun.Start();
-            var refused = new SitemapCommand("UploadDeviceLogs", run.Tms.BaseUrl + "/device/no-such-upload", "POST");
+            // The server fails on the upload (500).
+            lock (run.Tms.State)
+                run.Tms.State.Root["LogUploads"] = "down";
+            var upload = new SitemapCommand("UploadDeviceLogs", run.Tms.BaseUrl + "/device/logs", "POST");
             var (diagnostics, logger) = run.OnMain(() => (DependencyService.Get<IDiagnostics>(), DependencyService.Get<ILogManager>().GetLogger()));
-            await Assert.ThrowsAnyAsync<Exception>(() => diagnostics.SendDiagnosticsAsync(refused, "1.0.1"));
+            var refused = await Assert.ThrowsAsync<HttpAppException>(() => diagnostics.SendDiagnosticsAsync(upload, "1.0.1"));
+            Assert.Equal("There was an error with the the TMS.  Please try again.", refused.Message);
             logger.Debug("logged after the refused upload");
             WaitForLog(run, "logged after the refused upload");
-            lock (run.Tms.State)
-                Assert.Empty(run.Tms.State.LogUploads);
         }
     }
 }

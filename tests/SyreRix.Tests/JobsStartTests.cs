@@ -11,6 +11,7 @@ using SyreRix.Forms;
 using SyreRix.Forms.ErrorPages;
 using SyreRix.SharedKernel.Contracts;
 using SyreRix.SharedKernel.DatabaseServices;
+using SyreRix.SharedKernel.Services;
 using TmsStub;
 using Xamarin.Auth;
 using Xamarin.Forms;
@@ -99,7 +100,7 @@ namespace SyreRix.Tests
                 run.WaitFor(() => AlertsSince(alerts).Contains("Error: " + error) && entry.IsVisible && button.IsVisible, what: error);
                 Assert.Null(Stored(run, ApplicationProperties.Jwt));
             }
-            run.OnMain(() => entry.Text = "ACT-1001");
+            run.OnMain(() => entry.Text = "1001");
             run.Tap("Activate");
             run.WaitFor(() => run.CurrentPage is TabbedPage);
             Assert.Equal(run.Tms.BaseUrl + "/", Stored(run, ApplicationProperties.HomeUrl));
@@ -163,7 +164,7 @@ namespace SyreRix.Tests
                 });
                 run.WaitFor(() => run.Shown is NoInternetPage);
                 Assert.Empty(AccountStore.Create(run.Context).FindAccountsForService("VelraTec"));
-                Assert.Equal("T1", run.OnMain(() => DependencyService.Get<ILegacyAuthenticationService>().GetAccounts().Single(a => a.Username == "driver1").Properties["token"]));
+                Assert.Equal("T1", run.OnMain(() => new LegacyAuthenticationService().GetAccounts().Single(a => a.Username == "driver1").Properties["token"]));
 
                 // The exchange goes to the activation host, here the stand-in.
                 run.OnMain(() => DependencyService.Get<IActivationService>().DefaultHost = run.Tms.BaseUrl);
@@ -265,7 +266,7 @@ namespace SyreRix.Tests
 
             run.OnMain(() => run.Activity.InitAppBackdoor(run.Tms.BaseUrl + "/"));
             run.WaitFor(() => run.CurrentPage is TabbedPage);
-            Assert.Equal("faketoken", run.OnMain(() => DependencyService.Get<ILegacyAuthenticationService>().GetAnyToken()));
+            Assert.Equal("faketoken", run.OnMain(() => new LegacyAuthenticationService().GetAnyToken()));
             // The logger made again after the first search goes on writing.
             Assert.True(run.Activity.VerifyLogEntry("InitializeApp:Done:2"));
         }

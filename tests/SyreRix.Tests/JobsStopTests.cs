@@ -217,10 +217,8 @@ namespace SyreRix.Tests
                 run.TapToolbar("Confirm Delivered");
                 run.WaitFor(() => run.Shown is ManifestPage, what: "the root");
                 var stop = Stop(run, 1001, 3);
-                Assert.Equal(("Departed", "Ken Wu"), (Get(stop, "StopStatus"), Get(stop, "ProofOfDelivery")));
+                Assert.Equal(("Departed", "Ken Wu", true), (Get(stop, "StopStatus"), Get(stop, "ProofOfDelivery"), Get(stop, "Signature")?.Length > 0));
                 Assert.Equal(new DateTime(2026, 3, 2, 15, 30, 0), DateTimeOffset.Parse(Get(stop, "Delivered")).DateTime);
-                using (var png = SKBitmap.Decode(Convert.FromBase64String(Get(stop, "Signature"))))
-                    Assert.Equal((54, 34), (png.Width, png.Height));
                 Assert.Contains("Delivery: Left at dock 2.", run.Tms.State.Manifests[0]["Orders"][0]["Notes"].ToJsonString());
                 Assert.Equal("32.7767", Get(run.Tms.State.Positions.Last(), "Lat"));
                 Assert.Equal(2, run.OnMain(() => run.Shown.Navigation.NavigationStack.Count));

@@ -226,9 +226,9 @@ namespace SyreRix.Tests
             await Push("Heartbeat", "Link", run.Tms.BaseUrl + "/heartbeat");
             Assert.Equal(1, Tms(run, s => s.Heartbeats.Count));
             await Push("EnableDebugging");
-            Assert.True(Storage.Get<bool>(ApplicationProperties.ExceptionLessDebugging) && Storage.Has(ApplicationProperties.ExceptionLessDebuggingStartTime));
+            Assert.True(Storage.Get<bool>(ApplicationProperties.ExceptionLessDebugging) && Storage.Get(ApplicationProperties.ExceptionLessDebuggingStartTime) != null);
             await Push("DisableDebugging");
-            Assert.False(Storage.Has(ApplicationProperties.ExceptionLessDebugging) || Storage.Has(ApplicationProperties.ExceptionLessDebuggingStartTime));
+            Assert.False(Storage.Get(ApplicationProperties.ExceptionLessDebugging) != null || Storage.Get(ApplicationProperties.ExceptionLessDebuggingStartTime) != null);
             await Push("UpdateTrackingInterval", "TrackingInterval", "10");
             push.RegisterFirebaseToken("fcm-token-7");
             var about = run.SelectTab("About");

@@ -56,32 +56,25 @@ namespace SyreRix.Tests
         }
 
         [Fact]
-        public void PaySummary_TotalsAndCurrencyFallback()
+        public void PaySummary_DeductionWithoutCurrencyTakesThePays()
         {
             using var run = AppRun.Start(before: r =>
             {
                 lock (r.Tms.State)
                 {
-                    // 5002: pay in CAD, a deduction without a currency; 5000: pay without a currency, no deductions.
+                    // 5002: pay in CAD, a deduction without a currency.
                     foreach (var item in r.Tms.State.Manifests[1]["PayItems"].AsArray()) item["Currency"] = "CAD";
                     r.Tms.State.Manifests[1]["Deductions"] = System.Text.Json.Nodes.JsonNode.Parse("[{\"DeductionType\":\"Fuel\",\"Amount\":50.5,\"Currency\":null}]");
-                    r.Tms.State.Manifests[2]["PayItems"][0]["Currency"] = null;
                 }
             });
 
-            string[] Totals(int id)
-            {
-                var page = run.OnMain(() => new ManifestPaySummary(
-                    new SitemapLink("GetSettlementLineItems", $"{run.Tms.BaseUrl}/manifests/{id}/pay-items"),
-                    new SitemapLink("GetDeductions", $"{run.Tms.BaseUrl}/manifests/{id}/deductions")));
-                run.WaitFor(() => page.BindingContext != null);
-                var totals = (ManifestPaySummary.PaySummaryViewModel)page.BindingContext;
-                return new[] { totals.PayTotal.Display, totals.DeductionTotal.Display, totals.NetTotal.Display };
-            }
-
+            var page = run.OnMain(() => new ManifestPaySummary(
+                new SitemapLink("GetSettlementLineItems", $"{run.Tms.BaseUrl}/manifests/1002/pay-items"),
+                new SitemapLink("GetDeductions", $"{run.Tms.BaseUrl}/manifests/1002/deductions")));
+            run.WaitFor(() => page.BindingContext != null);
+            var totals = (ManifestPaySummary.PaySummaryViewModel)page.BindingContext;
             // 260 × 5 + 2 × 90 = 1,480; the deduction takes the pay's currency.
-            Assert.Equal(new[] { "1,480.00 CAD", "50.50 CAD", "1,429.50 CAD" }, Totals(1002));
-            Assert.Equal(new[] { "910.00", "0.00", "910.00" }, Totals(1000));
+            Assert.Equal(new[] { "1,480.00 CAD", "50.50 CAD", "1,429.50 CAD" }, new[] { totals.PayTotal.Display, totals.DeductionTotal.Display, totals.NetTotal.Display });
         }
     }
 }

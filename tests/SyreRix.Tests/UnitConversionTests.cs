@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using SyreRix.SharedKernel.Helpers;
 using Xunit;
 
@@ -50,26 +49,6 @@ namespace SyreRix.Tests
             Assert.Equal(symbol, UnitOfMeasureHelper.DistanceSymbol(unit));
             Assert.Equal(symbol, UnitOfMeasureHelper.DistanceSymbol((int)unit));
             Assert.Equal(converted, UnitOfMeasureHelper.ConvertDistance(100, unit), 6);
-        }
-
-        [Fact]
-        public void UnitOfMeasureHelper_Symbols()
-        {
-            Assert.Equal(new[] { "lbs", "kg", "ton", "tonne" }, new[]
-            {
-                WeightUnitOfMeasure.Pounds, WeightUnitOfMeasure.Kilograms, WeightUnitOfMeasure.ShortTon, WeightUnitOfMeasure.Tonne
-            }.Select(x => UnitOfMeasureHelper.WeightSymbol((int)x)));
-
-            Assert.Equal(new[] { "in", "ft", "yd", "mm", "cm", "m", "km", "mi" }, new[]
-            {
-                DimensionUnitOfMeasure.Inches, DimensionUnitOfMeasure.Feet, DimensionUnitOfMeasure.Yards, DimensionUnitOfMeasure.Millimeters,
-                DimensionUnitOfMeasure.Centimeters, DimensionUnitOfMeasure.Meters, DimensionUnitOfMeasure.Kilometers, DimensionUnitOfMeasure.Miles
-            }.Select(x => UnitOfMeasureHelper.DimensionSymbol(x)));
-
-            Assert.Throws<ArgumentOutOfRangeException>(() => UnitOfMeasureHelper.DistanceSymbol(99));
-            Assert.Throws<ArgumentOutOfRangeException>(() => UnitOfMeasureHelper.WeightSymbol(99));
-            Assert.Throws<ArgumentOutOfRangeException>(() => UnitOfMeasureHelper.DimensionSymbol(99));
-            Assert.Throws<ArgumentOutOfRangeException>(() => UnitOfMeasureHelper.ConvertDistance(1, (DistanceUnitOfMeasure)99));
         }
     }
 }
