@@ -91,8 +91,8 @@ namespace SyreRix.Forms
                 var homeViewModel = await _homeService.FetchHome();
 
                 await _viewModel.Carriers.UIThreadClear();
-                // Only carriers exposing a "GetDriver" link are listed here, but
-                // HideShowTrackingSwitch later replaces the list with every carrier from the home.
+                // Only carriers exposing a "GetDriver" link are listed, here and in
+                // HideShowTrackingSwitch.
                 await _viewModel.Carriers.UIThreadAddRange(
                     homeViewModel.Carriers.Where(x => x.Links.Any(l => l.Rel == "GetDriver")).ToArray());
 
@@ -101,9 +101,8 @@ namespace SyreRix.Forms
                 // is stored here.
                 _sendLogsLink = homeViewModel.Commands.SingleOrDefault(x => x.Rel == "UploadDeviceLogs");
 
-                // After ConfigureAwait(false) the rest of Load may run off the UI thread, which is
-                // why collection updates go through the UIThread helpers.
-                var appInfo = await _homeService.AppInfo().ConfigureAwait(false);
+                // Resumes on the UI thread, where the bound view model is updated.
+                var appInfo = await _homeService.AppInfo();
                 _viewModel.PushNotifications = appInfo.PushNotifications;
                 _viewModel.NetworkConnection = appInfo.NetworkConnection;
                 _viewModel.BatteryPowerSaver = appInfo.BatteryEnergySaver;
@@ -124,7 +123,7 @@ namespace SyreRix.Forms
 
                 // Reloads carriers through FetchHome without forcing, so a cached home may be
                 // reused.
-                await HideShowTrackingSwitch().ConfigureAwait(false);
+                await HideShowTrackingSwitch();
 
                 // Set only after every step succeeded; a failure leaves it false so the next
                 // appearance retries.
@@ -187,11 +186,10 @@ namespace SyreRix.Forms
                 _viewModel.IsLoading = true;
                 _viewModel.PropertiesChanged();
 
-                var home = await _homeService.FetchHome(new FetchHomeOptions { Force = forceReloadHome })
-                    .ConfigureAwait(false);
+                var home = await _homeService.FetchHome(new FetchHomeOptions { Force = forceReloadHome });
 
                 await _viewModel.Carriers.UIThreadClear();
-                await _viewModel.Carriers.UIThreadAddRange(home.Carriers);
+                await _viewModel.Carriers.UIThreadAddRange(home.Carriers.Where(x => x.Links.Any(l => l.Rel == "GetDriver")).ToArray());
             }
             catch (Exception ex)
             {
@@ -290,9 +288,9 @@ namespace SyreRix.Forms
                 _viewModel.IsLoading = true;
                 _viewModel.PropertiesChanged();
 
-                // Continues off the UI thread, so the confirmation alert is marshalled back to the
-                // main thread.
-                await _homeService.SendDeviceInfo().ConfigureAwait(false);
+                // Resumes on the UI thread, where the confirmation alert and the bound view model
+                // are updated.
+                await _homeService.SendDeviceInfo();
 
                 await Device.InvokeOnMainThreadAsync(async () =>
                 {

@@ -296,10 +296,8 @@ namespace SyreRix.Forms
                     }, 
                     () => default(object));
 
-                    // ConfigureAwait(false) means LoadData may resume off the UI thread; the
-                    // collection updates there marshal themselves, but other view model writes do
-                    // not.
-                    await _httpClient.CommandAsync(_confirmInServiceLink, payload).ConfigureAwait(false);
+                    // Resumes on the UI thread, where LoadData updates the bound view model.
+                    await _httpClient.CommandAsync(_confirmInServiceLink, payload);
                     await LoadData(true);
                 }
             }

@@ -10,7 +10,7 @@ namespace SyreRix.Forms
     public static class OpenExternalApp
     {
         /// <summary>
-        /// address is inserted without URL encoding; only spaces are handled, and only on iOS.
+        /// address is URL-encoded into the query, so characters such as '#' and '&' stay part of it.
         /// </summary>
         public static async Task LaunchMap(string address)
         {
@@ -22,13 +22,13 @@ namespace SyreRix.Forms
             {
                 // Using maps app switch for iOS and Android
                 case Device.iOS:
-                    // Spaces become '+' so the query stays a valid URI.
-                    request = $"http://maps.apple.com/maps?q={address}".Replace(' ', '+');
+                    // Escaped so the query stays a valid URI.
+                    request = $"http://maps.apple.com/maps?q={Uri.EscapeDataString(address)}";
                     break;
                 case Device.Android:
                     // The 0,0 coordinates are ignored when a q query is present; the map app
                     // searches for the address.
-                    request = $"geo:0,0?q={address}";
+                    request = $"geo:0,0?q={Uri.EscapeDataString(address)}";
                     break;
             }
 
@@ -39,8 +39,9 @@ namespace SyreRix.Forms
 
         public static async Task LaunchTrimbleMapsInBrowser(SitemapLink link, double lat, double lng)
         {
-            // Fragment form is zoom/lat/lng, e.g. "#11/45.5/-122.6" opens at zoom 11.
-            var request = $"{link.Href}#11/{lat}/{lng}";
+            // Fragment form is zoom/lat/lng, e.g. "#11/45.5/-122.6" opens at zoom 11, whatever the
+            // device's decimal separator.
+            var request = FormattableString.Invariant($"{link.Href}#11/{lat}/{lng}");
 
             await Device.InvokeOnMainThreadAsync(async () => {
                 await Launcher.OpenAsync(new Uri(request));

@@ -38,7 +38,7 @@ namespace SyreRix.Forms
                         {
                             // Until a position is read, _currentPosition is the default (0,0) and
                             // that is what opens.
-                            await OpenExternalApp.LaunchMap($"{_currentPosition.Latitude},{_currentPosition.Longitude}");
+                            await OpenExternalApp.LaunchMap(FormattableString.Invariant($"{_currentPosition.Latitude},{_currentPosition.Longitude}"));
                         }
                     });
                 });

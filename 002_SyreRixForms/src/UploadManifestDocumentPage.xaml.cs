@@ -165,8 +165,13 @@ namespace SyreRix.Forms
                 }
                 catch (Exception ex)
                 {
-                    // After an error the spinner stays running, so the guard above rejects further
-                    // sends from this page.
+                    // The spinner stops after an error, so the user can send again from this page.
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        ActivityIndicator.IsRunning = false;
+                        ActivityLayout.IsVisible = false;
+                        UploadingIndicator.IsVisible = false;
+                    });
                     UnhandledExceptionHandler.DisplayUIError(ex);
                 }
             }
@@ -199,14 +204,14 @@ namespace SyreRix.Forms
                 return;
             }
 
-            // Capture names use the UTC round-trip "O" format, so each photo gets a distinct file
-            // name.
+            // Capture names use the UTC time down to the tick, without the colons that file names
+            // may not hold, so each photo gets a distinct file name.
             var now = DateTime.UtcNow;
 
             var file = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
             {
                 Directory = "CircleMobile",
-                Name = $"Capture_{now:O}.jpg"
+                Name = $"Capture_{now:yyyyMMdd'T'HHmmssfffffff}.jpg"
             });
 
             HandleFile(file);

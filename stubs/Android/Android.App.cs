@@ -174,7 +174,14 @@ namespace Android.App
             }
 
             public Builder SetContentTitle(string title) { _notification.ContentTitle = title; return this; }
-            public Builder SetChannelId(string channelId) { _notification.ChannelId = channelId; return this; }
+            /// <summary>Throws below API 26, where the platform has no such method.</summary>
+            public Builder SetChannelId(string channelId)
+            {
+                if (Android.OS.Build.VERSION.SdkInt < Android.OS.BuildVersionCodes.O)
+                    throw new MissingMethodException("Notification.Builder", "setChannelId");
+                _notification.ChannelId = channelId;
+                return this;
+            }
             public Builder SetSmallIcon(int icon) => this;
             public Builder SetContentIntent(PendingIntent intent) => this;
             public Builder AddAction(Action action) { _notification.Actions.Add(action); return this; }

@@ -1,7 +1,7 @@
 // Stand-in for Mono.Android's Android.OS (the Android host is not here): a real looper per thread
 // (a time-ordered queue with real delays), the main looper with the SynchronizationContext that
 // Android gives its main thread, Handler, HandlerThread, a wake lock that records whether it is
-// held, and the platform version (API 29, the level of Debian's framework resources).
+// held, and the platform version (API 29, the level of Debian's framework resources, unless set).
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -22,7 +22,8 @@ namespace Android.OS
     {
         public static class VERSION
         {
-            public static BuildVersionCodes SdkInt => BuildVersionCodes.Q;
+            /// <summary>The device's API level; a run or a test may play an older device.</summary>
+            public static BuildVersionCodes SdkInt { get; set; } = BuildVersionCodes.Q;
         }
     }
 
@@ -183,6 +184,12 @@ namespace Android.OS
         }
 
         public void Start() => _thread.Start();
+
+        public bool Quit()
+        {
+            Looper.Quit();
+            return true;
+        }
     }
 
     [Flags]

@@ -168,9 +168,11 @@ namespace Android.Graphics
         public byte A { get; }
     }
 
-    public class Bitmap : Java.Lang.Object
+    public class Bitmap : Java.Lang.Object, IDisposable
     {
         internal Bitmap(SKBitmap bitmap) => Skia = bitmap;
+
+        public void Dispose() => Skia.Dispose();
 
         internal SKBitmap Skia { get; }
         public int Width => Skia.Width;

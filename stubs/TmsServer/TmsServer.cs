@@ -411,7 +411,8 @@ namespace TmsStub
         {
             var id = Num(m["ID"]);
             var isOffer = State.Offers.Contains(m);
-            var links = new List<object> { Link(r, "GetDocuments", $"/manifests/{id}/documents") };
+            var links = new List<object>();
+            if (m["Documents"] != null) links.Add(Link(r, "GetDocuments", $"/manifests/{id}/documents"));
             if (m["Advance"] != null) links.Add(Link(r, "GetPayAdvance", $"/manifests/{id}/advance"));
             var current = CurrentStop(m);
             if (current != null && !isOffer)

@@ -108,8 +108,17 @@ namespace Xamarin.Essentials
         /// <summary>When set, GetLocationAsync throws it, as a device does with location off.</summary>
         public static Exception Failure { get; set; }
 
+        /// <summary>When set, the next request never answers, as a device's stuck request does.</summary>
+        public static bool Stalls { get; set; }
+
         public static Task<Location> GetLocationAsync(GeolocationRequest request)
         {
+            if (Stalls)
+            {
+                Stalls = false;
+                return new TaskCompletionSource<Location>().Task;
+            }
+
             if (Failure != null)
             {
                 throw Failure;

@@ -148,6 +148,14 @@ namespace SyreRix.Tests
             return result;
         }
 
+        /// <summary>Counts the property changes the source raises off the main thread, where Android lets no view be touched.</summary>
+        public static Func<int> ChangesOffMain(System.ComponentModel.INotifyPropertyChanged source)
+        {
+            var count = 0;
+            source.PropertyChanged += (s, e) => { if (!MainLooper.IsCurrentThread) Interlocked.Increment(ref count); };
+            return () => count;
+        }
+
         /// <summary>Polls the condition on the main thread until it holds, as a user waits for the screen.</summary>
         public void WaitFor(Func<bool> condition, int seconds = 15, string what = null)
         {

@@ -34,6 +34,7 @@ namespace SyreRix.Tests
         {
             HomeEntryService.Data = null;
             Geolocation.Failure = null;
+            Geolocation.Stalls = false;
             Permissions.Statuses.Clear();
         }
 
@@ -143,6 +144,15 @@ namespace SyreRix.Tests
             Permissions.Statuses["LocationWhenInUse"] = PermissionStatus.Denied;
             Assert.Equal(LocationServicesStatuses.NoPermissions, await _location.GetLocationServicesStatus());
             Assert.True((await _location.GetCurrentPosition()).IsNone);
+        }
+
+        [Fact]
+        public async Task CurrentPosition_AStalledRequestTimesOutAndIsRetried()
+        {
+            Geolocation.Stalls = true;
+            var position = _location.GetCurrentPosition();
+            Assert.Same(position, await Task.WhenAny(position, Task.Delay(TimeSpan.FromSeconds(20))));
+            Assert.True((await position).IsSome);
         }
 
         [Theory]

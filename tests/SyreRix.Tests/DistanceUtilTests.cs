@@ -16,12 +16,12 @@ namespace SyreRix.Tests
         }
 
         [Theory]
-        [InlineData(1, 0, DistanceUtil.Direction.E)]
-        [InlineData(0, 1, DistanceUtil.Direction.S)]
-        [InlineData(-1, 0, DistanceUtil.Direction.W)]
-        [InlineData(0, -1, DistanceUtil.Direction.N)]
-        [InlineData(1, 1, DistanceUtil.Direction.SE)]
-        [InlineData(-1, -1, DistanceUtil.Direction.NW)]
+        [InlineData(1, 0, DistanceUtil.Direction.N)]
+        [InlineData(0, 1, DistanceUtil.Direction.E)]
+        [InlineData(-1, 0, DistanceUtil.Direction.S)]
+        [InlineData(0, -1, DistanceUtil.Direction.W)]
+        [InlineData(1, 1, DistanceUtil.Direction.NE)]
+        [InlineData(-1, -1, DistanceUtil.Direction.SW)]
         public void GetDirection_FromOrigin(float lat, float lon, DistanceUtil.Direction expected)
         {
             Assert.Equal(expected, DistanceUtil.GetDirection(0, 0, lat, lon));

@@ -40,6 +40,7 @@ namespace SyreRix.Tests
                     sent = DateTimeOffset.Parse(run.Tms.State.Positions.Last()["PositionDateTime"].ToString()).LocalDateTime.ToString();
 
                 var about = run.SelectTab("About");
+                var offMain = AppRun.ChangesOffMain(run.OnMain(() => (System.ComponentModel.INotifyPropertyChanged)about.BindingContext));
                 run.WaitFor(() => run.Texts().Contains("Lone Star Logistics") && run.Texts().Contains(sent));
                 var texts = run.Texts();
                 Assert.Equal("True", After(texts, "Push Notifications"));
@@ -70,6 +71,7 @@ namespace SyreRix.Tests
                 Assert.True((bool)info["BatteryEnergySaver"]);
                 Assert.Equal("Cellular", (string)info["NetworkConnection"]);
                 Assert.Equal("fcm-token-7", (string)info["FirebaseToken"]);
+                Assert.Equal(0, offMain());
             }
             finally
             {

@@ -82,7 +82,8 @@ namespace SyreRix.Tests
         public void ConfirmInService_AsksFirst_YesPostsThePositionAndShowsInService()
         {
             using var run = AppRun.Start();
-            OpenProfile(run);
+            var page = OpenProfile(run);
+            var offMain = AppRun.ChangesOffMain(run.OnMain(() => (System.ComponentModel.INotifyPropertyChanged)page.BindingContext));
             const string ask = "In Service: Are you sure you want to place yourself in service?";
 
             run.Answer("No").Tap("Confirm In Service");
@@ -106,6 +107,7 @@ namespace SyreRix.Tests
             }
             // "No" posted nothing: a second confirmation would have been refused with an error.
             Assert.Equal(new[] { ask, ask }, run.Dialogs);
+            Assert.Equal(0, offMain());
         }
 
         [Fact]

@@ -75,6 +75,7 @@ namespace SyreRix.Tests
                 bol["ActualLength"] = 1.016;
                 bol["ActualWidth"] = 1.016;
                 bol["ActualHeight"] = 1.27;
+                Stop(r, 1001, 2)["Address"]["AddressLine1"] = "2100 Industrial Blvd #4";
                 if (!mapLinks)
                 {
                     r.Tms.State.Root["Home"]["Links"] = new JsonArray("Manifests", "GetPlanOffers");
@@ -84,7 +85,7 @@ namespace SyreRix.Tests
             var page = (ManifestStopPage)run.OnMain(() => run.Shown);
             var texts = run.Texts();
             Assert.Equal("Pick Up - Brazos Foods DC", run.OnMain(() => page.Title));
-            Assert.Contains("2100 Industrial Blvd, Dallas, TX 75207", texts);
+            Assert.Contains("2100 Industrial Blvd #4, Dallas, TX 75207", texts);
             Assert.Contains("Dock 4", texts);
             // The window is shown in the stop's time zone, as the manifest shows its stops.
             Assert.Contains(texts, t => t.StartsWith("Earliest ") && t.EndsWith(" CST"));
@@ -116,12 +117,22 @@ namespace SyreRix.Tests
             run.TapView(mapIcon);
             run.WaitFor(() => Launcher.Opened.Count == 1, what: "the maps app");
             Assert.Contains("Confirm: Your maps app is not routed for trucks. Check clearances and restrictions.", run.Dialogs);
-            Assert.Equal("geo:0,0?q=2100 Industrial Blvd, Dallas, TX 75207", Launcher.Opened[0].ToString());
-            run.Answer("OK");
-            run.TapView(gasIcon);
-            run.WaitFor(() => Launcher.Opened.Count == 2, what: "Trimble Maps");
+            Assert.Equal("?q=2100 Industrial Blvd #4, Dallas, TX 75207", Uri.UnescapeDataString(Launcher.Opened[0].Query));
+            // On a device whose decimal separator is a comma.
+            try
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                run.Answer("OK");
+                run.TapView(gasIcon);
+                run.WaitFor(() => Launcher.Opened.Count == 2, what: "Trimble Maps");
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
+            }
             Assert.Contains("Confirm: Trimble Maps opens in your browser. Do not use it while driving.", run.Dialogs);
-            Assert.StartsWith(run.Tms.BaseUrl + "/maps/trimble#11/32.79", Launcher.Opened[1].ToString());
+            Assert.StartsWith(run.Tms.BaseUrl + "/maps/trimble#11/", Launcher.Opened[1].ToString());
+            Assert.Matches(@"#11/32\.79\d*/-96\.82\d*$", Launcher.Opened[1].ToString());
             Launcher.Opened.Clear();
         }
 
@@ -255,6 +266,19 @@ namespace SyreRix.Tests
                 run.Tap("Take Photo");
                 run.OnMain(() => page.FindByName<Editor>("DocumentComment").Text = "Lumper paid in cash");
                 run.WaitFor(() => page.FindByName<Image>("ImagePreview").Source != null, what: "the photo");
+
+                // The server fails the first send (500): the error is shown and the page sends again.
+                JsonNode stored;
+                lock (run.Tms.State)
+                {
+                    stored = run.Tms.State.Manifests[0]["Documents"];
+                    run.Tms.State.Manifests[0]["Documents"] = "down";
+                }
+                var shown = run.OnMain(() => Android.App.AlertDialog.Shown.Count);
+                run.TapToolbar("Send");
+                run.WaitFor(() => Android.App.AlertDialog.Shown.Count > shown, what: "the error");
+                lock (run.Tms.State)
+                    run.Tms.State.Manifests[0]["Documents"] = stored;
                 run.TapToolbar("Send");
 
                 run.WaitFor(() => run.Shown is ManifestPage && run.Find<SyreRix.Forms.UIHelpers.LinkLabelCommand>().Any(l => l.Text == "Documents" && l.Command != null), what: "the manifest");

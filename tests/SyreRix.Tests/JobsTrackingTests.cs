@@ -58,6 +58,20 @@ namespace SyreRix.Tests
                 run.WaitFor(() => map.VisibleRegion != null, what: "the map");
                 Assert.Equal((32.7767, -96.797), run.OnMain(() => (map.VisibleRegion.Center.Latitude, map.VisibleRegion.Center.Longitude)));
 
+                // The maps app opens at the position, also where the decimal separator is a comma.
+                var opened = Launcher.Opened.Count;
+                try
+                {
+                    System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                    run.Answer("OK").TapView(page.FindByName<View>("MapIcon"));
+                    run.WaitFor(() => Launcher.Opened.Count > opened, what: "the maps app");
+                }
+                finally
+                {
+                    System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
+                }
+                Assert.Equal("?q=32.7767,-96.797", Uri.UnescapeDataString(Launcher.Opened.Last().Query));
+
                 Update(run, "Your position was successfully sent to the TMS.");
                 Assert.Equal(32.7767, Tms(run, s => (double)s.Positions.Single()["Lat"]));
                 Update(run, "Cannot send position as it's not due yet.");
@@ -114,7 +128,7 @@ namespace SyreRix.Tests
             ((Handler)Field(service, "_handler")).Post((Action)Field(service, "_runnable"));
             run.WaitFor(() => Tms(run, s => s.Positions.Count) == 1, what: "the position");
             var wakeLock = ((PowerManager)run.Context.GetSystemService(Context.PowerService)).WakeLocks.Single();
-            Assert.True(wakeLock.IsHeld);
+            run.WaitFor(() => !wakeLock.IsHeld, what: "the wake lock's release after the send");
 
             var shown = run.OnMain(() => AlertDialog.Shown.Count);
             Press(notification, "Send Position Update");
@@ -132,6 +146,20 @@ namespace SyreRix.Tests
             run.WaitFor(() => !run.Context.RunningServices.ContainsKey(typeof(PositionUpdateService)), what: "the service to stop");
             Assert.False(wakeLock.IsHeld);
             Assert.Empty(notifications.Notifications);
+        }
+
+        [Fact]
+        public void PositionUpdateService_StartsOnADeviceBeforeApi26()
+        {
+            try
+            {
+                using var run = AppRun.Start(before: r => Build.VERSION.SdkInt = (BuildVersionCodes)25);
+                run.WaitFor(() => run.OnMain(() => run.Context.RunningServices.TryGetValue(typeof(PositionUpdateService), out var s) ? s.ForegroundNotification : null) != null, what: "the service's notification");
+            }
+            finally
+            {
+                Build.VERSION.SdkInt = BuildVersionCodes.Q;
+            }
         }
 
         /// <summary>Flips the carrier's switch as the platform does when the user taps it.</summary>

@@ -143,6 +143,15 @@ namespace SyreRix.Tests
             Pull(run, offers);
             run.WaitFor(() => !page.FindByName<Frame>("OfferFrame").IsVisible);
             Assert.Contains("Workload", run.OnMain(() => run.Tabs.Children.Select(c => c.Title).ToList()));
+
+            // A new offer, with two pulls at once: the list shows it, once.
+            Edit(run, _ => { var offer = rejected["Offer"].DeepClone(); offer["ManifestNumber"] = 5109; run.Tms.State.Offers.Add(offer); });
+            Pull(run, offers);
+            Pull(run, list);
+            run.WaitFor(() => page.FindByName<Frame>("OfferFrame").IsVisible && !offers.IsRefreshing && !list.IsRefreshing);
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(new[] { "Offer #5109" }, Rows(run, offers).Select(r => r[0]));
+            Assert.Contains("Offers (1)", run.OnMain(() => run.Tabs.Children.Select(c => c.Title).ToList()));
         }
 
         /// <summary>
@@ -185,9 +194,12 @@ namespace SyreRix.Tests
             run.Answer("70009").Answer("  ").TapView(addNote);
             run.WaitForDialog("New Note");
             Assert.Contains("Order Number: 70001 | 70009", run.Dialogs);
+            // Meanwhile dispatch took the documents away: the reloaded page offers none.
+            Edit(run, _ => Manifest(run, 1001)["Documents"] = null);
             run.Answer("70009").Answer("Bring two tarps.").TapView(addNote);
             run.WaitFor(() => profile.ViewModel.IsLoaded && profile.ViewModel.Notes.Any(n => n.NoteText == "Bring two tarps."));
             Assert.Contains("Bring two tarps.", run.Texts());
+            Assert.Null(run.OnMain(() => run.Find<LinkLabelCommand>().Single(l => l.Text == "Documents").Command));
             Assert.Equal("Bring two tarps.", (string)Manifest(run, 1001)["Orders"].AsArray().Single(o => (int)o["OrderID"] == 309)["Notes"].AsArray().Single()["NoteText"]);
         }
 

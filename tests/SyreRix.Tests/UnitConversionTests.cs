@@ -21,7 +21,7 @@ namespace SyreRix.Tests
             Assert.Equal(2000, ConversionHelper.RoundWeightFromUnit(2, (int)WeightUnitOfMeasure.Tonne), 5);
 
             Assert.Equal(39.37, ConversionHelper.RoundDimensionToUnit(1, (int)DimensionUnitOfMeasure.Inches));
-            Assert.Equal(3.37021, ConversionHelper.RoundDimensionToUnit(1, (int)DimensionUnitOfMeasure.Feet), 5);
+            Assert.Equal(3.28, ConversionHelper.RoundDimensionToUnit(1, (int)DimensionUnitOfMeasure.Feet));
             Assert.Equal(1.09, ConversionHelper.RoundDimensionToUnit(1, (int)DimensionUnitOfMeasure.Yards));
             Assert.Equal(100, ConversionHelper.RoundDimensionToUnit(1, (int)DimensionUnitOfMeasure.Centimeters));
             Assert.Equal(0, ConversionHelper.RoundDimensionToUnit(1, (int)DimensionUnitOfMeasure.Kilometers));

@@ -97,6 +97,19 @@ namespace SyreRix.Forms.Events
             AddressClickable.GestureRecognizers.Add(gestureNavigation);
         }
 
+        /// <summary>
+        /// A page that has left the navigation stack (delivered, or closed) stops listening for
+        /// signatures; one that is only covered by the signature page keeps listening.
+        /// </summary>
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            if (!Navigation.NavigationStack.Contains(this))
+            {
+                MessagingCenter.Unsubscribe<EventSignaturePage, SignatureCaptured>(this, "SignatureCaptured");
+            }
+        }
+
         private async Task Save()
         {
             // The indicator is hidden only at the end of LoadData, so Save does nothing while the
@@ -183,8 +196,8 @@ namespace SyreRix.Forms.Events
         }
 
         /// <summary>
-        /// The entry passes if any entry behavior reports it valid. The shown error text comes from
-        /// the first behavior.
+        /// The entry passes if every entry behavior reports it valid. The shown error text comes
+        /// from the first behavior that does not.
         /// </summary>
         private bool ValidateForm()
         {
@@ -192,11 +205,11 @@ namespace SyreRix.Forms.Events
             var proofOfDeliveryEntryBehaviors = ProofOfDelivery.Behaviors.OfType<BaseBehavior<Entry>>();
 
             //Validate proof of delivery field
-            if (!proofOfDeliveryEntryBehaviors.Any(x => x.GetIsValid(ProofOfDelivery)))
+            if (!proofOfDeliveryEntryBehaviors.All(x => x.GetIsValid(ProofOfDelivery)))
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    ProofOfDeliveryErrorText.Text = proofOfDeliveryEntryBehaviors.First().GetErrorText(ProofOfDelivery);
+                    ProofOfDeliveryErrorText.Text = proofOfDeliveryEntryBehaviors.First(x => !x.GetIsValid(ProofOfDelivery)).GetErrorText(ProofOfDelivery);
                     ProofOfDeliveryErrorText.IsVisible = true;
                 });
                 return false;

@@ -19,7 +19,7 @@ namespace SyreRix.Forms.Events
             {
                 // Done exports the pad as PNG. The typed name and the bytes go to the page
                 // subscribed to "SignatureCaptured", and then this page closes.
-                var stream = await Signature.GetImageStreamAsync(SignaturePad.Forms.SignatureImageFormat.Png);
+                using var stream = await Signature.GetImageStreamAsync(SignaturePad.Forms.SignatureImageFormat.Png);
 
                 MessagingCenter.Send(this, "SignatureCaptured", new SignatureCaptured
                 {

@@ -201,8 +201,8 @@ namespace SyreRix.Forms.Manifests
 
 				ViewModel.IsPayVisible = Manifest.ManifestRate != null && Manifest.ManifestRate.PayAmount != null;
 
-				// Without a GetDocuments link the command stays as before, which is null on the
-				// first load.
+				// Without a GetDocuments link there is no command, even if an earlier manifest had one.
+				ViewModel.PaperworkPageCommand = null;
 				if (Manifest.Links.Any(x => x.Rel == "GetDocuments"))
 				{
 					ViewModel.PaperworkPageCommand = new Command(async () =>
@@ -213,6 +213,7 @@ namespace SyreRix.Forms.Manifests
 				}
 
 				var getPayAdvance = Manifest.Links.SingleOrDefault(x => x.Rel == "GetPayAdvance");
+				ViewModel.IsAdvanceVisible = false;
 				if (getPayAdvance != null)
 				{
 					await LoadPayAdvance(getPayAdvance);
@@ -222,9 +223,8 @@ namespace SyreRix.Forms.Manifests
 				// not append to the old lists.
 				await ViewModel.Notes.UIThreadClear();
 
-				// Deleted notes are hidden; notes come from every movement, so an order with
-				// several movements can list a note more than once.
-				var notesToAdd = manifest.Movements.SelectMany(x => x.Notes)
+				// Deleted notes are hidden; an order with several movements lists its notes once.
+				var notesToAdd = manifest.Movements.DistinctBy(x => x.OrderID).SelectMany(x => x.Notes)
 					.Where(x => !x.IsDeleted)
 					.ToList();
 
@@ -232,7 +232,7 @@ namespace SyreRix.Forms.Manifests
 
 				await ViewModel.OrderAttributes.UIThreadClear();
 
-				var orderAttributes = manifest.Movements.SelectMany(x => x.Attributes);
+				var orderAttributes = manifest.Movements.DistinctBy(x => x.OrderID).SelectMany(x => x.Attributes);
 
 				var orderAttributeStrings = new List<string>();
 

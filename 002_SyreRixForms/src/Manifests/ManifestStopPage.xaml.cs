@@ -165,6 +165,8 @@ namespace SyreRix.Forms.Manifests
 
             if (uploadLink != null)
             {
+                // Replaces the item a previous load added.
+                ToolbarItems.RemoveByName("Upload Document");
                 ToolbarItems.Add(new ToolbarItem("Upload Document", "ic_file_upload_white.png",
                                     () =>
                                     {
@@ -275,6 +277,7 @@ namespace SyreRix.Forms.Manifests
             BillOfLadings.HeightRequest = BillOfLadings.RowHeight * _stopResponse.BOL.Count() + _stopResponse.BOL.Count();
 
             // set selected item to null so there will be no highlight when the page is navigated to from another page
+            BillOfLadings.ItemSelected -= OnBillOfLadingSelection;
             BillOfLadings.ItemSelected += OnBillOfLadingSelection;
 
             // Cleared first so reloading the stop does not duplicate notes.

@@ -142,20 +142,21 @@ namespace SyreRix.Forms.Manifests
                 await httpClient.QueryAsync<ListView, ManifestsListResponse>(ManifestsListView, clone, ResponseHandler);
             }
 
-            // Cleared before querying so refreshes do not duplicate offers; the list is refilled
-            // by the response callback.
-            Offers.Clear();
+            // A new list per load, so refreshes and overlapping loads do not duplicate offers; it
+            // replaces Offers, and the list's items, once its query finishes.
+            var offers = new List<Manifest>();
             await _offerLink.Value(async x =>
                 {
                     await httpClient.QueryAsync<ListView, ManifestsListResponse>(OfferListView, x, async response =>
                     {
-                        Offers.AddRange(response.Trips);
+                        offers.AddRange(response.Trips);
                     });
 
                     // The count callback, frame visibility and item source are updated together on
                     // the main thread after the offer query finishes.
                     Device.BeginInvokeOnMainThread(() =>
                     {
+                        Offers = offers;
                         _offerCountChanged(Offers.Count);
                         OfferFrame.IsVisible = Offers.Any();
                         OfferListView.ItemsSource = Offers;

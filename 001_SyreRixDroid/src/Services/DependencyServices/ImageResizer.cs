@@ -14,9 +14,9 @@ namespace SyreRix.Droid.Services.DependencyServices
         public byte[] ResizeImage(byte[] imageData, float width, float height)
         {
             // Load the bitmap
-            Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
+            using Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
 
-            Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)width, (int)height, false);
+            using Bitmap resizedImage = Bitmap.CreateScaledBitmap(originalImage, (int)width, (int)height, false);
             using (MemoryStream ms = new MemoryStream())
             {
                 // Always re-encodes as JPEG at quality 100, whatever the input format.
@@ -34,7 +34,7 @@ namespace SyreRix.Droid.Services.DependencyServices
         public byte[] ResizeImage(byte[] imageData, float percentage)
         {
             // Load the bitmap
-            Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
+            using Bitmap originalImage = BitmapFactory.DecodeByteArray(imageData, 0, imageData.Length);
 
             return ResizeImage(imageData, originalImage.Width * percentage, originalImage.Height * percentage);
         }

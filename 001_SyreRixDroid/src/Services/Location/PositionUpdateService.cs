@@ -61,8 +61,8 @@ namespace SyreRix.Droid.Services.Location
                     _handler.PostDelayed(_runnable, DelayBetweenPositionUpdateMilliseconds);
 
                     var powerManager = (PowerManager)GetSystemService(Context.PowerService);
-                    // Partial wake lock keeps the CPU running during the send; each run replaces
-                    // the field, and only the latest one is released in OnDestroy.
+                    // Partial wake lock keeps the CPU running during the send; released when the
+                    // send is done, or in OnDestroy if the service stops during it.
                     _wakeLock = powerManager.NewWakeLock(WakeLockFlags.Partial, PackageName);
                     _wakeLock.Acquire();
 
@@ -106,6 +106,11 @@ namespace SyreRix.Droid.Services.Location
                 catch (Exception exception)
                 {
                     UnhandledExceptionHandler.LogException(exception);
+                }
+                finally
+                {
+                    _wakeLock?.Release();
+                    _wakeLock = null;
                 }
             };
 
@@ -181,12 +186,16 @@ namespace SyreRix.Droid.Services.Location
 
                 Notification.Builder builder = new Notification.Builder(this)
                 .SetContentTitle($"Automatic position update occurring every {automaticPositionUpdateMinutes} minutes")
-                .SetChannelId(ChannelId)
                 .SetSmallIcon(Resource.Mipmap.ic_fulllogo)
                 .SetContentIntent(BuildIntentToShowMainActivity())
                 .AddAction(BuildSendPositionAction())
                 .AddAction(BuildStopServiceAction())
                 .SetOngoing(true);
+                // Channels, and the setter, exist from API 26 (see CreateNotificationChannel).
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
+                {
+                    builder.SetChannelId(ChannelId);
+                }
 
                 Notification notification = builder.Build();
                 // Must follow a StartForegroundService call promptly, or newer Android versions
@@ -228,8 +237,8 @@ namespace SyreRix.Droid.Services.Location
         }
 
         /// <summary>
-        /// Releases the wake lock and removes pending runs so no update fires after the service is
-        /// gone.
+        /// Releases the wake lock, removes pending runs and quits the handler thread so no update
+        /// fires after the service is gone.
         /// </summary>
         public override void OnDestroy()
         {
@@ -240,6 +249,7 @@ namespace SyreRix.Droid.Services.Location
                 _wakeLock = null;
             }
             _handler.RemoveCallbacks(_runnable);
+            _handlerThread.Quit();
             var manager = (NotificationManager)GetSystemService(NotificationService);
             manager.Cancel(ServiceRunningNotificationID);
             base.OnDestroy();

@@ -104,14 +104,14 @@ namespace SyreRix.SharedKernel.Helpers
         /// <returns></returns>
         public static double RoundDimensionToUnit(float value, int dimUoM)
         {
-            // Most branches round to 2 decimals. Example: 1 gives 39.37 in, 1.09 yd and 100 cm.
+            // Results are rounded to 2 decimals. Example: 1 gives 39.37 in, 3.28 ft, 1.09 yd and 100 cm.
             switch ((DimensionUnitOfMeasure) dimUoM)
             {
                 case DimensionUnitOfMeasure.Inches:
                     return Math.Round(value * 39.3701, 2);
                 case DimensionUnitOfMeasure.Feet:
                     var num = value / 0.3048;
-                    return (num - Math.Truncate(num)) / 0.08333;
+                    return Math.Round(num, 2);
                 case DimensionUnitOfMeasure.Yards:
                     return Math.Round(value * 1.09361, 2);
                 case DimensionUnitOfMeasure.Millimeters:

@@ -59,6 +59,7 @@ namespace SyreRix.SharedKernel.Services
             AsyncTimeoutPolicy asyncTimeoutPolicy = Policy
                 .TimeoutAsync(
                     TimeSpan.FromSeconds(timeoutSeconds),
+                    TimeoutStrategy.Pessimistic,
                     onTimeoutAsync: (context, timespan, task) =>
                     {
                         _logManager.GetLogger()

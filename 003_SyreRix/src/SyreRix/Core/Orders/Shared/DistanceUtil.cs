@@ -56,9 +56,10 @@ namespace SyreRix.Core.Orders.Shared {
 
         public static Direction GetDirection(float lat1, float lon1, float lat2, float lon2) {
             // Uses raw degree differences, with latitude as y and longitude as x. The angle is
-            // shifted into 0..2π and split into 45° sectors. Convert.ToInt32 rounds to nearest,
-            // with ties to even, and % 8 folds sector 8 back to 0. NA is never returned.
-            return (Direction) (Convert.ToInt32 (((Math.Atan2 (lat2 - lat1, lon2 - lon1) + Math.PI) / (Math.PI / 4.0))) % 8);
+            // turned so that north is sector 0 (counted anticlockwise, as the enum is) and split
+            // into 45° sectors. Convert.ToInt32 rounds to nearest, with ties to even, and % 8
+            // folds the sectors past 7 back. NA is never returned.
+            return (Direction) (Convert.ToInt32 (((Math.Atan2 (lat2 - lat1, lon2 - lon1) + Math.PI * 1.5) / (Math.PI / 4.0))) % 8);
         }
 
         /// <summary>
