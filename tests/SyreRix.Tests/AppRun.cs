@@ -156,6 +156,20 @@ namespace SyreRix.Tests
             return () => count;
         }
 
+        /// <summary>Runs the action as on a device set to that culture (its decimal separator, for one).</summary>
+        public static void InCulture(string name, Action action)
+        {
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo(name);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
+            }
+        }
+
         /// <summary>Polls the condition on the main thread until it holds, as a user waits for the screen.</summary>
         public void WaitFor(Func<bool> condition, int seconds = 15, string what = null)
         {

@@ -119,17 +119,12 @@ namespace SyreRix.Tests
             Assert.Contains("Confirm: Your maps app is not routed for trucks. Check clearances and restrictions.", run.Dialogs);
             Assert.Equal("?q=2100 Industrial Blvd #4, Dallas, TX 75207", Uri.UnescapeDataString(Launcher.Opened[0].Query));
             // On a device whose decimal separator is a comma.
-            try
+            AppRun.InCulture("de-DE", () =>
             {
-                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
                 run.Answer("OK");
                 run.TapView(gasIcon);
                 run.WaitFor(() => Launcher.Opened.Count == 2, what: "Trimble Maps");
-            }
-            finally
-            {
-                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
-            }
+            });
             Assert.Contains("Confirm: Trimble Maps opens in your browser. Do not use it while driving.", run.Dialogs);
             Assert.StartsWith(run.Tms.BaseUrl + "/maps/trimble#11/", Launcher.Opened[1].ToString());
             Assert.Matches(@"#11/32\.79\d*/-96\.82\d*$", Launcher.Opened[1].ToString());

@@ -60,16 +60,11 @@ namespace SyreRix.Tests
 
                 // The maps app opens at the position, also where the decimal separator is a comma.
                 var opened = Launcher.Opened.Count;
-                try
+                AppRun.InCulture("de-DE", () =>
                 {
-                    System.Globalization.CultureInfo.DefaultThreadCurrentCulture = new System.Globalization.CultureInfo("de-DE");
                     run.Answer("OK").TapView(page.FindByName<View>("MapIcon"));
                     run.WaitFor(() => Launcher.Opened.Count > opened, what: "the maps app");
-                }
-                finally
-                {
-                    System.Globalization.CultureInfo.DefaultThreadCurrentCulture = null;
-                }
+                });
                 Assert.Equal("?q=32.7767,-96.797", Uri.UnescapeDataString(Launcher.Opened.Last().Query));
 
                 Update(run, "Your position was successfully sent to the TMS.");
