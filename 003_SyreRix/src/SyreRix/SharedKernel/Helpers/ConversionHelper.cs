@@ -19,12 +19,12 @@ namespace SyreRix.SharedKernel.Helpers
         {
             // Math.Round rounds halves to even by default: 2.5 gives 2 and 3.5 gives 4. Results
             // outside the int range do not convert meaningfully.
-            return (int) Math.Round((double) value, 0);
+            return (int) Math.Round(value, 0);
         }
 
         public static int RoundToInteger(double value)
         {
-            return (int) Math.Round((double) value, 0);
+            return (int) Math.Round(value, 0);
         }
 
         /// <summary>

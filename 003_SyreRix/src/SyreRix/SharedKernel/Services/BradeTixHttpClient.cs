@@ -97,7 +97,7 @@ namespace SyreRix.SharedKernel.Services
         /// A 60-second span used for the per-request cancellation tokens created when the caller
         /// supplies none.
         /// </summary>
-        private static readonly TimeSpan          HttpTimeoutSeconds = TimeSpan.FromSeconds(60);
+        private static readonly TimeSpan          HttpTimeout = TimeSpan.FromSeconds(60);
         
         public  HttpClient  BaseClient { get; private set; }
 
@@ -169,10 +169,10 @@ namespace SyreRix.SharedKernel.Services
         /// </summary>
         private void UpdateTokenIfHeaderExists(HttpResponseMessage response)
         {
-            var resSetAuth = response.Headers.SingleOrDefault(x => x.Key.ToUpperInvariant() == "SET-AUTHORIZATION");
-            if (resSetAuth.Value != null && resSetAuth.Value.Any())
+            var setAuthorization = response.Headers.SingleOrDefault(x => x.Key.ToUpperInvariant() == "SET-AUTHORIZATION");
+            if (setAuthorization.Value != null && setAuthorization.Value.Any())
             {
-                var jwt = resSetAuth.Value.First();
+                var jwt = setAuthorization.Value.First();
 
                 _storageService.Set(ApplicationProperties.Jwt, jwt);
                 BaseClient.SetAuthorization(jwt);
@@ -592,16 +592,16 @@ namespace SyreRix.SharedKernel.Services
         /// </summary>
         public CancellationToken CreateCancellationToken(TimeSpan cancelAfter)
         {
-            CancellationTokenSource cancelationTokenSource = new CancellationTokenSource();
-            cancelationTokenSource.CancelAfter(cancelAfter);
-            return cancelationTokenSource.Token;
+            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+            cancellationTokenSource.CancelAfter(cancelAfter);
+            return cancellationTokenSource.Token;
         }
 
         public CancellationToken CreateCancellationToken()
         {
-            CancellationTokenSource cancelationTokenSource = new CancellationTokenSource();
-            cancelationTokenSource.CancelAfter(HttpTimeoutSeconds);
-            return cancelationTokenSource.Token;
+            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+            cancellationTokenSource.CancelAfter(HttpTimeout);
+            return cancellationTokenSource.Token;
         }
 
         /// <summary>

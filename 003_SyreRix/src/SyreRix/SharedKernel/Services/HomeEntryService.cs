@@ -156,8 +156,7 @@ namespace SyreRix.SharedKernel.Services
                 throw new NoAccountsException();
             }
 
-            var any = _bradeTixHttpClientFactory.Any();
-            return await FetchHome(any, options);
+            return await FetchHome(_bradeTixHttpClientFactory.Any(), options);
         }
 
         /// <summary>
@@ -237,8 +236,8 @@ namespace SyreRix.SharedKernel.Services
             // Goes through FetchHome, so it uses the cache and throws NoAccountsException without
             // an account. SingleOrDefault throws if more than one command has the rel
             // "UpdateDeviceInfo".
-            var _ = await FetchHome();
-            var cmd = _.Commands.SingleOrDefault(x => x.Rel == "UpdateDeviceInfo");
+            var home = await FetchHome();
+            var cmd = home.Commands.SingleOrDefault(x => x.Rel == "UpdateDeviceInfo");
             if (cmd == null)
             {
                 _logger.Debug("SendDeviceInfo:NoCommand");

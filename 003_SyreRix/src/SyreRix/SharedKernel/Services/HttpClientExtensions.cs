@@ -22,8 +22,7 @@ namespace SyreRix.SharedKernel.Services
         {
             // Takes the unnamed client from the factory, then the typed factory wraps it.
             var httpClient = httpClientFactory.CreateClient();
-            var client = typedHttpClientFactory.CreateClient(httpClient);
-            return client;
+            return typedHttpClientFactory.CreateClient(httpClient);
         }
     }
 }

@@ -90,8 +90,7 @@ namespace SyreRix.SharedKernel.Services
         /// </summary>
         async Task<Location> GetPosition()
         {
-            var location = await Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(timeoutSeconds)));
-            return location;
+            return await Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(timeoutSeconds)));
         }
         /// <summary>
         /// Returns None when permission is missing, when no fix is returned, on any caught error,

@@ -95,10 +95,10 @@ namespace SyreRix.SharedKernel.Services
 
             // Every type is ignored while no token is stored, ReplaceJwt included. A token can
             // therefore only be replaced while one already exists.
-            var jwT = _storageService.Get(ApplicationProperties.Jwt);
+            var jwt = _storageService.Get(ApplicationProperties.Jwt);
 
 
-            if (string.IsNullOrEmpty(jwT))
+            if (string.IsNullOrEmpty(jwt))
             {
                 _logger.Debug($"NotificationService:HandleNotification:NoAccounts");
                 return;
@@ -125,8 +125,8 @@ namespace SyreRix.SharedKernel.Services
                     {
                         // The carriers from home decide whether the device flag may be switched
                         // off.
-                        var homeviewmodel = await _homeService.FetchHome();
-                        _tracking.DisableTrackingOnDevice(homeviewmodel);
+                        var home = await _homeService.FetchHome();
+                        _tracking.DisableTrackingOnDevice(home);
                     }
                     break;
                 case EnableTracking:

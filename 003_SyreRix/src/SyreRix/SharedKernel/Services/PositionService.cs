@@ -31,7 +31,7 @@ namespace SyreRix.SharedKernel.Services
         /// process, and the due check inside the gate sees the timestamp stored by the previous
         /// send.
         /// </summary>
-        private static readonly SemaphoreSlim SemaphoreSlim = new SemaphoreSlim(1, 1);
+        private static readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// Resolves every dependency from the Xamarin.Forms DependencyService. Each one must be
@@ -250,7 +250,7 @@ namespace SyreRix.SharedKernel.Services
             // The gate is taken before the check below is repeated. Two concurrent callers
             // therefore cannot both pass the interval test and both send: the second sees the
             // timestamp the first one stored.
-            await SemaphoreSlim.WaitAsync();
+            await _sendLock.WaitAsync();
             try
             {
                 // Check position update requirements
@@ -303,7 +303,7 @@ namespace SyreRix.SharedKernel.Services
             {
                 // Released in finally so that an early return or an exception cannot leave the
                 // gate held and block every later send.
-                SemaphoreSlim.Release();
+                _sendLock.Release();
             }
         }
 
@@ -329,7 +329,7 @@ namespace SyreRix.SharedKernel.Services
 
             // Check the tracking interval
             var currentPositionInterval =
-                _storageService.Get<int>(ApplicationProperties.TrackingInterval, (int) TimeSpan.FromMinutes(5).Minutes);
+                _storageService.Get<int>(ApplicationProperties.TrackingInterval, TimeSpan.FromMinutes(5).Minutes);
             _logger.Debug($"PositionShouldUpdate:Interval:{currentPositionInterval}");
 
             // calculate the time difference between now and last position update
