@@ -59,7 +59,7 @@ namespace SyreRix.Droid
 
     public class MainActivity : FormsAppCompatActivity
     {
-        private SyreRix.Forms.App _app;
+        private App _app;
 
         // Exported under this name so a test runner can call it from Java. Preserve keeps the
         // linker from stripping it.
@@ -71,18 +71,18 @@ namespace SyreRix.Droid
             // Closing the logger flushes buffered entries and releases the log file so it can be
             // read in full. A new logger is created below once the read is done.
             Log.CloseAndFlush();
-            var fileNameDate = SyreRix.SharedKernel.Contracts.FileLogger.DateFileName();
+            var fileNameDate = FileLogger.DateFileName();
 
             byte[] bits;
             // OpenOrCreate opens an empty file when today's log does not exist yet, so the search
             // then finds nothing.
-            using (var source = System.IO.File.Open(fileNameDate, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read))
+            using (var source = File.Open(fileNameDate, FileMode.OpenOrCreate, FileAccess.Read, FileShare.Read))
             {
                 bits = new byte[source.Length];
                 source.Read(bits, 0, (int)source.Length);
             }
 
-            SyreRix.SharedKernel.Contracts.FileLogger.CreateLogger();
+            FileLogger.CreateLogger();
 
             // ASCII turns every non-ASCII byte into '?', so search strings with such characters
             // never match.
@@ -95,8 +95,8 @@ namespace SyreRix.Droid
         [Export("InitAppBackdoor")]
         public async void InitAppBackdoor(string homeUrl)
         {
-            ILegacyAuthenticationService gAuth = DependencyService.Get<ILegacyAuthenticationService>();
-            gAuth.SaveCredentials("faketoken", Guid.NewGuid());
+            ILegacyAuthenticationService legacyAuthenticationService = DependencyService.Get<ILegacyAuthenticationService>();
+            legacyAuthenticationService.SaveCredentials("faketoken", Guid.NewGuid());
 
             var storage = DependencyService.Get<IStorageService>();
             storage.Set(global::SharedKernel.GlobalModels.ApplicationProperties.HomeUrl, homeUrl);
@@ -122,7 +122,7 @@ namespace SyreRix.Droid
             // them.
             base.OnCreate(bundle);
 
-            Xamarin.Essentials.Platform.Init(this, bundle);
+            Platform.Init(this, bundle);
 
             CrossCurrentActivity.Current.Activity = this;
 
@@ -148,9 +148,9 @@ namespace SyreRix.Droid
             ILogManager logManager = DependencyService.Get<ILogManager>();
             IStorageService storageService = DependencyService.Get<IStorageService>();
             IPermissionsService permissionService = DependencyService.Get<IPermissionsService>();
-            ILegacyAuthenticationService gAuth = DependencyService.Get<ILegacyAuthenticationService>();
+            ILegacyAuthenticationService legacyAuthenticationService = DependencyService.Get<ILegacyAuthenticationService>();
             IMessageService messageService = DependencyService.Get<IMessageService>();
-            IHomeService homService = DependencyService.Get<IHomeService>();
+            IHomeService homeService = DependencyService.Get<IHomeService>();
             IDialogService dialogService = DependencyService.Get<IDialogService>();
             IDatabaseAccess databaseAccess = DependencyService.Get<IDatabaseAccess>();
             ITracking tracking = DependencyService.Get<ITracking>();
@@ -158,7 +158,7 @@ namespace SyreRix.Droid
             // One-time migration from xamarin.auth to new authentication service
             var store = AccountStore.Create(this);
             var accounts = store.FindAccountsForService("VelraTec");
-            gAuth.MigrateAllAccounts(accounts);
+            legacyAuthenticationService.MigrateAllAccounts(accounts);
             foreach (Account acc in accounts)
             {
                 // Accounts are deleted only after migration has returned, so a failed migration
@@ -176,7 +176,7 @@ namespace SyreRix.Droid
             if (tracking.IsTrackingOnDevice())
                 this.StartForegroundServiceCompat<PositionUpdateService>();
             Log.Logger.Debug("MainActivity:LoadApplication");
-            _app = new SyreRix.Forms.App(homService, messageService, logManager, databaseAccess, tracking, storageService);
+            _app = new App(homeService, messageService, logManager, databaseAccess, tracking, storageService);
             LoadApplication(_app);
 
             Log.Logger.Debug("MainActivity:Done");
@@ -191,7 +191,7 @@ namespace SyreRix.Droid
         public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Android.Content.PM.Permission[] grantResults)
         {
             // Both permission libraries need the result to complete their pending requests.
-            Xamarin.Essentials.Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            Platform.OnRequestPermissionsResult(requestCode, permissions, grantResults);
             PermissionsImplementation.Current.OnRequestPermissionsResult(requestCode, permissions, grantResults);
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }

@@ -495,5 +495,5 @@ namespace Android.Content.PM
     public enum Permission { }
 
     [Flags]
-    public enum ForegroundService { Location = 8 }
+    public enum ForegroundService { TypeLocation = 8 }
 }

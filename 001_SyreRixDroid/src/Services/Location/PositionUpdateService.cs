@@ -19,7 +19,7 @@ namespace SyreRix.Droid.Services.Location
     /// Foreground service typed as location, so the system allows position access while the app is
     /// in the background.
     /// </summary>
-    [Service(ForegroundServiceType = Android.Content.PM.ForegroundService.Location)]
+    [Service(ForegroundServiceType = Android.Content.PM.ForegroundService.TypeLocation)]
     public class PositionUpdateService : Service
     {
         public const string ChannelId = "com.syrerix.circlemobile";
@@ -70,34 +70,34 @@ namespace SyreRix.Droid.Services.Location
 
                     // Services are built fresh each run instead of taken from the Forms
                     // DependencyService.
-                    var log = new LoggingServiceManager();
+                    var logManager = new LoggingServiceManager();
                     var storage = new StorageServiceImplementation();
-                    var permissionsService = PermissionsService.Factory(log);
+                    var permissionsService = PermissionsService.Factory(logManager);
                     var databaseAccess = new DatabaseAccess();
-                    var httpClient = BradeTixHttpClientFactory.Factory(databaseAccess,
-                        log,
+                    var httpClientFactory = BradeTixHttpClientFactory.Factory(databaseAccess,
+                        logManager,
                         storage,
                         new Xamarin.Android.Net.AndroidClientHandler());
-                    var messageService = MessageService.Factory(log);
+                    var messageService = MessageService.Factory(logManager);
                     var networkCarrierService = new NetworkCarrierImplementation();
-                    var locationService = LocationService.Factory(log, permissionsService);
-                    var trackingService = Tracking.Factory(storage, httpClient);
+                    var locationService = LocationService.Factory(logManager, permissionsService);
+                    var trackingService = Tracking.Factory(storage, httpClientFactory);
                     var homeService = HomeEntryService.Factory(storage,
                         networkCarrierService,
-                        httpClient,
+                        httpClientFactory,
                         locationService,
                         permissionsService,
                         trackingService,
                         databaseAccess,
-                        log);
+                        logManager);
                     var positionService = PositionService.Factory(locationService,
                         storage,
-                        httpClient,
+                        httpClientFactory,
                         messageService,
                         homeService,
                         databaseAccess,
                         trackingService,
-                        log);
+                        logManager);
 
                     // Runs in the background, so errors are not shown as dialogs.
                     var fetchHomeOptions = new FetchHomeOptions() { ShowErrorDialog = false };
@@ -217,8 +217,7 @@ namespace SyreRix.Droid.Services.Location
             // two pending intents distinct.
             var stopServicePendingIntent = PendingIntent.GetService(this, 0, stopServiceIntent, 0);
 
-            Notification.Action.Builder builder = new Notification.Action.Builder(Android.Resource.Drawable.IcMenuMyLocation, "Stop Tracking", stopServicePendingIntent);
-            return builder.Build();
+            return new Notification.Action.Builder(Android.Resource.Drawable.IcMenuMyLocation, "Stop Tracking", stopServicePendingIntent).Build();
         }
 
         private Notification.Action BuildSendPositionAction()
@@ -227,8 +226,7 @@ namespace SyreRix.Droid.Services.Location
             sendPositionIntent.SetAction(ActionSendPosition);
             var sendPositionPendingIntent = PendingIntent.GetService(this, 0, sendPositionIntent, 0);
 
-            Notification.Action.Builder builder = new Notification.Action.Builder(Android.Resource.Drawable.IcMenuMyLocation, "Send Position Update", sendPositionPendingIntent);
-            return builder.Build();
+            return new Notification.Action.Builder(Android.Resource.Drawable.IcMenuMyLocation, "Send Position Update", sendPositionPendingIntent).Build();
         }
 
         public override IBinder OnBind(Intent intent)
@@ -261,8 +259,7 @@ namespace SyreRix.Droid.Services.Location
             notificationIntent.SetAction(ActionMainActivity);
             // UpdateCurrent refreshes the extras of an existing matching pending intent rather
             // than creating a second one.
-            var pendingIntent = PendingIntent.GetActivity(this, 0, notificationIntent, PendingIntentFlags.UpdateCurrent);
-            return pendingIntent;
+            return PendingIntent.GetActivity(this, 0, notificationIntent, PendingIntentFlags.UpdateCurrent);
         }
 
         private void CreateNotificationChannel()
