@@ -18,7 +18,7 @@ namespace SyreRix.Forms
 {
     public partial class AboutPage : ContentPage
     {
-        private SitemapCommand _sendLogsLink;
+        private SitemapCommand _sendLogsCommand;
         private readonly IHomeService _homeService;
         private readonly IStorageService _storageService;
         private readonly ITracking _tracking;
@@ -99,7 +99,7 @@ namespace SyreRix.Forms
                 // SingleOrDefault leaves this null when the home has no "UploadDeviceLogs"
                 // command, and throws if it has more than one; the log page then receives whatever
                 // is stored here.
-                _sendLogsLink = homeViewModel.Commands.SingleOrDefault(x => x.Rel == "UploadDeviceLogs");
+                _sendLogsCommand = homeViewModel.Commands.SingleOrDefault(x => x.Rel == "UploadDeviceLogs");
 
                 // Resumes on the UI thread, where the bound view model is updated.
                 var appInfo = await _homeService.AppInfo();
@@ -273,11 +273,11 @@ namespace SyreRix.Forms
         {
         }
 
-        private void AboutToolbarItem_OnClicked(object sender, EventArgs e)
+        private void LogsToolbarItem_OnClicked(object sender, EventArgs e)
         {
             // The link may be null when the home offered no log upload command.
             Navigation
-                .PushAsync(new LogPage(_sendLogsLink))
+                .PushAsync(new LogPage(_sendLogsCommand))
                 .FireAndForgetSafeAsync(new ErrorHandler());
         }
 

@@ -24,7 +24,7 @@ namespace SyreRix.Forms
         private readonly CarrierInfoViewModel _carrierInfoViewModel;
         private readonly IBradeTixHttpClient _httpClient;
         private readonly IHomeService _homeService;
-        private SitemapCommand _confirmInServiceLink;
+        private SitemapCommand _confirmInServiceCommand;
         private SitemapLink _getRequestOutOfServiceLink;
         /// <summary>
         /// Set only after a fully successful load; a failed load leaves it false so the next
@@ -121,8 +121,8 @@ namespace SyreRix.Forms
 
                 // Null when the server offers no such command; the button is enabled only when the
                 // link exists.
-                _confirmInServiceLink = response.Commands.SingleOrDefault(x => x.Rel == "ConfirmInService");
-                _viewModel.CanConfirmInService = _confirmInServiceLink != null;
+                _confirmInServiceCommand = response.Commands.SingleOrDefault(x => x.Rel == "ConfirmInService");
+                _viewModel.CanConfirmInService = _confirmInServiceCommand != null;
 
                 _getRequestOutOfServiceLink = response.Links.SingleOrDefault(x => x.Rel == "GetRequestOutOfService");
                 _viewModel.CanRequestOutOfService = _getRequestOutOfServiceLink != null;
@@ -297,7 +297,7 @@ namespace SyreRix.Forms
                     () => default(object));
 
                     // Resumes on the UI thread, where LoadData updates the bound view model.
-                    await _httpClient.CommandAsync(_confirmInServiceLink, payload);
+                    await _httpClient.CommandAsync(_confirmInServiceCommand, payload);
                     await LoadData(true);
                 }
             }

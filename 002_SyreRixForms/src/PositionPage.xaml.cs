@@ -12,7 +12,7 @@ namespace SyreRix.Forms
 {
     public partial class PositionPage : ContentPage
     {
-        readonly SitemapCommand _cmd;
+        readonly SitemapCommand _positionUpdateCommand;
         Position _currentPosition;
         /// <summary>
         /// Default Maybe until OnAppearing fills it from the home links; taps before that do
@@ -22,9 +22,9 @@ namespace SyreRix.Forms
         Maybe<SitemapLink> _defaultMapApp;
         private readonly IHomeService _homeService;
 
-        public PositionPage(SitemapCommand cmd)
+        public PositionPage(SitemapCommand positionUpdateCommand)
         {
-            _cmd = cmd;
+            _positionUpdateCommand = positionUpdateCommand;
             InitializeComponent();
             _homeService = DependencyService.Get<IHomeService>();
 
@@ -132,7 +132,7 @@ namespace SyreRix.Forms
             });
 
             IPositionService positionService = DependencyService.Get<IPositionService>();
-            SendPositionUpdateResult positionResult = await positionService.SendPositionUpdate(_cmd).ConfigureAwait(false);
+            SendPositionUpdateResult positionResult = await positionService.SendPositionUpdate(_positionUpdateCommand).ConfigureAwait(false);
 
             // Awaited so the spinner is hidden only after the user closes the result alert.
             await Device.InvokeOnMainThreadAsync(async () => {

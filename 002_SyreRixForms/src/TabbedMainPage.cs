@@ -38,9 +38,9 @@ namespace SyreRix.Forms
         {
             // Active Work
             _homeResponse.Links.SingleOrMaybe(x => x.Rel == "Manifests").Value(
-                activeManifestList =>
+                manifestsLink =>
                 {
-                    var activeTab = new NavigationPage(new ManifestActiveList(activeManifestList))
+                    var activeTab = new NavigationPage(new ManifestActiveList(manifestsLink))
                     {
                         Title = "Active Work"
                     };

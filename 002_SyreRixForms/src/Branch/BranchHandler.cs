@@ -23,7 +23,7 @@ namespace SyreRix.Forms.Branch
         {
             _databaseAccess = databaseAccess;
             _storageService = storageService;
-            _logger = logManager.GetLogger("/Users/runner/work/1/s/SyreRix.Forms/Branch/BranchHandler.cs");
+            _logger = logManager.GetLogger();
         }
 
         /// <summary>

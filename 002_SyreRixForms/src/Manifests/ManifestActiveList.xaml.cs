@@ -15,7 +15,7 @@ using static SyreRix.Forms.Manifests.ManifestListItemModels;
 namespace SyreRix.Forms.Manifests {
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class ManifestActiveList : ContentPage {
-		readonly SitemapLink _cmd;
+		readonly SitemapLink _manifestsLink;
 		private IList<Manifest> _trips;
 		private readonly IHomeService _homeService;
 
@@ -23,12 +23,12 @@ namespace SyreRix.Forms.Manifests {
 		/// Each appearance reloads data, so with exactly one active manifest the page pushes that
 		/// manifest every time it reappears.
 		/// </summary>
-		public ManifestActiveList (SitemapLink cmd) {
+		public ManifestActiveList (SitemapLink manifestsLink) {
 			InitializeComponent();
 			Title = "Active Work";
 
 			ManifestsListView.ItemTemplate = new DataTemplate(typeof(ManifestListCell));
-			_cmd = cmd;
+			_manifestsLink = manifestsLink;
 
 			_homeService = DependencyService.Get<IHomeService>();
 
@@ -57,7 +57,7 @@ namespace SyreRix.Forms.Manifests {
 
 		private async Task LoadData() {
 			try {
-				await DependencyService.Get<BradeTixHttpClientFactory>().GetHttpClient().QueryAsync<ListView, ManifestsListResponse>(ManifestsListView, _cmd, async response => {
+				await DependencyService.Get<BradeTixHttpClientFactory>().GetHttpClient().QueryAsync<ListView, ManifestsListResponse>(ManifestsListView, _manifestsLink, async response => {
 					// The response list is kept so a tapped row can be resolved back to its
 					// manifest by ID.
 					_trips = response.Trips;

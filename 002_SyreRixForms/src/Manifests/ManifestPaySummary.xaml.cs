@@ -34,10 +34,10 @@ namespace SyreRix.Forms.Manifests
         /// Pay items and deductions come from two separate links and are loaded in parallel; the
         /// net total waits for both.
         /// </summary>
-        public ManifestPaySummary(SitemapLink PayItemsLink, SitemapLink DeductionItemsLink)
+        public ManifestPaySummary(SitemapLink payItemsLink, SitemapLink deductionItemsLink)
         {
-            this.DeductionItemsLink = DeductionItemsLink;
-            this.PayItemsLink = PayItemsLink;
+            DeductionItemsLink = deductionItemsLink;
+            PayItemsLink = payItemsLink;
             this.InitializeComponent();
             
             LoadData().FireAndForgetSafeAsync(new ErrorHandler());
@@ -47,7 +47,7 @@ namespace SyreRix.Forms.Manifests
         {
             // Both loads must finish before totals are computed, because _pay and _deductions are
             // set only inside their query callbacks.
-            await Task.WhenAll(this.LoadPayItems(), this.LoadDedutionsItems());
+            await Task.WhenAll(this.LoadPayItems(), this.LoadDeductionItems());
 
             // The first pay item's currency labels the pay and net totals; items in other
             // currencies are still summed as if they shared it.
@@ -99,7 +99,7 @@ namespace SyreRix.Forms.Manifests
             });
         }
 
-        public async Task LoadDedutionsItems()
+        public async Task LoadDeductionItems()
         {
             var client = DependencyService.Get<BradeTixHttpClientFactory>().GetHttpClient();
             await client.QueryAsync(this.DeductionLoading, DeductionItemsLink, (DeductionLineItemsResponse response) =>
@@ -128,12 +128,11 @@ namespace SyreRix.Forms.Manifests
                 HorizontalOptions = LayoutOptions.StartAndExpand
             });
 
-            // The row shows the line amount, quantity times rate, not the unit rate itself,
-            // despite the variable name.
-            var rate = new CurrencyAmountViewModel(payItem.Quantity * payItem.Rate, payItem.Currency); 
+            // The row shows the line amount, quantity times rate, not the unit rate itself.
+            var lineAmount = new CurrencyAmountViewModel(payItem.Quantity * payItem.Rate, payItem.Currency); 
             stack.Children.Add(new Label()
             {
-                Text = rate.Display,
+                Text = lineAmount.Display,
                 HorizontalOptions = LayoutOptions.EndAndExpand
             });
 

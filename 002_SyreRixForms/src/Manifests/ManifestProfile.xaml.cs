@@ -406,7 +406,7 @@ namespace SyreRix.Forms.Manifests
 					new AddNoteCommand.Note
 					{
 						NoteText = noteText,
-						Priority = 2079,
+						Priority = (int)NotePriority.Normal,
 						ShareWithDriver = true
 					}
 				}

@@ -303,7 +303,7 @@ namespace SyreRix.Forms.Manifests
                 Notes.Children.Add(stack);
             }
 
-            PointsOfInterest.HeightRequest = PointsOfInterest.RowHeight * 0 + 3 * 0;
+            PointsOfInterest.HeightRequest = 0;
 
             ActivityIndicator.IsVisible = false;
             EventView.IsVisible = true;
