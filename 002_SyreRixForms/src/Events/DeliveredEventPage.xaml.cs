@@ -29,7 +29,7 @@ namespace SyreRix.Forms.Events
         private readonly IBradeTixHttpClient _httpClient;
         private readonly IList<OrderViewModel> _orders;
         private SitemapLink _link;
-        private DeliveredViewModel DeliveredResponse;
+        private DeliveredViewModel _deliveredResponse;
         private byte[] _imageSignature;
         private readonly DeliverEventViewModel _viewModel;
 
@@ -80,21 +80,21 @@ namespace SyreRix.Forms.Events
             });
 
             //Gestures
-            var imgAddSignature = new TapGestureRecognizer();
-            imgAddSignature.Tapped += (s, e) =>
+            var signatureIconTap = new TapGestureRecognizer();
+            signatureIconTap.Tapped += (s, e) =>
             {
                 // Passes the name typed so far, the first delivery's name (null when there are
                 // none) and the stop address.
-                Navigation.PushAsync(new EventSignaturePage(ProofOfDelivery.Text, DeliveredResponse.Summary.Deliveries.FirstOrDefault()?.Name, DeliveredResponse.Summary.Address)).FireAndForgetSafeAsync(new ErrorHandler());
+                Navigation.PushAsync(new EventSignaturePage(ProofOfDelivery.Text, _deliveredResponse.Summary.Deliveries.FirstOrDefault()?.Name, _deliveredResponse.Summary.Address)).FireAndForgetSafeAsync(new ErrorHandler());
             };
-            SignatureIcon.GestureRecognizers.Add(imgAddSignature);
+            SignatureIcon.GestureRecognizers.Add(signatureIconTap);
 
-            var gestureNavigation = new TapGestureRecognizer();
-            gestureNavigation.Tapped += async (s, e) =>
+            var addressTap = new TapGestureRecognizer();
+            addressTap.Tapped += async (s, e) =>
             {
-                await OpenExternalApp.LaunchMap(DeliveredResponse.Summary.Address);
+                await OpenExternalApp.LaunchMap(_deliveredResponse.Summary.Address);
             };
-            AddressClickable.GestureRecognizers.Add(gestureNavigation);
+            AddressClickable.GestureRecognizers.Add(addressTap);
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace SyreRix.Forms.Events
                 return;
             }
 
-            if (DeliveredResponse == null)
+            if (_deliveredResponse == null)
             {
                 return;
             }
@@ -150,31 +150,28 @@ namespace SyreRix.Forms.Events
 
             // SingleOrDefault throws if more than one command has Rel "Empty". When there is none,
             // Save returns without any message.
-            var executionCommand = DeliveredResponse.Commands.Where(x => x.Rel == "Empty").SingleOrDefault();
+            var executionCommand = _deliveredResponse.Commands.Where(x => x.Rel == "Empty").SingleOrDefault();
             if (executionCommand == null)
             {
                 return;
             }
 
-            var proofTest = ProofOfDelivery.Text;
-            // The date picker gives midnight of the chosen day, so adding a time of 14:30 gives
-            // 14:30 on that day.
-            var timeTest = DeliveredDate.Date + DeliveredTime.Time;
-
             // The signature is optional. Without one, an empty string is sent.
             string base64SignatureString = "";
             if (_imageSignature != null)
             {
-                base64SignatureString = System.Convert.ToBase64String(_imageSignature);
+                base64SignatureString = Convert.ToBase64String(_imageSignature);
             }
 
             var commandModel = new DeliveredCommandModel
             {
-                ProofOfDelivery = proofTest,
-                DateTime = timeTest,
+                ProofOfDelivery = ProofOfDelivery.Text,
+                // The date picker gives midnight of the chosen day, so adding a time of 14:30 gives
+                // 14:30 on that day.
+                DateTime = DeliveredDate.Date + DeliveredTime.Time,
                 Note = Note.Text,
                 Signature = base64SignatureString,
-                VehicleLatLng = new SyreRix.Core.Orders.Shared.LatLngViewModel((float)location.Latitude, (float)location.Longitude)
+                VehicleLatLng = new LatLngViewModel((float)location.Latitude, (float)location.Longitude)
             };
 
             try
@@ -230,12 +227,12 @@ namespace SyreRix.Forms.Events
 
         private async Task LoadData()
         {
-            DeliveredResponse = await FetchDelivered(_link);
+            _deliveredResponse = await FetchDelivered(_link);
             Device.BeginInvokeOnMainThread(() =>
             {
-                OrderNumberLabel.Text = string.Format("{0}", DeliveredResponse.Summary.OrderNumber);
+                OrderNumberLabel.Text = _deliveredResponse.Summary.OrderNumber.ToString();
 
-                var order = _orders.SingleOrDefault(x => x.OrderNumber == DeliveredResponse.Summary.OrderNumber);
+                var order = _orders.SingleOrDefault(x => x.OrderNumber == _deliveredResponse.Summary.OrderNumber);
                 if (order != null && order.ReferenceNumbers.Any())
                 {
                     ReferenceNumberLayout.IsVisible = true;
@@ -248,15 +245,15 @@ namespace SyreRix.Forms.Events
 
                 // The event time is converted to local time and split across the date and time
                 // pickers, which Save adds back together.
-                var localDateTime = DeliveredResponse.Event.DateTime.ToLocalTime();
+                var localDateTime = _deliveredResponse.Event.DateTime.ToLocalTime();
                 DeliveredDate.Date = localDateTime.Date;
                 DeliveredTime.Time = localDateTime.TimeOfDay;
 
                 EventView.IsVisible = true;
 
-                DeliveredAddressLabel.Text = DeliveredResponse.Summary.Address.ToAddressString();
+                DeliveredAddressLabel.Text = _deliveredResponse.Summary.Address.ToAddressString();
                 // Off-grid addresses hide the map, but pins are still added to it below.
-                if (DeliveredResponse.Summary.Address.OffGrid)
+                if (_deliveredResponse.Summary.Address.OffGrid)
                 {
                     DeliveredMap.IsVisible = false;
                     DeliveredMapMissing.IsVisible = true;
@@ -264,11 +261,11 @@ namespace SyreRix.Forms.Events
             });
 
             //Add Map Pins
-            var LL = DeliveredResponse.Summary.Location.GetLatLng();
-            AddMapPin(LL.Lat, LL.Lng, DeliveredResponse.Summary.Location.GetLabel(), null);
+            var latLng = _deliveredResponse.Summary.Location.GetLatLng();
+            AddMapPin(latLng.Lat, latLng.Lng, _deliveredResponse.Summary.Location.GetLabel(), null);
             // Single throws unless exactly one GetStopNotes link exists. That failure goes to the
             // ErrorHandler and leaves the indicator visible.
-            await LoadNotesAndDisplay(DeliveredResponse.Links.Single(x => x.Rel.Equals("GetStopNotes")));
+            await LoadNotesAndDisplay(_deliveredResponse.Links.Single(x => x.Rel.Equals("GetStopNotes")));
             await AddCurrentPositionToMap();
 
             Device.BeginInvokeOnMainThread(() => {
@@ -303,15 +300,15 @@ namespace SyreRix.Forms.Events
             });
         }
 
-        public void AddMapPin(float Lat, float Lng, string? Label, string? Address)
+        public void AddMapPin(float lat, float lng, string? label, string? address)
         {
-            var position = new Xamarin.Forms.Maps.Position(Lat, Lng);
+            var position = new Xamarin.Forms.Maps.Position(lat, lng);
             var stopPin = new Xamarin.Forms.Maps.Pin
             {
                 Type = Xamarin.Forms.Maps.PinType.Generic,
                 Position = position,
-                Label = Label,
-                Address = Address
+                Label = label,
+                Address = address
             };
             // Every pin added recenters the map, so the view covers both the stop and the current
             // position.

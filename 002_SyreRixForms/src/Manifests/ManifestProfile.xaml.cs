@@ -115,11 +115,9 @@ namespace SyreRix.Forms.Manifests
 			{
 				Command = new Command(() =>
 				{
-#pragma warning disable CS4014
 					// Runs the note flow without blocking the tap; errors go to the ErrorHandler
 					// instead of being lost.
 					AddNoteClickHandler().FireAndForgetSafeAsync(new ErrorHandler());
-#pragma warning restore CS4014
 				})
 			});
 		}
@@ -171,10 +169,10 @@ namespace SyreRix.Forms.Manifests
 
 				// The "Empty Start" stop is shown in the header section and kept out of the stop
 				// list; if none exists, the previous EmptyStart stays.
-				var firstStop = Manifest.Stops.FirstOrDefault(x => x.EventType == "Empty Start");
-				if(firstStop != null)
+				var emptyStart = Manifest.Stops.FirstOrDefault(x => x.EventType == "Empty Start");
+				if(emptyStart != null)
 				{
-					ViewModel.EmptyStart = BuildStopViewModel(firstStop);
+					ViewModel.EmptyStart = BuildStopViewModel(emptyStart);
 				}
 
 				foreach ( var manifestStop in manifest.Stops.Where(x => x.EventType != "Empty Start"))
@@ -190,12 +188,12 @@ namespace SyreRix.Forms.Manifests
 				var orderNumbers = Manifest.Movements.Select(x=> x.OrderNumber).Distinct();
 				ViewModel.OrderNumbers = string.Join(",", orderNumbers);
 
-				ViewModel.ReferenceNumbersCommand = new Command((() =>
+				ViewModel.ReferenceNumbersCommand = new Command(() =>
 				{
 					var page = new ManifestOrderReferenceNumbers(Manifest.Orders);
 					Navigation.PushAsync(page);
 
-				}));
+				});
 
 				ViewModel.ManifestTitle = $"Manifest #{Manifest.ManifestHeader?.ManifestNumber} Info";
 
@@ -360,23 +358,23 @@ namespace SyreRix.Forms.Manifests
 		{
 			//Where 'add note' command is available
 			//distinct orders
-			var movementsAddNoteCommands = Manifest.Movements.Where(x => x.Commands.Any(l => l.Rel == "AddNote")).DistinctBy(X => X.OrderID).ToArray();
+			var movementsWithAddNote = Manifest.Movements.Where(x => x.Commands.Any(l => l.Rel == "AddNote")).DistinctBy(x => x.OrderID).ToArray();
 
-			if (!movementsAddNoteCommands.Any())
+			if (!movementsWithAddNote.Any())
 			{
 				CannotAddNoteError();
 				return;
 			}
 
-			var movement = movementsAddNoteCommands.First();
+			var movement = movementsWithAddNote.First();
 
 			// The picker appears only when more than one order qualifies; with one, that order is
 			// used.
-			if (movementsAddNoteCommands.Length > 1)
+			if (movementsWithAddNote.Length > 1)
 			{
 				const string cancelLabel = "Cancel";
 
-				var orderNumbers = movementsAddNoteCommands.Select(x => x.OrderNumber.ToString()).ToArray();
+				var orderNumbers = movementsWithAddNote.Select(x => x.OrderNumber.ToString()).ToArray();
 
 				var orderNumber = await Application.Current.MainPage.DisplayActionSheet("Order Number", cancelLabel, null, orderNumbers);
 
@@ -389,7 +387,7 @@ namespace SyreRix.Forms.Manifests
 
 				// Matches by displayed text, so two orders with the same number would make Single
 				// throw.
-				movement = movementsAddNoteCommands.Where(x => x.OrderNumber.ToString() == orderNumber).Single();
+				movement = movementsWithAddNote.Where(x => x.OrderNumber.ToString() == orderNumber).Single();
 			}
 
 			var noteText = await Application.Current.MainPage.DisplayPromptAsync("New Note", "Enter your note.");

@@ -28,7 +28,7 @@ namespace SyreRix.Forms.Manifests
         /// order and handed on to the arrive, delivered and load event pages.
         /// </summary>
         private readonly IList<OrderViewModel> _orders;
-        private ManifestStopViewModel _stopIn;
+        private ManifestStopViewModel _stop;
         private GetOrderStop.ViewModel _stopResponse;
         private ManifestStopPageViewModel _viewModel;
         private IList<SitemapLink> _manifestLinks;
@@ -110,7 +110,7 @@ namespace SyreRix.Forms.Manifests
             }
             catch (Exception ex)
             {
-                SyreRix.SharedKernel.Helpers.UnhandledExceptionHandler.DisplayUIError(this, ex);
+                UnhandledExceptionHandler.DisplayUIError(this, ex);
             }
         }
 
@@ -121,7 +121,7 @@ namespace SyreRix.Forms.Manifests
             Title = string.Join(" - ", new[] { stop.EventType, stop.Location.Name }
                 .Where(x => !string.IsNullOrEmpty(x)));
 
-            _stopIn = stop;
+            _stop = stop;
             // Loading runs without being awaited; failures go to the ErrorHandler instead of the
             // caller.
             LoadData().FireAndForgetSafeAsync(new ErrorHandler());
@@ -132,18 +132,16 @@ namespace SyreRix.Forms.Manifests
             _manifest = manifest;
         }
 
-        public void SetManifestLinks(IList<SitemapLink> Links)
+        public void SetManifestLinks(IList<SitemapLink> links)
         {
-            _manifestLinks = Links;
+            _manifestLinks = links;
         }
 
         private async Task LoadData()
         {
             ActivityIndicator.IsVisible = true;
             // Single throws unless the stop carries exactly one "GetStop" link.
-            var stopResponse = await ManifestService.FetchManifestStop((_stopIn.Links.Where(x => x.Rel.Equals("GetStop")).Single()));
-
-            _stopResponse = stopResponse;
+            _stopResponse = await ManifestService.FetchManifestStop(_stop.Links.Where(x => x.Rel.Equals("GetStop")).Single());
             _viewModel = new ManifestStopPageViewModel { Stop = _stopResponse };
             BindingContext = _viewModel;
 
@@ -256,8 +254,8 @@ namespace SyreRix.Forms.Manifests
 
             StopEarliestLabel.IsVisible = _stopResponse.Stop.Earliest != null;
             StopLatestLabel.IsVisible = _stopResponse.Stop.Latest != null;
-            StopEarliestLabel.Text = $"Earliest {_stopResponse.Stop.Earliest?.FormatLocal(_stopIn.Location.Timezone)}";
-            StopLatestLabel.Text = $"Latest {_stopResponse.Stop.Latest?.FormatLocal(_stopIn.Location.Timezone)}";
+            StopEarliestLabel.Text = $"Earliest {_stopResponse.Stop.Earliest?.FormatLocal(_stop.Location.Timezone)}";
+            StopLatestLabel.Text = $"Latest {_stopResponse.Stop.Latest?.FormatLocal(_stop.Location.Timezone)}";
             StopContactLabel.IsVisible = _stopResponse.Stop.Contact != null;
 
             // Once a bill of lading is picked up its actual pieces, weight and sizes are shown in
@@ -314,16 +312,16 @@ namespace SyreRix.Forms.Manifests
             ((ListView)sender).SelectedItem = null;
         }
 
-        public void SetMapPosition(float Lat, float Lng, string Label, string Address)
+        public void SetMapPosition(float lat, float lng, string label, string address)
         {
-            var position = new Position(Lat, Lng);
+            var position = new Position(lat, lng);
 
             var pin = new Pin
             {
                 Type = PinType.Generic,
                 Position = position,
-                Label = Label,
-                Address = Address
+                Label = label,
+                Address = address
             };
 
             StopMap.Pins.Add(pin);
@@ -332,18 +330,18 @@ namespace SyreRix.Forms.Manifests
             StopMap.MoveToRegion(MapSpan.FromCenterAndRadius(position, Distance.FromMiles(0.2)));
         }
 
-        public void SetPhoneClickHandler(string PhoneNumber, string PhoneExt, bool HasExtension)
+        public void SetPhoneClickHandler(string phoneNumber, string phoneExt, bool hasExtension)
         {
             var tapGestureListener = new TapGestureRecognizer();
             tapGestureListener.Tapped += (s, e) =>
             {
                 // A comma after the number makes the dialer pause before it sends the extension
                 // digits.
-                var telLink = "tel:" + PhoneNumber;
+                var telLink = "tel:" + phoneNumber;
 
-                if (HasExtension)
+                if (hasExtension)
                 {
-                    telLink += "," + PhoneExt;
+                    telLink += "," + phoneExt;
                 }
 
                 Device.OpenUri(new Uri(telLink));

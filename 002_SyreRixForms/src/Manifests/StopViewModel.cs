@@ -48,7 +48,7 @@ namespace SyreRix.Forms.Manifests
                 // this getter is read.
                 var formattedDate = Scheduled.Value.FormatLocal(LocalTimeZone);
                 // Only spaces are trimmed; other whitespace returned by the formatter is kept.
-                return formattedDate.Trim(' '); ;
+                return formattedDate.Trim(' ');
             }
         }
 

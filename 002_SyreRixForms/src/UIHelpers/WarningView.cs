@@ -348,7 +348,7 @@ namespace SyreRix.Forms.UIHelpers
                 WidthRequest = 30
             };
 
-            var scheduleWarning = new Label
+            var batteryWarning = new Label
             {
                 Text = "Battery Power Saver enabled. Circle Mobile might not operate or track GPS correctly",
                 TextColor = Color.White,
@@ -357,7 +357,7 @@ namespace SyreRix.Forms.UIHelpers
                 VerticalTextAlignment = TextAlignment.Center
             };
 
-            var scheduleButton = new Button
+            var batteryButton = new Button
             {
                 Text = "re-check",
                 Padding = 0,
@@ -366,7 +366,7 @@ namespace SyreRix.Forms.UIHelpers
                 BackgroundColor = Color.Transparent,
                 BorderColor = Color.Transparent
             };
-            scheduleButton.Clicked += delegate { Refresh().FireAndForgetSafeAsync(new ErrorHandler()); };
+            batteryButton.Clicked += delegate { Refresh().FireAndForgetSafeAsync(new ErrorHandler()); };
 
             var stackView = new StackLayout
             {
@@ -376,8 +376,8 @@ namespace SyreRix.Forms.UIHelpers
             };
 
             stackView.Children.Add(imageView);
-            stackView.Children.Add(scheduleWarning);
-            stackView.Children.Add(scheduleButton);
+            stackView.Children.Add(batteryWarning);
+            stackView.Children.Add(batteryButton);
 
             return stackView;
         }
