@@ -202,7 +202,7 @@ namespace SyreRix.Forms
             }
         }
 
-        private async void ToggleTrackingOnOnChanged(object sender, ToggledEventArgs e)
+        private async void TrackingSwitch_OnToggled(object sender, ToggledEventArgs e)
         {
             try
             {
@@ -211,9 +211,9 @@ namespace SyreRix.Forms
 
                 var home = await _homeService.FetchHome();
 
-                var switchUi = (Switch)sender;
+                var trackingSwitch = (Switch)sender;
 
-                var carrier = (CarrierInfoViewModel)switchUi.BindingContext;
+                var carrier = (CarrierInfoViewModel)trackingSwitch.BindingContext;
 
                 if (carrier == null)
                     return;

@@ -28,9 +28,9 @@ namespace SyreRix.Forms
             InitializeComponent();
             _homeService = DependencyService.Get<IHomeService>();
 
-            var tapGestureRecognizer = new TapGestureRecognizer();
+            var mapIconTap = new TapGestureRecognizer();
             // Tapping does nothing when the home service has no DefaultMapsApp link.
-            tapGestureRecognizer.Tapped += (s, e) => {
+            mapIconTap.Tapped += (s, e) => {
                 _defaultMapApp.Value(async (SitemapLink x) => {
                     await Device.InvokeOnMainThreadAsync(async () => {
                         var confirmOpen = await DisplayAlert("Confirm", x.Warn, "OK", "Cancel");
@@ -43,10 +43,10 @@ namespace SyreRix.Forms
                     });
                 });
             };
-            MapIcon.GestureRecognizers.Add(tapGestureRecognizer);
+            MapIcon.GestureRecognizers.Add(mapIconTap);
 
-            var tgrGasIcon = new TapGestureRecognizer();
-            tgrGasIcon.Tapped += (s, e) => {
+            var gasIconTap = new TapGestureRecognizer();
+            gasIconTap.Tapped += (s, e) => {
                 _trimbleMapsLink.Value(async (SitemapLink x) => {
                     await Device.InvokeOnMainThreadAsync(async () => {
                         var confirmOpen = await DisplayAlert("Confirm", x.Warn, "OK", "Cancel");
@@ -58,7 +58,7 @@ namespace SyreRix.Forms
                 });
             };
 
-            GasIcon.GestureRecognizers.Add(tgrGasIcon);
+            GasIcon.GestureRecognizers.Add(gasIconTap);
         }
 
         protected override async void OnAppearing()

@@ -112,7 +112,7 @@ namespace SyreRix.Forms
 
             // The running spinner acts as a guard against double sends. It also blocks sending
             // while the initial load is still in progress.
-            if (ActivityIndicator.IsRunning == true)
+            if (ActivityIndicator.IsRunning)
                 return;
 
             Device.BeginInvokeOnMainThread(() =>
@@ -190,7 +190,7 @@ namespace SyreRix.Forms
             // to a file.
             var storageStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Storage);
 
-            if ((cameraStatus != PermissionStatus.Granted ||storageStatus != PermissionStatus.Granted))
+            if (cameraStatus != PermissionStatus.Granted || storageStatus != PermissionStatus.Granted)
             {
                 var results = await CrossPermissions.Current.RequestPermissionsAsync(new[] { Permission.Camera, Permission.Storage });
 
@@ -230,7 +230,7 @@ namespace SyreRix.Forms
             var cameraStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Camera);
             var storageStatus = await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Storage);
 
-            if ((cameraStatus != PermissionStatus.Granted || storageStatus != PermissionStatus.Granted))
+            if (cameraStatus != PermissionStatus.Granted || storageStatus != PermissionStatus.Granted)
             {
                 var results = await CrossPermissions.Current.RequestPermissionsAsync(new[] { Permission.Camera, Permission.Storage });
 
@@ -262,10 +262,10 @@ namespace SyreRix.Forms
 
             _file = file;
 
-            var fi = new FileInfo(file.Path);
+            var fileInfo = new FileInfo(file.Path);
             // OriginalFileSize is recorded here from the file on disk, not from the uploaded
             // stream.
-            _documentResponse.Document.OriginalFileSize = fi.Length;
+            _documentResponse.Document.OriginalFileSize = fileInfo.Length;
 
             Device.BeginInvokeOnMainThread(
                 () =>

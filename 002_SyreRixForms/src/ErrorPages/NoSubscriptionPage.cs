@@ -17,7 +17,7 @@ namespace SyreRix.Forms.ErrorPages
 
         private ActivityIndicator _loading;
         private Button _activateButton;
-        private Image _configureButton;
+        private Image _logo;
 
         /// <summary>
         /// Holds scheme and host only once changed through the logo prompt; Activate builds a Uri
@@ -59,7 +59,7 @@ namespace SyreRix.Forms.ErrorPages
             // handler.
             _activateButton.Clicked += (sender, args) => { Activate().ConfigureAwait(false); };
 
-            _configureButton = new Image
+            _logo = new Image
             {
                 Source = "about_logo.png",
                 HorizontalOptions = LayoutOptions.Center,
@@ -68,8 +68,8 @@ namespace SyreRix.Forms.ErrorPages
             };
 
             // Hidden configuration entry point: tapping the logo opens the server prompt.
-            var titleGestureTap = new TapGestureRecognizer();
-            titleGestureTap.Tapped += async (sender, args) =>
+            var logoTap = new TapGestureRecognizer();
+            logoTap.Tapped += async (sender, args) =>
             {
                 // The prompt's cancel button is labelled "Logs", so cancelling, or confirming a
                 // blank value, leads to the log page instead of changing the host.
@@ -90,7 +90,7 @@ namespace SyreRix.Forms.ErrorPages
                 DependencyService.Get<IStorageService>().Set(global::SharedKernel.GlobalModels.ApplicationProperties.HomeUrl, Host + "/");
             };
 
-            _configureButton.GestureRecognizers.Add(titleGestureTap);
+            _logo.GestureRecognizers.Add(logoTap);
 
             var scrollView = new ScrollView
             {
@@ -98,7 +98,7 @@ namespace SyreRix.Forms.ErrorPages
                 {
                     Children =
                     {
-                        _configureButton,
+                        _logo,
                         new Label
                         {
                             Text = "Circle Mobile is not activated.",

@@ -125,7 +125,7 @@ namespace SyreRix.Forms.Events
             }
             catch (PositionException exception)
             {
-                logger.Fatal(page.GetType().Name + ":Confirm:PositionError:" + exception?.Message);
+                logger.Fatal(page.GetType().Name + ":Confirm:PositionError:" + exception.Message);
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     await page.DisplayAlert("Position Error", "Circle Mobile could not get your position.", "Dismiss");

@@ -138,8 +138,8 @@ namespace SyreRix.Forms.Events
             }
             catch (PositionException exception)
             {
-                _logger.Fatal("ArriveEventPage:Confirm:PositionError:" + exception?.Message);
-                _logger.Fatal("ArriveEventPage:Confirm:PositionError:" + exception?.StackTrace);
+                _logger.Fatal("ArriveEventPage:Confirm:PositionError:" + exception.Message);
+                _logger.Fatal("ArriveEventPage:Confirm:PositionError:" + exception.StackTrace);
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     await DisplayAlert("Position Error", "Circle Mobile could not get your position.", "Dismiss");

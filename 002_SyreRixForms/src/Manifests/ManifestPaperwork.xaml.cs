@@ -1,4 +1,5 @@
 using SyreRix.Core.Orders.Shared;
+using SyreRix.Core.SharedKernel.Extensions;
 using SyreRix.SharedKernel.Services;
 using SharedKernel.Extensions;
 using System;
@@ -95,7 +96,7 @@ namespace SyreRix.Forms.Manifests
             /// Formatted from the creation time in the record's own timezone, without seconds, for
             /// display in the list.
             /// </summary>
-            public string DateTimeString => SyreRix.Core.SharedKernel.Extensions.DateTimeExtension.FormatLocal(this.CreatedByDateTime, this.Timezone, SyreRix.Core.SharedKernel.Extensions.DateTimeFormatOptions.Pretty, SyreRix.Core.SharedKernel.Extensions.DateTimeFormatOptions.NoSeconds);
+            public string DateTimeString => CreatedByDateTime.FormatLocal(Timezone, DateTimeFormatOptions.Pretty, DateTimeFormatOptions.NoSeconds);
             public IList<SitemapLink> Links { get; set; } = new List<SitemapLink>();
             public IList<SitemapCommand> Commands { get; set; } = new List<SitemapCommand>();
         }

@@ -9,14 +9,9 @@ using SyreRix.Core.SharedKernel.Extensions;
 using Xamarin.Forms;
 using System.Threading.Tasks;
 using SyreRix.SharedKernel.Helpers;
-using System.Collections.Generic;
 using SyreRix.SharedKernel.Contracts;
 using SharedKernel.GlobalModels;
 using SyreRix.SharedKernel.Services;
-using SharedKernel.Extensions;
-using System;
-using System.Threading.Tasks;
-using System.Collections.Generic;
 using System.Globalization;
 
 namespace SyreRix.Forms.Manifests
