@@ -1,6 +1,4 @@
 using SyreRix.Core.Orders.Shared;
-using SyreRix.Forms.Events;
-using SyreRix.SharedKernel.Conventions;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -98,10 +98,10 @@ namespace SyreRix.SharedKernel.Services
                 EnableTrackingOnDevice();
                 return true;
             }
-            var enabledTrackingLink = carrier.Commands.SingleOrMaybe(x => x.Rel == "EnableTracking");
-            await enabledTrackingLink.Value(async link =>
+            var enableTrackingCommand = carrier.Commands.SingleOrMaybe(x => x.Rel == "EnableTracking");
+            await enableTrackingCommand.Value(async command =>
             {
-                if(await _httpClientFactory.Any().CommandAsync(link))
+                if(await _httpClientFactory.Any().CommandAsync(command))
                 {
                     EnableTrackingOnDevice();
                 }
@@ -117,7 +117,7 @@ namespace SyreRix.SharedKernel.Services
                 return Task.CompletedTask;
             });
 
-            return enabledTrackingLink.IsSome;
+            return enableTrackingCommand.IsSome;
         }
         /// <summary>
         /// Mirrors EnableTracking. A failed command switches the device back on.
@@ -129,10 +129,10 @@ namespace SyreRix.SharedKernel.Services
                 DisableTrackingOnDevice(home);
                 return true;
             }
-            var disableTrackingLink = carrier.Commands.SingleOrMaybe(x => x.Rel == "DisableTracking");
-            await disableTrackingLink.Value(async link =>
+            var disableTrackingCommand = carrier.Commands.SingleOrMaybe(x => x.Rel == "DisableTracking");
+            await disableTrackingCommand.Value(async command =>
             {
-                if (await _httpClientFactory.Any().CommandAsync(link, new { Reason = reason }))
+                if (await _httpClientFactory.Any().CommandAsync(command, new { Reason = reason }))
                 {
                     DisableTrackingOnDevice(home);
                 }
@@ -142,7 +142,7 @@ namespace SyreRix.SharedKernel.Services
                 }
 
             }, () => Task.CompletedTask);            
-            return disableTrackingLink.IsSome;
+            return disableTrackingCommand.IsSome;
         }
 
         public bool IsTrackingOnDevice()
