@@ -19,7 +19,7 @@ namespace SyreRix.Forms
         /// nothing.
         /// </summary>
         Maybe<SitemapLink> _trimbleMapsLink;
-        Maybe<SitemapLink> _defaultMapApp;
+        Maybe<SitemapLink> _defaultMapsAppLink;
         private readonly IHomeService _homeService;
 
         public PositionPage(SitemapCommand positionUpdateCommand)
@@ -31,7 +31,7 @@ namespace SyreRix.Forms
             var mapIconTap = new TapGestureRecognizer();
             // Tapping does nothing when the home service has no DefaultMapsApp link.
             mapIconTap.Tapped += (s, e) => {
-                _defaultMapApp.Value(async (SitemapLink x) => {
+                _defaultMapsAppLink.Value(async (SitemapLink x) => {
                     await Device.InvokeOnMainThreadAsync(async () => {
                         var confirmOpen = await DisplayAlert("Confirm", x.Warn, "OK", "Cancel");
                         if (confirmOpen)
@@ -75,8 +75,8 @@ namespace SyreRix.Forms
                 _trimbleMapsLink.Value(x => Device.BeginInvokeOnMainThread(() => { GasIcon.IsVisible = true; }),
                     () => Device.BeginInvokeOnMainThread(() => { GasIcon.IsVisible = false; }));
 
-                _defaultMapApp = home.Links.SingleOrMaybe(x => x.Rel == "DefaultMapsApp");
-                _defaultMapApp.Value(x => Device.BeginInvokeOnMainThread(() => { MapIcon.IsVisible = true; }),
+                _defaultMapsAppLink = home.Links.SingleOrMaybe(x => x.Rel == "DefaultMapsApp");
+                _defaultMapsAppLink.Value(x => Device.BeginInvokeOnMainThread(() => { MapIcon.IsVisible = true; }),
                     () => Device.BeginInvokeOnMainThread(() => { MapIcon.IsVisible = false; }));
 
                 LocationWarning.Subscribe();

@@ -104,7 +104,7 @@ namespace SyreRix.Forms
                 {
                     // iOS ignores the glyph and uses the image file, so this choice only affects
                     // other platforms.
-                    string icon = Xamarin.Essentials.DeviceInfo.Platform.Equals(DevicePlatform.iOS) ? "\uF276" : "\uF3C5";
+                    string icon = DeviceInfo.Platform.Equals(DevicePlatform.iOS) ? "\uF276" : "\uF3C5";
 
                     var positionTab = new NavigationPage(new PositionPage(cmd))
                     {
@@ -118,7 +118,7 @@ namespace SyreRix.Forms
             _homeResponse.Commands.SingleOrMaybe(x => x.Rel == "ManifestPosition").Value(
                 cmd =>
                 {
-                    string icon = Xamarin.Essentials.DeviceInfo.Platform.Equals(DevicePlatform.iOS) ? "\uF276" : "\uF3C5";
+                    string icon = DeviceInfo.Platform.Equals(DevicePlatform.iOS) ? "\uF276" : "\uF3C5";
 
                     var positionTab = new NavigationPage(new PositionPage(cmd))
                     {
@@ -187,7 +187,7 @@ namespace SyreRix.Forms
             // When the font source is used from code, the parameters have to be set on the
             //  actual object, itself.
 
-            if (global::Xamarin.Essentials.DeviceInfo.Platform == DevicePlatform.iOS)
+            if (DeviceInfo.Platform == DevicePlatform.iOS)
             {
                 // iOS uses the image files.
                 page.IconImageSource = imagePath;

@@ -39,7 +39,7 @@ namespace SyreRix.Forms.Manifests
         /// icons they drive stay hidden or shown according to whether the link exists.
         /// </summary>
         private Maybe<SitemapLink> _trimbleMapsLink;
-        private Maybe<SitemapLink> _defaultMapApp;
+        private Maybe<SitemapLink> _defaultMapsAppLink;
 
         public ManifestStopPage(IList<OrderViewModel> orders)
         {
@@ -54,7 +54,7 @@ namespace SyreRix.Forms.Manifests
             {
                 // Nothing happens on tap until OnAppearing has found a "DefaultMapsApp" link; the
                 // user must confirm the link's warning text before the external map opens.
-                _defaultMapApp.Value(async x =>
+                _defaultMapsAppLink.Value(async x =>
                 {
                     var answer = await DisplayAlert("Confirm", x.Warn, "OK", "Cancel");
 
@@ -104,8 +104,8 @@ namespace SyreRix.Forms.Manifests
                 _trimbleMapsLink.Value(x => GasIcon.IsVisible = true,
                                        () => GasIcon.IsVisible = false);
 
-                _defaultMapApp = homeResponse.Links.SingleOrMaybe(x => x.Rel == "DefaultMapsApp");
-                _defaultMapApp.Value(x => MapIcon.IsVisible = true,
+                _defaultMapsAppLink = homeResponse.Links.SingleOrMaybe(x => x.Rel == "DefaultMapsApp");
+                _defaultMapsAppLink.Value(x => MapIcon.IsVisible = true,
                                      () => MapIcon.IsVisible = false);
             }
             catch (Exception ex)
